@@ -1,0 +1,15 @@
+namespace SteveTheTroll.Features.Trolls.Backpack.Domain {
+    // What to do with one stack: put it in a chest with room, else build a depot while the
+    // limit allows, else leave it.
+    internal static class UnloadRules {
+        /// <summary>
+        /// Example: no room, built 2, maxNew 2 gives Leave; built 1 gives BuildDepot. A maxNew of 0
+        /// or less never builds.
+        /// </summary>
+        internal static UnloadStep ForStack(bool chestWithRoom, int built, int maxNew) {
+            if (chestWithRoom) return UnloadStep.Put;
+            if (built >= maxNew) return UnloadStep.Leave;
+            return UnloadStep.BuildDepot;
+        }
+    }
+}
