@@ -6,10 +6,11 @@ using SteveTheTroll.Features.Costume.Infrastructure;
 using SteveTheTroll.Features.Trolls.Infrastructure;
 using SteveTheTroll.Presentation.Hub.Registration;
 using SteveTheTroll.Features.Hubs.Infrastructure;
+using SteveTheTroll.Features.Riding.Infrastructure;
 
 namespace SteveTheTroll.Bootstrap
 {
-    // Installation of the mod into the game via the feature registry: slippers, costume, trolls and hubs.
+    // Installation of the mod into the game via the feature registry: slippers, costume, trolls, hubs and riding.
     internal sealed class ModInstaller
     {
         readonly ConfigFile _config;
@@ -25,8 +26,8 @@ namespace SteveTheTroll.Bootstrap
 
         internal FeatureRegistry Features { get; }
 
-        // Registers the mod's menu page, adds all four features with their own switch and refreshes them.
-        internal bool Install(bool slippers, bool costume, bool trolls, bool hubs)
+        // Registers the mod's menu page, adds all five features with their own switch and refreshes them.
+        internal bool Install(bool slippers, bool costume, bool trolls, bool hubs, bool riding)
         {
             // Set first, so code run while the features are added can already reach this instance.
             Current = this;
@@ -35,18 +36,18 @@ namespace SteveTheTroll.Bootstrap
             // The array order is the order the features are added and refreshed; the hubs feature
             // comes after trolls, matching HubsOn depending on TrollsOn.
             foreach (IFeature f in new IFeature[] { new SlippersFeature(slippers), new CostumeFeature(costume),
-                new TrollsFeature(trolls), new HubsFeature(hubs) })
+                new TrollsFeature(trolls), new HubsFeature(hubs), new RidingFeature(riding) })
             {
                 OperationResponse<int> r = Features.Add(f);
                 if (r.IsSuccess) { okCount++; }
                 else { ModLog.Error("ModInstaller: " + r.Reason); }
             }
-            // Expects exactly 4; a failed Add is logged but the loop carries on, so the other
+            // Expects exactly 5; a failed Add is logged but the loop carries on, so the other
             // features still get installed.
-            ModLog.Check("ModInstaller: features added", okCount, 4, 0);
-            // Refresh runs only when the page and all four adds succeeded, because && stops at the
+            ModLog.Check("ModInstaller: features added", okCount, 5, 0);
+            // Refresh runs only when the page and all five adds succeeded, because && stops at the
             // first false.
-            return pageOk && okCount == 4 && Refresh();
+            return pageOk && okCount == 5 && Refresh();
         }
 
         // Applies the current switch values to every installed feature.

@@ -6,7 +6,7 @@ using System.Reflection;
 using System.Text;
 using BepInEx;
 using HarmonyLib;
-using FensaroCore.Common;
+using KydlCore.Common;
 using SteveTheTroll.Bootstrap;
 using SteveTheTroll.Configuration;
 using SteveTheTroll.Features.Costume.Infrastructure;
@@ -39,7 +39,7 @@ namespace SteveTheTroll.Testing
         {
             // A null EnableAll means the config entries were never bound. This is tested before
             // On, which reads that entry.
-            if (ModSettings.EnableAll == null) return "FAIL: ModSettings.Bind did not run (EnableAll is null)";
+            if (ModSettings.EnableMod == null) return "FAIL: ModSettings.Bind did not run (EnableMod is null)";
             if (!ModSettings.On) return "SKIP: EnableAll is off in the config";
             return "PASS: EnableAll on, slippers " + ModSettings.SlippersOn + ", costume " + ModSettings.CostumeOn + ", trolls " + ModSettings.TrollsOn;
         }

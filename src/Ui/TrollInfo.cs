@@ -54,7 +54,7 @@ namespace SteveTheTroll.Ui
         internal bool Loaded;
 
         /// <summary>The name the dialog shows: the custom name, or "Troll N" by sort position.</summary>
-        internal string Shown(Func<string, string> text)
+        internal string Shown(Func<string, string> text = null)
         {
             // Number is 0 until the builder sets it, which gives "Troll 0".
             return Name.Length > 0 ? Name : (text != null ? text("stevethetroll_troll_default") : "Troll") + " " + Number;

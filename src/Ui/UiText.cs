@@ -182,6 +182,9 @@ namespace SteveTheTroll.Ui
             { "stevethetroll_dest_bed", "your bed" },
             { "stevethetroll_farm_home", "{0} is at {1} and waits." },
             { "stevethetroll_under_attack", "{0} is under attack. Attacking back." },
+            { "stevethetroll_stuck_short", "stuck" },
+            { "stevethetroll_troll_stuck", "{0} is stuck at {1} / {2} - it has not moved for {3} s." },
+            { "stevethetroll_ledger_missing", "{0} of your trolls are no longer in this world - {1} was last seen at {2} / {3}." },
             { "stevethetroll_focus_following", "Your troll is following you. Press E on it so it stays, or press Go farm - then it farms {0}." },
         };
     }

@@ -5,7 +5,7 @@ using SteveTheTroll.Features.Slippers.Infrastructure;
 using SteveTheTroll.Integrations.KydlCore;
 using SteveTheTroll.Presentation.Hub.Registration;
 
-namespace SteveTheTroll.Features.Slippers
+namespace SteveTheTroll.Features.Slippers.Infrastructure
 {
     /// <summary>The Slippers live switch: the hub tab and the KY-Items
     /// contribution; the item itself stays in the game until restart.</summary>

@@ -26,6 +26,8 @@ namespace SteveTheTroll.Presentation.Notifications
             Farm,
             Attack,
             Death,
+            // A job done well: the same green as Good.
+            Ok = Good,
         }
 
         /// <summary>The hex colour the text is painted in for a kind.</summary>

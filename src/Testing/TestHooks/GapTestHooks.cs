@@ -10,7 +10,7 @@ using SteveTheTroll.Features.Trolls.Registry.Infrastructure;
 using SteveTheTroll.Features.Trolls.Water.Infrastructure;
 using SteveTheTroll.Features.Trolls.World.Infrastructure;
 using UnityEngine;
-using FensaroCore.Common;
+using KydlCore.Common;
 
 namespace SteveTheTroll.Testing.TestHooks
 {

@@ -1,6 +1,6 @@
 using System.Linq;
 using UnityEngine;
-using FensaroCore.Common;
+using KydlCore.Common;
 
 namespace SteveTheTroll.Testing.TestHooks
 {

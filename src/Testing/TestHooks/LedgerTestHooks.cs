@@ -59,7 +59,7 @@ namespace SteveTheTroll.Testing.TestHooks
         [TestHook("stt.ledgerReconcile")]
         static int Reconcile()
         {
-            return TrollLedger.Reconcile(forceAll: true);
+            return TrollLedger.Reconcile(force: true);
         }
 
         // <summary>
@@ -71,7 +71,7 @@ namespace SteveTheTroll.Testing.TestHooks
         {
             // The return value is dropped: only LastMissing is checked, and it has to be read
             // after this run.
-            TrollLedger.Reconcile(forceAll: true);
+            TrollLedger.Reconcile(force: true);
             foreach (var entry in TrollLedger.LastMissing)
             {
                 if (entry.Id == TestHooks.FollowedId())

@@ -84,7 +84,7 @@ namespace SteveTheTroll.Features.Hubs.Infrastructure
         public bool Interact(Humanoid user, bool hold, bool alt)
         {
             if (hold || !ModSettings.On || !Mine) return false;
-            return HubSignMenu.Open(this) == HubSignMenu.Result.Open;
+            return HubSignMenu.Open(this) == 1;
         }
 
         public bool UseItem(Humanoid user, ItemDrop.ItemData item)

@@ -1,5 +1,17 @@
 namespace SteveTheTroll.Features.Riding.Domain
 {
+    // What one rider input on a troll does.
+    internal enum MountVerdict { Mount, Dismount, RidingAnother, NotRideable, Occupied, Locked, NoHalter }
+
+    // Why a ride ends.
+    internal enum EndReason { PlayerDismounted, PlayerDied, TrollDied, Teleported }
+
+    // Where the halter goes when a ride ends.
+    internal enum EndOutcome { ItemToInventory, ItemToTombstone }
+
+    // The login step for the troll the mount file names.
+    internal enum LoginRecovery { None, WaitForTroll, YieldToNewRide, ReleaseTroll, LeaveToOtherRider }
+
     // The halter's ride rules, free of game calls.
     internal static class RideRules
     {

@@ -1,5 +1,8 @@
 namespace SteveTheTroll.Features.Riding.Domain
 {
+    // Whether the ridden troll moves because it is driven, settles, drifts or stands still.
+    internal enum StillVerdict { Driven, Settling, Drifting, Still }
+
     // The standing-still verdict for the ridden troll.
     internal static class RideStill
     {

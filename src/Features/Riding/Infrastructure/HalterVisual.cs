@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using FensaroCore.Common;
+using KydlCore.Common;
 using SteveTheTroll.Configuration;
 using SteveTheTroll.Features.Riding.Domain;
 using SteveTheTroll.Integrations.Unity;

@@ -1,5 +1,5 @@
 using HarmonyLib;
-using FensaroCore.Common;
+using KydlCore.Common;
 using SteveTheTroll.Configuration;
 using SteveTheTroll.Features.Riding.Domain;
 using SteveTheTroll.Features.Trolls.Taming.Infrastructure;

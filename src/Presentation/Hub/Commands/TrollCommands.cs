@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using KydlCore.Common;
 using SteveTheTroll.Features.Trolls.Registry.Infrastructure;
 using SteveTheTroll.Presentation.Notifications;
+using SteveTheTroll.Ui;
 using UnityEngine;
 
 namespace SteveTheTroll.Presentation.Hub.Commands;

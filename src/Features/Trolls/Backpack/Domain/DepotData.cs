@@ -62,11 +62,14 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Domain {
         internal bool Crowded { get; }
         internal bool ReservedByOther { get; }
         internal float Distance { get; }
-        internal DepotCandidate(bool hasEmptySlot, bool crowded, bool reservedByOther, float distance) {
+        // Whether the troll has a path to it.
+        internal bool Reachable { get; }
+        internal DepotCandidate(bool hasEmptySlot, bool crowded, bool reservedByOther, float distance, bool reachable) {
             HasEmptySlot = hasEmptySlot;
             Crowded = crowded;
             ReservedByOther = reservedByOther;
             Distance = distance;
+            Reachable = reachable;
         }
     }
 
@@ -83,12 +86,14 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Domain {
     }
 
     // Which depot to stack into: the nearest one with room that is neither crowded nor reserved
-    // by another; on a distance tie the first one wins.
+    // by another, a reachable one before any the troll has no path to; on a distance tie the
+    // first one wins.
     internal static class DepotPlanner {
         internal static DepotPlan Choose(IList<DepotCandidate> chests) {
             // Chosen starts at -1, so an empty or null list yields BuildNew with nothing skipped.
             int chosen = -1, skipped = 0;
             float best = float.MaxValue;
+            bool bestReachable = false;
             if (chests == null) return new DepotPlan(-1, 0);
             for (int i = 0; i < chests.Count; i++) {
                 var c = chests[i];
@@ -97,7 +102,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Domain {
                 if (!c.HasEmptySlot) continue;
                 if (c.Crowded || c.ReservedByOther) { skipped++; continue; }
                 // The strict less-than keeps the earlier index on equal distances.
-                if (c.Distance < best) { best = c.Distance; chosen = i; }
+                if (c.Reachable == bestReachable ? c.Distance < best : c.Reachable) { best = c.Distance; chosen = i; bestReachable = c.Reachable; }
             }
             return new DepotPlan(chosen, skipped);
         }

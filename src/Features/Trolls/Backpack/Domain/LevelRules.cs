@@ -53,6 +53,11 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Domain {
             return (inUse || reserved || frameAbove) ? Verdict.Wait : Verdict.Remove;
         }
 
+        // A ring distance counted from the anchor's outer edge: a hub pushes the ring out by its edge.
+        internal static float FromEdge(float fromBed, float anchorOuter) {
+            return fromBed + anchorOuter;
+        }
+
         internal static bool FarEnough(float distance, float spacing) {
             // Inclusive: a depot exactly StackSpacing away is far enough.
             return distance >= spacing;

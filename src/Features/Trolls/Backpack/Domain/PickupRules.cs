@@ -19,6 +19,9 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Domain {
         }
     }
 
+    // What to do with one drop. Skip is None: an invalid drop is never taken.
+    internal enum PickupAction { None, Skip = None, RequestOwnership, Take }
+
     // A drop is skipped when invalid, asked for when another client owns it, taken otherwise.
     internal static class PickupRules {
         /// <summary>

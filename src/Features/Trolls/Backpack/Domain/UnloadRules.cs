@@ -1,4 +1,7 @@
 namespace SteveTheTroll.Features.Trolls.Backpack.Domain {
+    // One stack's step: Put, Commit and Take are the same step (into a chest with room).
+    internal enum UnloadStep { Put, Commit = Put, Take = Put, Leave, BuildDepot }
+
     // What to do with one stack: put it in a chest with room, else build a depot while the
     // limit allows, else leave it.
     internal static class UnloadRules {

@@ -165,6 +165,13 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
             return false;
         }
 
+        // Reachable with the troll's own path agent (troll-sized without a BaseAI).
+        internal static bool CanReach(Character troll, Vector3 ground)
+        {
+            BaseAI ai = troll.GetComponent<BaseAI>();
+            return Reachable(troll, ai != null ? ai.m_pathAgentType : Pathfinding.AgentType.TrollSize, ground);
+        }
+
         // The troll must find a path that ends within 10 m of the spot; without pathfinding, assume it can.
         private static bool Reachable(Character troll, Pathfinding.AgentType agent, Vector3 ground)
         {

@@ -90,6 +90,14 @@ namespace SteveTheTroll.Features.Trolls.Combat.Domain
         }
 
         /// <summary>
+        /// True when an instance is a petrified gammeltroll (its prefab name holds "gammeltroll", e.g. "DN_gammeltroll").
+        /// </summary>
+        public static bool PetrifiedGammeltroll(string name)
+        {
+            return PrefabName(name).IndexOf("gammeltroll", StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
+        /// <summary>
         /// Wall-breaking begins at two stars - level 3.
         /// </summary>
         public static bool BreaksWalls(int level)

@@ -1,5 +1,8 @@
 namespace SteveTheTroll.Features.Trolls.Combat.Domain
 {
+    /// <summary>The counter answers CounterRules.Respond gives.</summary>
+    internal enum CounterResponse { Busy, Ignore, Slam, Chase }
+
     /// <summary>
     /// The counter answer of a tamed troll that was hit: busy, ignore, a slam, or - after an earlier slam within the calm time - a chase.
     /// </summary>

@@ -21,6 +21,14 @@ namespace SteveTheTroll.Features.Trolls.Combat.Domain
         }
 
         /// <summary>
+        /// Whether a guard lets go of a target it cannot reach: blocked without a break for at least releaseSeconds.
+        /// </summary>
+        internal static bool ReleaseStuckTarget(bool blocked, float seconds, float releaseSeconds)
+        {
+            return blocked && seconds >= releaseSeconds;
+        }
+
+        /// <summary>
         /// Index of the closest distance, -1 when the list is empty.
         /// </summary>
         internal static int Nearest(IList<float> distances)

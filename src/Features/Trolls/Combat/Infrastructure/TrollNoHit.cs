@@ -1,4 +1,5 @@
 using HarmonyLib;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace SteveTheTroll.Features.Trolls.Combat.Infrastructure

@@ -13,7 +13,7 @@ namespace SteveTheTroll.Features.Trolls.Combat.Infrastructure
         /// <summary>
         /// Best weapon of a humanoid for an attack type: items without an attack are skipped, with tool only those with chop or pickaxe damage, projectile types never. The wanted type wins; otherwise a melee swing is preferred.
         /// </summary>
-        internal static ItemDrop.ItemData Pick(Humanoid me, Attack.AttackType want, bool tool)
+        internal static ItemDrop.ItemData Pick(Humanoid me, Attack.AttackType want, bool tool = false)
         {
             ItemDrop.ItemData best = null;
             if (me == null) return null;

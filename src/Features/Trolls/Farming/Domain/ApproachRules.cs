@@ -1,7 +1,10 @@
-using FensaroCore.Common;
+using KydlCore.Common;
 
 namespace SteveTheTroll.Features.Trolls.Farming.Domain
 {
+    // Where the walk to a target stands: still stepping, arrived, or walking on.
+    internal enum ApproachAction { Stepping, AtTarget, Walk }
+
     // The troll stands at its working distance once the walk makes no further progress.
     internal static class ApproachRules
     {

@@ -1,5 +1,8 @@
 namespace SteveTheTroll.Features.Trolls.Farming.Domain
 {
+    /// <summary>What the farm gate lets the troll do this tick, in the order FarmGateRules.Decide tests them.</summary>
+    internal enum FarmAction { Stop, StopFollow, YieldToFight, RecoveryDrives, CheckFull, GoHome, NoWeapon, Work }
+
     internal static class FarmGateRules
     {
         /// <summary>The pure judgement (D-164, D-166, D-172). The order is the decision: death, then a follow order yields, then a fight (D-172), then the two steps that run inside a tick (D-168), then home and weapon.</summary>

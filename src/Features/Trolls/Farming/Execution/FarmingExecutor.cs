@@ -1,4 +1,4 @@
-using FensaroCore.Core;
+using KydlCore.Core;
 
 using SteveTheTroll.Features.Trolls.Contracts;
 using SteveTheTroll.Features.Trolls.Farming.Domain;

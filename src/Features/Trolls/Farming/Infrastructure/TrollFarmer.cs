@@ -448,7 +448,7 @@ namespace SteveTheTroll.Features.Trolls.Farming.Infrastructure
                 long af; long at; TrollRecovery.KeyOf(_target, out af, out at);
                 rec = TrollRecovery.Of(this);
                 // True while recovery is steering; the troll follows it this frame.
-                if (rec.Tick(dt, aim, af, at, keepAlongPath: true, moveAllowed: !_friend.Active, stance: _target)) return approach == ApproachAction.Walk;
+                if (rec.Tick(dt, aim, af, at, canAbandon: true, expectMovement: !_friend.Active, goalObject: _target)) return approach == ApproachAction.Walk;
                 // After two failed recovery cycles the source is put on the timed bad list and
                 // released.
                 if (rec.TakeAbandon())
@@ -884,7 +884,7 @@ namespace SteveTheTroll.Features.Trolls.Farming.Infrastructure
             TrollRecovery.KeyOfPlace(_travelTo, out fk, out ft);
             TrollRecovery rec = TrollRecovery.Of(this);
             // True while recovery is steering; the troll follows it this frame.
-            bool doneFarm = rec.Tick(dt, _travelTo, fk, ft, keepAlongPath: true, moveAllowed: true, stance: null);
+            bool doneFarm = rec.Tick(dt, _travelTo, fk, ft, canAbandon: true, expectMovement: true, goalObject: null);
             if (doneFarm) return doneFarm;
             if (rec.TakeAbandon())
             {

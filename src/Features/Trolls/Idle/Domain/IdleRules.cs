@@ -1,7 +1,10 @@
 using System;
 
-namespace SteveTheTroll.Features.Trolls.Idle.Domain
+namespace SteveTheTroll.Features.Trolls.Farming.Domain
 {
+    /// <summary>What IdleRules.Gate lets the idle tick do with one troll: count idle time, leave it alone, send it to unload, or say why a full troll stays busy.</summary>
+    internal enum IdleGate { Continue, Skip, Unload, Blocked }
+
     /// <summary>The rule text of the idle controller (D-153): when it may unload and where it wanders, with the world handed in.</summary>
     internal static class IdleRules
     {

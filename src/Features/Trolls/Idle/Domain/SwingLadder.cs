@@ -1,5 +1,8 @@
-namespace SteveTheTroll.Features.Trolls.Idle.Domain
+namespace SteveTheTroll.Features.Trolls.Farming.Domain
 {
+    /// <summary>What SwingLadder.Next asks for: swing again, step forward to a fresh spot, or give up.</summary>
+    internal enum SwingAction { Swing, StepForward, GiveUp }
+
     /// <summary>The patient unload's ladder (D-155): a few swings on a spot, a step forward when they stay dry, and giving up after the last try.</summary>
     internal sealed class SwingLadder
     {

@@ -1,7 +1,7 @@
 using System;
 using SteveTheTroll.Features.Trolls.Farming.Domain;
 
-namespace SteveTheTroll.Features.Trolls.Idle.Domain
+namespace SteveTheTroll.Features.Trolls.Farming.Domain
 {
     /// <summary>The rules for getting around another troll (D-174): Blocked tests whether a straight walk to the goal runs into the other troll's standing space, Waypoint and SideStep compute where to go instead, HeldByOther tells whether another troll holds a goal, and NearSearchWhileTravelling whether a walk to a remembered spot counts as arrived.</summary>
     internal static class TargetRules
@@ -86,5 +86,15 @@ namespace SteveTheTroll.Features.Trolls.Idle.Domain
             // Example: a walk ending 12 m from the spot counts; 12.1 m does not.
             return !toRememberedSpot || metresToSpot <= SpotSearchMetres;
         }
+
+        /// <summary>How long one detour leg may take (D-174): its length at a safe walking pace, never under LegFloorSeconds.</summary>
+        internal static float LegSeconds(float metres)
+        {
+            // Example: a 4 m leg gets 1.6 s, a 2 m leg the 1.5 s floor.
+            return Math.Max(LegFloorSeconds, metres / LegSpeed);
+        }
+
+        internal const float LegFloorSeconds = 1.5f;
+        internal const float LegSpeed = 2.5f;
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using KydlCore.Core;
 
-namespace SteveTheTroll.Features.Trolls.Idle.Domain
+namespace SteveTheTroll.Features.Trolls.Farming.Domain
 {
     /// <summary>Where a successful search pass found something (D-153): the range it was found at and the goal that fit.</summary>
     internal readonly struct SelectionHit

@@ -1,5 +1,8 @@
 namespace SteveTheTroll.Features.Trolls.Movement.Domain;
 
+/// <summary>The kind of a collider, as the closest-point query sees it.</summary>
+internal enum ColliderShape { Box, Sphere, Capsule, ConvexMesh, ConcaveMesh, Other }
+
 /// <summary>
 /// Which collider shapes the closest-point query can answer exactly. Plain data in, plain answer
 /// out, so this is the testable half (does-it-qualify).

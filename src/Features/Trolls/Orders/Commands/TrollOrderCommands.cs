@@ -91,7 +91,7 @@ internal static class TrollOrderHandlers
         public OperationResponse<bool> Handle(BreakSourceCommand c)
         {
             // Not announced: the forced source below takes over from the spot walk.
-            var farming = _farm.Handle(new FarmFocusCommand(c.Troll, c.Focus, Announce: false));
+            var farming = _farm.Handle(new FarmFocusCommand(c.Troll, c.Focus, announce: false));
             // A rejection, or a success whose value is false, is passed on unchanged and nothing
             // is forced.
             if (!farming.IsSuccess || !farming.Value) return farming;

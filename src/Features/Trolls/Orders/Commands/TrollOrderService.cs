@@ -1,4 +1,5 @@
 using KydlCore.Core;
+using UnityEngine;
 
 namespace SteveTheTroll.Features.Trolls.Orders.Commands;
 

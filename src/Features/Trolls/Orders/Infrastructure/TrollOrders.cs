@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using KydlCore.Common;
 using KydlCore.Core;
 using KydlCore.Features.Hub.Contracts;
@@ -12,6 +14,7 @@ using SteveTheTroll.Features.Trolls.Orders.Domain;
 using SteveTheTroll.Features.Trolls.Taming.Infrastructure;
 using SteveTheTroll.Presentation.Notifications;
 using SteveTheTroll.Ui;
+using UnityEngine;
 
 namespace SteveTheTroll.Features.Trolls.Orders.Infrastructure;
 

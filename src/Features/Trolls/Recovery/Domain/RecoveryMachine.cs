@@ -1,5 +1,11 @@
 namespace SteveTheTroll.Features.Trolls.Recovery.Domain
 {
+    // What one machine step asks the troll to do.
+    internal enum RecoveryCmd { None, StartRage, EndRage, StartLeg, EndLeg, StartLedge, EndLedge, CycleFailed, CycleReset }
+
+    // Where an escape attempt stands. Travel and Normal are the same idle stage: walking on as usual.
+    internal enum RecoveryStage { Travel, Normal = Travel, Rage, Leg, Ledge }
+
     // One escape attempt as a small per-troll state machine, no memory of the
     // past but counters that are reset for each new attempt.
     internal sealed class RecoveryMachine

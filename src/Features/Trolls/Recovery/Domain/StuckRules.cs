@@ -4,6 +4,12 @@ using SteveTheTroll.Features.Trolls.Farming.Domain;
 
 namespace SteveTheTroll.Features.Trolls.Recovery.Domain
 {
+    // Which way a detour leg turns.
+    internal enum Side { Left, Right }
+
+    // What stands in the way of a step.
+    internal enum Obstruction { None, PlayerBuilt, Protected, Destructible, Indestructible }
+
     // What counts as a blockage and what is done about it, as pure decisions.
     // Raging is the first attempt; the detours are this plugin's own and are
     // intended to work against players and tame animals as well.

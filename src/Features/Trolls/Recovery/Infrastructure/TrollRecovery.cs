@@ -220,7 +220,7 @@ namespace SteveTheTroll.Features.Trolls.Recovery.Infrastructure
         // and carries its response's data out. ka/kb identify this specific target - changing them starts a fresh
         // recovery context. Returns true while anything was driven this frame.
         internal bool Tick(float dt, Vector3 goal, long ka, long kb, bool canAbandon, bool expectMovement,
-            GameObject goalObject)
+            GameObject goalObject = null)
         {
             if (RiddenGate.Refuses(GetComponent<Character>(), "TrollRecovery.Tick")) return false;
             var combat = _ctx.Capabilities.Combat;

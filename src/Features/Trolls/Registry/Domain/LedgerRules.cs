@@ -6,6 +6,23 @@ using System.Text.RegularExpressions;
 
 namespace SteveTheTroll.Features.Trolls.Registry.Domain
 {
+    // One troll's line in the ledger file.
+    internal sealed class LedgerEntry
+    {
+        internal string Id { get; set; }
+        internal string Name { get; set; }
+        internal float X { get; set; }
+        internal float Y { get; set; }
+        internal float Z { get; set; }
+        internal float Health { get; set; }
+        internal bool Loaded { get; set; }
+        internal bool Frozen { get; set; }
+        internal bool Dead { get; set; }
+        internal bool Missing { get; set; }
+        // "" when the troll is not missing.
+        internal string MissingSince { get; set; } = "";
+    }
+
     // Pure persistence policy for the troll ledger: the scan throttle, formatting and parsing
     // of the ledger file, and the merge of a session's trolls into the file's contents.
     //

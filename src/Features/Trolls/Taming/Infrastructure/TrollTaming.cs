@@ -25,7 +25,7 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 
 		public const string OwnerNameKey = "stt_owner_name";
 
-		internal static string ShownName(Component any)
+		internal static string ShownName(this Component any)
 		{
 			Tameable val = ((any != null) ? any.GetComponent<Tameable>() : null);
 			string text = "";
@@ -50,7 +50,7 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 			return ((Object)any.gameObject).name;
 		}
 
-		internal static string Tag(Component any)
+		internal static string Tag(this Component any)
 		{
 			if ((Object)(object)any == (Object)null)
 			{

@@ -1,0 +1,162 @@
+// Stand-in for the BepInEx loader's configuration types (definition, description, entries, value list), not the real BepInEx.
+using System;
+using System.Globalization;
+using System.Linq;
+
+namespace BepInEx.Configuration
+{
+    public sealed partial class ConfigDefinition : IEquatable<ConfigDefinition>
+    {
+        public string Section { get; }
+        public string Key { get; }
+
+        public ConfigDefinition(string section, string key)
+        {
+            Section = section ?? throw new ArgumentNullException(nameof(section));
+            Key = key ?? throw new ArgumentNullException(nameof(key));
+        }
+
+        public bool Equals(ConfigDefinition other) => other != null && Section == other.Section && Key == other.Key;
+        public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
+        public override int GetHashCode() => Section.GetHashCode() * 397 ^ Key.GetHashCode();
+        public override string ToString() => Section + "." + Key;
+    }
+
+    public partial class ConfigDescription
+    {
+        public string Description { get; }
+        public AcceptableValueBase AcceptableValues { get; }
+        public object[] Tags { get; }
+
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        {
+            Description = description ?? "";
+            AcceptableValues = acceptableValues;
+            Tags = tags ?? new object[0];
+        }
+    }
+
+    public abstract partial class AcceptableValueBase
+    {
+        public abstract object Clamp(object value);
+        public abstract bool IsValid(object value);
+        public abstract string ToDescriptionString();
+    }
+
+    public partial class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
+    {
+        public T[] AcceptableValues { get; }
+
+        public AcceptableValueList(params T[] acceptableValues)
+        {
+            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("no acceptable values");
+            AcceptableValues = acceptableValues;
+        }
+
+        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
+        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
+        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => x.ToString()).ToArray());
+    }
+
+    public sealed partial class SettingChangedEventArgs : EventArgs
+    {
+        public ConfigEntryBase ChangedSetting { get; }
+        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
+    }
+
+    public abstract partial class ConfigEntryBase
+    {
+        public ConfigFile ConfigFile { get; }
+        public ConfigDefinition Definition { get; }
+        public ConfigDescription Description { get; }
+        public Type SettingType { get; }
+        public object DefaultValue { get; }
+        public abstract object BoxedValue { get; set; }
+
+        protected internal ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
+        {
+            ConfigFile = configFile;
+            Definition = definition;
+            SettingType = settingType;
+            DefaultValue = defaultValue;
+            Description = description ?? new ConfigDescription("");
+        }
+
+        public string GetSerializedValue() => Serialize(BoxedValue);
+
+        // Sets the value from its text form; text that does not parse leaves the value as it is.
+        public void SetSerializedValue(string value)
+        {
+            if (TryParse(value, SettingType, out object parsed)) BoxedValue = parsed;
+        }
+
+        protected object ClampValue(object value) => Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
+
+        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
+
+        internal static string Serialize(object value)
+        {
+            switch (value)
+            {
+                case null: return "";
+                case bool b: return b ? "true" : "false";
+                case IFormattable f: return f.ToString(null, CultureInfo.InvariantCulture);
+                default: return value.ToString();
+            }
+        }
+
+        internal static bool TryParse(string text, Type type, out object value)
+        {
+            value = null;
+            text = (text ?? "").Trim();
+            try
+            {
+                if (type == typeof(string)) value = text;
+                else if (type.IsEnum) value = Enum.Parse(type, text, true);
+                else if (type == typeof(bool)) value = bool.Parse(text);
+                else if (type == typeof(float) || type == typeof(double))
+                    value = Convert.ChangeType(double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture), type, CultureInfo.InvariantCulture);
+                else value = Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+                return true;
+            }
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException || e is InvalidCastException)
+            {
+                return false;
+            }
+        }
+    }
+
+    public sealed partial class ConfigEntry<T> : ConfigEntryBase
+    {
+        private T _value;
+
+        public event EventHandler SettingChanged;
+
+        internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
+            : base(configFile, definition, typeof(T), defaultValue, description)
+        {
+            _value = (T)ClampValue(defaultValue);
+        }
+
+        internal void Load(T value) => _value = (T)ClampValue(value);
+
+        public T Value
+        {
+            get => _value;
+            set
+            {
+                value = (T)ClampValue(value);
+                if (Equals(_value, value)) return;
+                _value = value;
+                SettingChanged?.Invoke(this, EventArgs.Empty);
+                OnSettingChanged(this);
+            }
+        }
+
+        public override object BoxedValue
+        {
+            get => Value;
+            set => Value = (T)value;
+        }
+    }
+}
