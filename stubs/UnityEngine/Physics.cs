@@ -1,4 +1,4 @@
-// Stand-in for Unity's physics (colliders and bodies are data holders; queries hit nothing), not the real engine.
+// Stand-in for Unity's physics (colliders and bodies are data holders; only RaycastNonAlloc hits, against bounds boxes), not the real engine.
 using System;
 
 namespace UnityEngine
@@ -51,8 +51,39 @@ namespace UnityEngine
             hitInfo = default;
             return false;
         }
+        // Plain ray test against the bounds box of every active collider on a masked layer, in no set order.
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            int n = 0;
+            Vector3 dir = direction.normalized;
+            foreach (Collider c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
+            {
+                if (n >= results.Length) break;
+                if (!c.enabled || c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore
+                    || (layerMask & (1 << c.gameObject.layer)) == 0 || !RayHitsBox(c.bounds, origin, dir, maxDistance, out float d)) continue;
+                results[n++] = new RaycastHit { collider = c, distance = d, point = origin + dir * d, normal = -dir };
+            }
+            return n;
+        }
+
+        private static bool RayHitsBox(Bounds b, Vector3 o, Vector3 dir, float max, out float enter)
+        {
+            float near = 0f, far = max;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(dir[i]) < 1e-6f)
+                {
+                    if (o[i] < b.min[i] || o[i] > b.max[i]) { enter = 0f; return false; }
+                    continue;
+                }
+                float t1 = (b.min[i] - o[i]) / dir[i], t2 = (b.max[i] - o[i]) / dir[i];
+                near = Math.Max(near, Math.Min(t1, t2));
+                far = Math.Min(far, Math.Max(t1, t2));
+            }
+            enter = near;
+            return near <= far;
+        }
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;

@@ -73,7 +73,7 @@ namespace UnityEngine
         {
             a %= 360f;
             if (a < 0f) a += 360f;
-            return a >= 360f - 1e-4f ? 0f : a;
+            return a >= 360f - 1e-4f || a == 0f ? 0f : a;
         }
 
         public static Quaternion AngleAxis(float angle, Vector3 axis)

@@ -122,9 +122,7 @@ namespace KydlCore.Common
             CultureInfo inv = CultureInfo.InvariantCulture;
             if (type == typeof(string)) return word;
             if (type == typeof(float)) return float.Parse(word, NumberStyles.Float, inv);
-            if (type == typeof(double)) return double.Parse(word, NumberStyles.Float, inv);
             if (type == typeof(int)) return int.Parse(word, NumberStyles.Integer, inv);
-            if (type == typeof(long)) return long.Parse(word, NumberStyles.Integer, inv);
             if (type == typeof(bool))
             {
                 switch (word.ToLowerInvariant())
@@ -137,7 +135,8 @@ namespace KydlCore.Common
             if (type == typeof(GameObject))
             {
                 if (word == "null") return null;
-                if (Handles.TryGetValue(word, out GameObject go) && go != null) return go;
+                // A destroyed object is handed on as it is: the hook sees it as gone.
+                if (Handles.TryGetValue(word, out GameObject go)) return go;
                 throw new ArgumentException("no object under that name (returned objects are kept by name)");
             }
             if (type.IsEnum) return Enum.Parse(type, word, true);

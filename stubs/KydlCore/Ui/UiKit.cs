@@ -9,7 +9,7 @@ namespace KydlCore.Ui
     public static partial class UiKit
     {
         public static readonly Color Border = new Color(0.55f, 0.44f, 0.27f, 1f);
-        public static readonly Color Panel = new Color(0.09f, 0.08f, 0.07f, 0.96f);
+        static readonly Color Panel = new Color(0.09f, 0.08f, 0.07f, 0.96f);
         public static readonly Color PanelLight = new Color(0.17f, 0.15f, 0.12f, 1f);
         public static readonly Color PanelHover = new Color(0.23f, 0.2f, 0.16f, 1f);
         public static readonly Color Gold = new Color(0.95f, 0.75f, 0.3f, 1f);

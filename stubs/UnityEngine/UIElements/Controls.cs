@@ -11,12 +11,11 @@ namespace UnityEngine.UIElements
 {
     public partial class TextElement : VisualElement
     {
-        public virtual string text { get; set; } = "";
+        public string text = "";
     }
 
     public partial class Label : TextElement
     {
-        public Label() { }
         public Label(string text) { this.text = text; }
     }
 
@@ -25,7 +24,6 @@ namespace UnityEngine.UIElements
     {
         public Action clicked;
 
-        public Button() { }
         public Button(Action clickEvent) { clicked = clickEvent; }
     }
 
@@ -54,7 +52,7 @@ namespace UnityEngine.UIElements
             {
                 T old = m_value;
                 SetValueWithoutNotify(value);
-                if (!Equals(old, m_value)) SendEvent(new ChangeEvent<T> { previousValue = old, newValue = m_value });
+                if (!Equals(old, m_value)) SendEvent(new ChangeEvent<T> { newValue = m_value });
             }
         }
 
@@ -63,16 +61,13 @@ namespace UnityEngine.UIElements
 
     public sealed partial class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue, newValue;
+        public T newValue;
     }
 
     public static partial class INotifyValueChangedExtensions
     {
-        public static bool RegisterValueChangedCallback<T>(this BaseField<T> field, EventCallback<ChangeEvent<T>> callback)
-        {
+        public static void RegisterValueChangedCallback<T>(this BaseField<T> field, EventCallback<ChangeEvent<T>> callback) =>
             field.RegisterCallback(callback);
-            return true;
-        }
     }
 
     public partial class TextField : BaseField<string>
@@ -123,15 +118,6 @@ namespace UnityEngine.UIElements
 
         public PanelSettings panelSettings;
 
-        public VisualElement rootVisualElement
-        {
-            get
-            {
-                if (m_root != null) return m_root;
-                var panel = new RuntimePanel { visualTree = new VisualElement { name = gameObject.name + "-container" } };
-                panel.visualTree.m_panel = panel;
-                return m_root = panel.visualTree;
-            }
-        }
+        public VisualElement rootVisualElement => m_root ??= new VisualElement { name = gameObject.name + "-container", m_panelRoot = true };
     }
 }

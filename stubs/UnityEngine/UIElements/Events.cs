@@ -9,9 +9,7 @@ namespace UnityEngine.UIElements
 
     public abstract partial class EventBase
     {
-        public VisualElement target { get; internal set; }
-        public VisualElement currentTarget { get; internal set; }
-        public bool isPropagationStopped { get; private set; }
+        internal bool isPropagationStopped;
         internal virtual bool bubbles => true;
 
         public void StopPropagation() => isPropagationStopped = true;

@@ -7,22 +7,12 @@ namespace UnityEngine.UIElements
 {
     public enum PickingMode { Position, Ignore }
 
-    public partial interface IPanel
-    {
-        VisualElement visualTree { get; }
-    }
-
-    internal sealed class RuntimePanel : IPanel
-    {
-        public VisualElement visualTree { get; set; }
-    }
-
     public partial class VisualElement
     {
         private readonly List<VisualElement> m_children = new List<VisualElement>();
-        private readonly List<(Type type, Delegate cb, TrickleDown phase, Action<EventBase> run)> m_callbacks = new();
+        private readonly List<(Type type, TrickleDown phase, Action<EventBase> run)> m_callbacks = new();
         private readonly HashSet<string> m_classes = new HashSet<string>();
-        internal IPanel m_panel;
+        internal bool m_panelRoot;
 
         public string name;
         public PickingMode pickingMode;
@@ -31,11 +21,10 @@ namespace UnityEngine.UIElements
         public readonly Scheduler schedule = new Scheduler();
 
         public VisualElement parent { get; private set; }
-        public IPanel panel => m_panel ?? parent?.panel;
+        internal bool onPanel => m_panelRoot || parent != null && parent.onPanel;
         public virtual VisualElement contentContainer => this;
         public int childCount => contentContainer.m_children.Count;
         public VisualElement this[int index] => contentContainer.m_children[index];
-        public IEnumerable<VisualElement> Children() => contentContainer.m_children.ToArray();
 
         public void Add(VisualElement child) => Insert(childCount, child);
 
@@ -53,22 +42,16 @@ namespace UnityEngine.UIElements
             child.parent = this;
         }
 
-        public void Remove(VisualElement child)
-        {
-            if (child == null || !contentContainer.m_children.Contains(child)) throw new ArgumentException("not a child of this element");
-            child.RemoveFromHierarchy();
-        }
-
         public void Clear()
         {
-            foreach (var c in Children()) c.RemoveFromHierarchy();
+            foreach (var c in contentContainer.m_children.ToArray()) c.RemoveFromHierarchy();
         }
 
         // Leaving a panel sends DetachFromPanelEvent to the element and everything under it.
         public void RemoveFromHierarchy()
         {
             if (parent == null) return;
-            bool attached = panel != null;
+            bool attached = onPanel;
             parent.m_children.Remove(this);
             parent = null;
             if (attached) foreach (var e in SelfAndDescendants().ToArray()) e.SendEvent(new DetachFromPanelEvent());
@@ -79,24 +62,17 @@ namespace UnityEngine.UIElements
 
         public T Q<T>(string name = null, string className = null) where T : VisualElement =>
             SelfAndDescendants().OfType<T>().FirstOrDefault(e => (name == null || e.name == name) && (className == null || e.m_classes.Contains(className)));
-        public VisualElement Q(string name = null, string className = null) => Q<VisualElement>(name, className);
 
         public void AddToClassList(string className) => m_classes.Add(className);
-        public void RemoveFromClassList(string className) => m_classes.Remove(className);
-        public bool ClassListContains(string className) => m_classes.Contains(className);
 
         public void MarkDirtyRepaint() { }
 
         public void RegisterCallback<T>(EventCallback<T> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where T : EventBase<T>, new() =>
-            m_callbacks.Add((typeof(T), callback, useTrickleDown, e => callback((T)e)));
-
-        public void UnregisterCallback<T>(EventCallback<T> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where T : EventBase<T>, new() =>
-            m_callbacks.RemoveAll(c => c.type == typeof(T) && Equals(c.cb, callback) && c.phase == useTrickleDown);
+            m_callbacks.Add((typeof(T), useTrickleDown, e => callback((T)e)));
 
         // Dispatch as the engine does: trickle down from the root to the target, then bubble back up if the event bubbles.
         public void SendEvent(EventBase e)
         {
-            e.target = this;
             var path = new List<VisualElement>();
             for (var p = parent; p != null; p = p.parent) path.Insert(0, p);
             foreach (var p in path) if (!p.Invoke(e, TrickleDown.TrickleDown)) return;
@@ -106,7 +82,6 @@ namespace UnityEngine.UIElements
 
         private bool Invoke(EventBase e, TrickleDown phase)
         {
-            e.currentTarget = this;
             foreach (var c in m_callbacks.ToArray())
                 if (c.type == e.GetType() && c.phase == phase) c.run(e);
             return !e.isPropagationStopped;

@@ -27,10 +27,31 @@ static partial class VanillaPrefabs
         return go;
     }
 
+    private static Transform Bone(Transform parent, string name, float x, float y, float z)
+    {
+        var bone = new GameObject(name).transform;
+        bone.SetParent(parent, false);
+        bone.localPosition = new Vector3(x, y, z);
+        return bone;
+    }
+
+    // A plain bone chain scaled to the height, with the bone names the mod looks up (Hips, Spine1, Spine2, Head, hands).
+    private static Transform Skeleton(Transform visual, float height)
+    {
+        float h = height / 10f;
+        Transform hips = Bone(Bone(visual, "Armature", 0f, 0f, 0f), "Hips", 0f, h * 5f, 0f);
+        Transform spine2 = Bone(Bone(Bone(hips, "Spine", 0f, h, 0f), "Spine1", 0f, h, 0f), "Spine2", 0f, h, 0f);
+        Bone(Bone(spine2, "Neck", 0f, h, 0f), "Head", 0f, h, 0f);
+        Bone(spine2, "LeftHand", -h * 2f, -h, h);
+        Bone(spine2, "RightHand", h * 2f, -h, h);
+        return hips;
+    }
+
     private static void Visual(GameObject go, float radius, float height, bool body)
     {
         var visual = new GameObject("Visual");
         visual.transform.SetParent(go.transform, false);
+        Transform hips = Skeleton(visual.transform, height);
         visual.AddComponent<Animator>();
         visual.AddComponent<CharacterAnimEvent>();
         go.AddComponent<Rigidbody>();
@@ -43,6 +64,8 @@ static partial class VanillaPrefabs
         var model = new GameObject("body");
         model.transform.SetParent(visual.transform, false);
         vis.m_bodyModel = model.AddComponent<SkinnedMeshRenderer>();
+        vis.m_bodyModel.rootBone = hips;
+        vis.m_bodyModel.bones = hips.GetComponentsInChildren<Transform>();
     }
 
     private static GameObject AttackItem(List<GameObject> prefabs, string name, Attack.AttackType type, float blunt, float tool, float range)

@@ -1,4 +1,4 @@
-// Stand-in for the game's ItemDrop class with ItemData and SharedData (Valheim), not the real one.
+// Stand-in for the game's ItemDrop class with ItemData and SharedData, and the Skills.SkillType it names (Valheim), not the real ones.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -39,7 +39,7 @@ public partial class ItemDrop : MonoBehaviour
     [Serializable]
     public partial class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Legs = 11, Trophy = 13, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool }
+        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Legs, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool }
         public enum HelmetHairType { Default, Hidden }
 
         public int m_stack = 1;
@@ -52,12 +52,11 @@ public partial class ItemDrop : MonoBehaviour
 
         public float GetArmor() => GetArmor(m_quality, 0f);
         public float GetArmor(int quality, float worldLevel) => m_shared.m_armor + Mathf.Max(0, quality - 1) * m_shared.m_armorPerLevel;
-        public HitData.DamageTypes GetDamage() => GetDamage(m_quality, 0f);
 
-        public HitData.DamageTypes GetDamage(int quality, float worldLevel)
+        public HitData.DamageTypes GetDamage()
         {
             HitData.DamageTypes d = m_shared.m_damages, p = m_shared.m_damagesPerLevel;
-            float q = Mathf.Max(0, quality - 1);
+            float q = Mathf.Max(0, m_quality - 1);
             d.m_blunt += p.m_blunt * q; d.m_slash += p.m_slash * q; d.m_pierce += p.m_pierce * q; d.m_chop += p.m_chop * q;
             d.m_pickaxe += p.m_pickaxe * q; d.m_fire += p.m_fire * q; d.m_frost += p.m_frost * q;
             d.m_lightning += p.m_lightning * q; d.m_poison += p.m_poison * q; d.m_spirit += p.m_spirit * q;
@@ -70,10 +69,10 @@ public partial class ItemDrop : MonoBehaviour
             var s = item.m_shared;
             var text = new System.Text.StringBuilder();
             text.Append(s.m_description);
-            if (s.m_armor > 0f || s.m_armorPerLevel > 0f) text.Append("\n$item_armor: <color=orange>" + item.GetArmor(qualityLevel, worldLevel) + "</color>");
+            if (s.m_itemType is ItemType.Helmet or ItemType.Chest or ItemType.Legs or ItemType.Shoulder) text.Append("\n$item_armor: <color=orange>" + item.GetArmor(qualityLevel, worldLevel) + "</color>");
             if (s.m_maxQuality > 1) text.Append("\n$item_quality: <color=orange>" + qualityLevel + "</color>");
             text.Append("\n$item_weight: <color=orange>" + (s.m_weight * (stackOverride > 0 ? stackOverride : item.m_stack)).ToString("0.0") + "</color>");
-            if (s.m_equipStatusEffect != null) text.Append("\n\n$item_seteffect: <color=orange>" + s.m_equipStatusEffect.m_name + "</color>");
+            if (s.m_equipStatusEffect != null) text.Append("\n\n$item_equipeffect: <color=orange>" + s.m_equipStatusEffect.m_name + "</color>");
             if (useSetBonus && s.m_setStatusEffect != null && !string.IsNullOrEmpty(s.m_setName))
                 text.Append("\n\n$item_seteffect (" + s.m_setSize + " $item_parts): <color=orange>" + s.m_setStatusEffect.m_name + "</color>");
             return text.ToString();
@@ -122,5 +121,5 @@ public partial class ItemDrop : MonoBehaviour
 
 public partial class Skills
 {
-    public enum SkillType { None, Swords, Clubs, Axes, Pickaxes, Unarmed }
+    public enum SkillType { None, Clubs, Axes, Pickaxes }
 }

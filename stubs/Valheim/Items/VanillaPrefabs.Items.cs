@@ -119,7 +119,7 @@ static partial class VanillaPrefabs
     {
         var go = Net(name);
         s_pieces.Remove(go);
-        Child(go, "model", true);
+        Child(go, name == "BeltStrength" ? "attach" : "model", true); // the belt's ground look sits under "attach" (SlipperDropModel)
         if (child != null) Child(go, child, true).SetActive(child == "attach");
         var s = go.AddComponent<ItemDrop>().m_itemData.m_shared;
         s.m_name = "$item_" + name.ToLowerInvariant();

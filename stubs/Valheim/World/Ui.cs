@@ -159,6 +159,26 @@ public partial class Terminal : MonoBehaviour
     public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
     public readonly List<string> m_lines = new List<string>();
 
+    // The game's own "devcommands" (the cheat switch) and "spawn <prefab> [amount]"; the stand-in has no pick-up,
+    // so a spawned item goes straight into the local player's inventory.
+    private static readonly ConsoleCommand[] s_gameCommands =
+    {
+        new ConsoleCommand("devcommands", "toggles the cheat commands", a => a.Context.AddString("Dev commands: " + (m_cheat = !m_cheat))),
+        new ConsoleCommand("spawn", "spawn <prefab> [amount]", a => a.Context.AddString(Spawn(a.Args))),
+    };
+
+    private static string Spawn(string[] args)
+    {
+        if (!m_cheat) return "spawn needs devcommands";
+        GameObject prefab = args.Length > 1 && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(args[1]) : null;
+        Player player = Player.m_localPlayer;
+        if (prefab == null || player == null) return "Missing object " + (args.Length > 1 ? args[1] : "");
+        int amount = args.Length > 2 && int.TryParse(args[2], out int n) ? n : 1;
+        if (prefab.GetComponent<ItemDrop>() != null) player.GetInventory().AddItem(prefab, amount);
+        else for (int i = 0; i < amount; i++) UnityEngine.Object.Instantiate(prefab, player.transform.position + player.transform.forward * 2f, Quaternion.identity);
+        return "Spawning object " + args[1];
+    }
+
     public bool TryRunCommand(string text)
     {
         var args = new ConsoleEventArgs(text ?? "", this);
@@ -345,6 +365,7 @@ public static partial class GameStandIn
         GameObject prefab = ZNetScene.instance.GetPrefab("Player");
         Player player = UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity).GetComponent<Player>();
         Player.m_localPlayer = player;
+        player.SetPlayerID(1001L, "Hilda");
         ZNet.instance.SetReferencePosition(position);
         return player;
     }

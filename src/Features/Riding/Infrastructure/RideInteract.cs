@@ -33,8 +33,8 @@ namespace SteveTheTroll.Features.Riding.Infrastructure
             ref bool __result)
         {
             // Returning true lets the vanilla interaction run for held keys, the normal key,
-            // disabled trolls and non-trolls.
-            if (!alt || hold || !ModSettings.TrollsOn
+            // riding switched off and non-trolls.
+            if (!alt || hold || !ModSettings.RidingOn
                 || !TrollTaming.IsTroll(__instance)) return true;
             Player player = user as Player;
             // Only the local player acts here. Other humanoids fall through to vanilla.
@@ -70,7 +70,7 @@ namespace SteveTheTroll.Features.Riding.Infrastructure
         {
             Player player = Player.m_localPlayer;
             if (player == null || string.IsNullOrEmpty(__result)
-                || !ModSettings.TrollsOn || !TrollTaming.IsTroll(__instance)
+                || !ModSettings.RidingOn || !TrollTaming.IsTroll(__instance)
                 || !__instance.IsTamed()) return;
             MountVerdict v = VerdictFor(__instance, player);
             if (!RideRules.PromptVisible(v)) return;

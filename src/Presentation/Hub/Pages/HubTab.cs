@@ -143,18 +143,20 @@ namespace SteveTheTroll.Presentation.Hub.Pages
         private static string Styled(HubInfo h) =>
             SignStyle.Parse(h.Zdo != null ? h.Zdo.GetString("stt_hub_style", "") : "", null).RenderForUi(h.Name);
 
-        /// <summary>The troll's own ZDO, looked up from its persisted id ("uuid:userid").</summary>
+        /// <summary>The troll's own ZDO, looked up by its persisted id (stt_id).</summary>
         private static ZDO ZdoOf(TrollInfo t)
         {
-            string[] parts = (t.Id ?? "").Split(':');
-            // Ids that do not split into exactly two numeric parts, or lookups made before the ZDO
-            // manager exists, yield null instead of throwing.
-            if (parts.Length != 2 || !long.TryParse(parts[0], out long uuid) || !uint.TryParse(parts[1], out uint userId)
-                || ZDOMan.instance == null)
+            // Lookups made before the ZDO manager exists, or for a row without an id, yield null.
+            if (ZDOMan.instance == null || string.IsNullOrEmpty(t.Id))
             {
                 return null;
             }
-            return ZDOMan.instance.GetZDO(new ZDOID(uuid, userId));
+            List<ZDO> found = new List<ZDO>();
+            int cursor = 0;
+            for (int guard = 0; guard <= 10000 && !ZDOMan.instance.GetAllZDOsWithPrefabIterative("Troll", found, ref cursor); guard++)
+            {
+            }
+            return found.Find(z => z.GetString(TrollRegistry.IdKey, "") == t.Id);
         }
 
         /// <summary>A troll's assigned hub number, 0 = the nearest.</summary>

@@ -151,11 +151,11 @@ namespace SteveTheTroll.Features.Trolls.Combat.Infrastructure
         private static float _nextLog;
 
         /// <summary>
-        /// True when the troll is tamed and wall-breaking (two stars).
+        /// True when the setting allows it and the troll is tamed and wall-breaking (two stars).
         /// </summary>
         internal static bool Breaks(Character troll)
         {
-            return troll != null && TrollTaming.IsTroll(troll) && troll.IsTamed() && BreakRules.BreaksWalls(troll.GetLevel());
+            return ModSettings.WallsOn && troll != null && TrollTaming.IsTroll(troll) && troll.IsTamed() && BreakRules.BreaksWalls(troll.GetLevel());
         }
 
         /// <summary>

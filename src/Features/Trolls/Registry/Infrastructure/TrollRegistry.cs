@@ -209,9 +209,10 @@ namespace SteveTheTroll.Features.Trolls.Registry.Infrastructure
                 }
                 // an unnamed troll we own gets a name chosen here (NameFor), picked against the
                 // names already taken, so it never shows the game's prefab name "Troll".
-                if (t.Name.Length == 0 && ((Component)c).GetComponent<ZNetView>() != null
+                if (((Component)c).GetComponent<ZNetView>() != null
                     && ((Component)c).GetComponent<ZNetView>().IsOwner()
-                    && ((Component)c).GetComponent<Tameable>() != null)
+                    && ((Component)c).GetComponent<Tameable>() != null
+                    && ((Component)c).GetComponent<Tameable>().GetText().Length == 0)
                 {
                     var bn = NameFor(c);
                     ((Component)c).GetComponent<Tameable>().SetText(bn);

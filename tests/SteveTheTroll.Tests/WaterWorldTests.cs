@@ -1,0 +1,106 @@
+using System.Linq;
+using SteveTheTroll.Configuration;
+using SteveTheTroll.Features.Trolls.Combat.Domain;
+using SteveTheTroll.Features.Trolls.Registry.Infrastructure;
+using SteveTheTroll.Features.Trolls.Taming.Infrastructure;
+using SteveTheTroll.Features.Trolls.World.Infrastructure;
+using UnityEngine;
+using Xunit;
+
+namespace SteveTheTroll.Tests
+{
+    // J16 water and world, through the game's own paths.
+    public class WaterWorldTests
+    {
+        static float Flat(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
+
+        [Fact]
+        public void InWaterAnOwnTrollFollowingItsOwnerBacksOffToTheRingAroundHim()
+        {
+            Player p = World.Start();
+            var bed = CombatTests.Bed(null);
+            Character troll = World.TamedTroll(6f, 0f);
+            var ai = troll.GetComponent<MonsterAI>();
+            float keep = ModSettings.WaterKeepDistance.Value;
+            var slippers = World.Wear("STT_TrollSlippers");
+            try
+            {
+                for (int i = 0; i < 1000 && troll.GetComponent<Features.Trolls.Home.Infrastructure.TrollArrival>() != null; i++) World.Frames(1);
+                ZoneSystem.instance.m_waterLevel = 3f;
+                ai.SetFollowTarget(p.gameObject);
+                for (int i = 0; i < 1000 && !BreakRules.HoldsRing(Flat(troll.transform.position, p.transform.position), keep); i++) World.Frames(1);
+                World.Frames(50);
+                Assert.True(BreakRules.HoldsRing(Flat(troll.transform.position, p.transform.position), keep));
+                ZoneSystem.instance.m_waterLevel = -100f;
+                for (int i = 0; i < 1000 && Flat(troll.transform.position, p.transform.position) > 3.5f; i++) World.Frames(1);
+                Assert.True(Flat(troll.transform.position, p.transform.position) <= 3.5f);
+            }
+            finally
+            {
+                ZoneSystem.instance.m_waterLevel = -100f;
+                ai.SetFollowTarget(null);
+                World.TakeOff(slippers);
+                World.Remove(troll);
+                CombatTests.Bed(bed);
+                World.Frames(1);
+            }
+        }
+
+        [Fact]
+        public void ASlipperWearerWithABedGetsABoostedTrollInTheRingAroundTheBed()
+        {
+            Player p = World.Start();
+            var bed = CombatTests.Bed(p.transform.position + new Vector3(0f, 0f, -300f));
+            var slippers = World.Wear("STT_TrollSlippers");
+            TrollRegistry.ForgetMissingForTests();
+            var before = Character.GetAllCharacters().ToList();
+            Character spawned = null;
+            p.SetGodMode(true);
+            try
+            {
+                for (int i = 0; i < 500 && spawned == null; i++)
+                {
+                    World.Frames(1);
+                    spawned = Character.GetAllCharacters().FirstOrDefault(c => !before.Contains(c) && TrollTaming.IsTroll(c));
+                }
+                Assert.NotNull(spawned);
+                World.Frames(1);
+                Assert.InRange(Flat(spawned.transform.position, Game.instance.GetPlayerProfile().GetCustomSpawnPoint()),
+                    ModSettings.SpawnBedMinRadius.Value, ModSettings.SpawnBedRadius.Value);
+                Assert.Contains(TrollTaming.Zdo(spawned).GetString(TrollSpawnBoost.SetKey, ""), new[] { "Log", "Unarmed" });
+                Assert.NotNull(((Humanoid)spawned).GetCurrentWeapon());
+            }
+            finally
+            {
+                p.SetGodMode(false);
+                World.TakeOff(slippers);
+                World.Remove(spawned);
+                CombatTests.Bed(bed);
+                World.Frames(1);
+            }
+        }
+
+        [Fact]
+        public void TheZoneAroundAFarOwnTrollIsKeptSoTheTrollStaysLoaded()
+        {
+            World.Start();
+            Character troll = World.TamedTroll(6f, 0f);
+            ZDO zdo = TrollTaming.Zdo(troll);
+            var far = new Vector3(400f, 0f, 0f);
+            try
+            {
+                troll.transform.position = far;
+                World.Frames(150);
+                Assert.True(TrollZones.IsZoneKept(far));
+                Assert.Contains(zdo.m_uid, TrollZones.TrackedTrolls);
+                Assert.NotNull(ZNetScene.instance.FindInstance(zdo));
+                Assert.False(ZNetScene.instance.FindInstance(zdo).GetComponent<Character>().IsDead());
+            }
+            finally
+            {
+                ZDOMan.instance.DestroyZDO(zdo);
+                World.Frames(1);
+            }
+        }
+    }
+}
