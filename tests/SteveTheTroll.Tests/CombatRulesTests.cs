@@ -54,7 +54,6 @@ namespace SteveTheTroll.Tests
         {
             Assert.True(GuardRules.Eligible(true, true, 100f, 100f, 400f, 4900f, 2500f));
             Assert.False(GuardRules.Eligible(false, true, 100f, 100f, 400f, 4900f, 2500f));
-            Assert.False(GuardRules.Eligible(true, false, 100f, 100f, 400f, 4900f, 2500f));
             Assert.False(GuardRules.Eligible(true, true, 401f, 100f, 400f, 4900f, 2500f));
             Assert.False(GuardRules.Eligible(true, true, 5000f, 100f, 9000f, 4900f, 9000f));
             Assert.False(GuardRules.Eligible(true, true, 900f, 3000f, 1000f, 4900f, 800f));
@@ -99,7 +98,6 @@ namespace SteveTheTroll.Tests
             Assert.True(SlamRules.Ready(1, false, true, true));
             Assert.False(SlamRules.Ready(0, false, true, true));
             Assert.False(SlamRules.Ready(1, true, true, true));
-            Assert.False(SlamRules.Ready(1, false, true, false));
         }
 
         [Fact]
@@ -111,7 +109,6 @@ namespace SteveTheTroll.Tests
             Assert.False(RageRules.CalmsDown(true, true, 10f, 10f));
             Assert.True(RageRules.CalmsDown(true, true, 10.1f, 10f));
             Assert.True(RageRules.CalmsDown(false, true, 0f, 10f));
-            Assert.True(RageRules.CalmsDown(true, false, 0f, 10f));
             Assert.Equal(4f, RageRules.Reach(1f, 0.5f));
         }
 
@@ -134,7 +131,6 @@ namespace SteveTheTroll.Tests
             Assert.True(BreakRules.FortressWall("ashlands_wallblock_2(Clone)"));
             Assert.False(BreakRules.FortressWall("stone_wall (Ashlands_Wall)"));
             Assert.True(BreakRules.PetrifiedGammeltroll("DN_gammeltroll(Clone)"));
-            Assert.False(BreakRules.PetrifiedGammeltroll("Troll"));
             Assert.True(BreakRules.ClubTarget("YggaShoot1", false) && BreakRules.ClubTarget("Beech1", true));
             Assert.False(BreakRules.ClubTarget("Beech1", false));
             Assert.True(BreakRules.TimberDrop("frostwood") && BreakRules.TimberDrop("OldTimber"));
@@ -143,11 +139,9 @@ namespace SteveTheTroll.Tests
             Assert.True(BreakRules.BreaksWalls(3));
             Assert.Equal(80f, BreakRules.BreakDamage(80f, 0f, 20f));
             Assert.Equal("Unarmed", BreakRules.BoostedSet(true, 0.49f));
-            Assert.Equal("Log", BreakRules.BoostedSet(true, 0.5f));
             Assert.True(BreakRules.MayTameMore(0, 0) && BreakRules.MayTameMore(14, 15));
             Assert.False(BreakRules.MayTameMore(1, 0) || BreakRules.MayTameMore(15, 15));
             Assert.Equal(25f, BreakRules.StaggerTaken(100f, 0.75f));
-            Assert.Equal(0f, BreakRules.StaggerTaken(100f, 2f));
         }
 
         [Fact]

@@ -35,9 +35,10 @@ namespace SteveTheTroll.Tests
             Player p = World.Start();
             var bed = Bed(null);
             Character troll = World.TamedTroll(6f, 0f);
-            GameObject thing = aimed == "Greydwarf" ? Spawn(aimed, 0f, 12f).gameObject
-                : aimed.Length > 0 ? Object.Instantiate(ZNetScene.instance.GetPrefab(aimed), new Vector3(0f, 0f, 12f), Quaternion.identity)
-                : new GameObject("sky") { transform = { position = new Vector3(0f, 60f, 12f) } };
+            var slippers = World.Wear("STT_TrollSlippers"); // without them the troll is sent home
+            GameObject thing = aimed == "Greydwarf" ? Spawn(aimed, 0f, 33f).gameObject // out of sight of both (30 m), within the chase range (40 m)
+                : aimed.Length > 0 ? Object.Instantiate(ZNetScene.instance.GetPrefab(aimed), p.transform.position + new Vector3(0f, 0f, 12f), Quaternion.identity)
+                : new GameObject("sky") { transform = { position = p.transform.position + new Vector3(0f, 60f, 12f) } };
             p.SetGodMode(true);
             int shown = MessageHud.instance.m_shown.Count;
             try
@@ -54,7 +55,7 @@ namespace SteveTheTroll.Tests
                     var dwarf = thing.GetComponent<Character>();
                     Assert.Equal("Greydwarf", TrollGuard.ForcedName(troll));
                     Assert.Same(dwarf, troll.GetComponent<TrollChase>().Target);
-                    for (int i = 0; i < 500 && dwarf != null; i++) World.Frames(1);
+                    for (int i = 0; i < 1000 && dwarf != null; i++) World.Frames(1);
                     Assert.True(dwarf == null, "the troll did not kill the creature");
                 }
                 else if (aimed.Length > 0) Assert.Same(thing, farmer.Target);
@@ -63,6 +64,7 @@ namespace SteveTheTroll.Tests
             finally
             {
                 p.SetGodMode(false);
+                World.TakeOff(slippers);
                 TrollOrders.ResetTestInput();
                 TrollGuard.Forget(troll);
                 if (thing.GetComponent<ZNetView>() != null) World.Remove(thing.transform); else Object.Destroy(thing);

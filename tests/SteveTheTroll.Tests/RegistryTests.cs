@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using Object = UnityEngine.Object;
 using System.Linq;
@@ -64,8 +65,8 @@ namespace SteveTheTroll.Tests
             finally { World.Remove(troll); }
         }
 
-        static System.Collections.Generic.List<Minimap.PinData> Pins() =>
-            (System.Collections.Generic.List<Minimap.PinData>)HarmonyLib.AccessTools.Field(typeof(Minimap), "m_pins").GetValue(Minimap.instance);
+        static List<Minimap.PinData> Pins() =>
+            (List<Minimap.PinData>)HarmonyLib.AccessTools.Field(typeof(Minimap), "m_pins").GetValue(Minimap.instance);
 
         [Fact]
         public void AnOwnTrollThatShouldTravelButStandsStillIsReportedStuckOnTheMapAndInANotice()
@@ -81,6 +82,7 @@ namespace SteveTheTroll.Tests
                 World.Frames(1600);
                 Assert.True(TrollFrozenWatch.IsFrozen(troll.GetComponent<ZNetView>().GetZDO().GetString("stt_id")));
                 Assert.Contains(MessageHud.instance.m_shown.Skip(shown), m => m.Contains(name + " is stuck at"));
+                World.Frames(120);
                 Assert.Contains(Pins(), pin => pin.m_name == "! " + name + " (stuck)");
             }
             finally { TrollFrozenWatch.TestForceTravelling = false; World.Remove(troll); }
@@ -191,7 +193,7 @@ namespace SteveTheTroll.Tests
             var previous = new[] { E("live", missing: true, since: "2024-03-01T00:00:00Z"), E("dead", dead: true), E("week", missing: true, since: "2024-03-03T12:00:00Z"),
                 E("old", missing: true, since: "2024-03-03T11:59:00Z"), E("gone"), E("back", missing: true, since: "2024-03-09T00:00:00Z") };
             var live = new[] { E("live"), E("new"), E("died", dead: true) };
-            var merged = LedgerRules.Merge(previous, live, new System.Collections.Generic.HashSet<string> { "back" }, now).ToDictionary(e => e.Id);
+            var merged = LedgerRules.Merge(previous, live, new HashSet<string> { "back" }, now).ToDictionary(e => e.Id);
             Assert.Equal(new[] { "back", "died", "gone", "live", "new", "week" }, merged.Keys.OrderBy(k => k));
             Assert.Equal("2024-03-01T00:00:00Z", merged["live"].MissingSince);
             Assert.Equal("2024-03-10T12:00:00Z", merged["new"].MissingSince);
@@ -207,7 +209,7 @@ namespace SteveTheTroll.Tests
         public void OnlyTheFileTrollsNewlyMissingAreToldAndNothingWithoutAScan()
         {
             var file = new[] { E("here"), E("gone"), E("dead", dead: true), E("told", missing: true) };
-            var missing = LedgerRules.MissingEntries(file, LedgerRules.KnownIds(new System.Collections.Generic.HashSet<string>(), new[] { "here", "", null }));
+            var missing = LedgerRules.MissingEntries(file, LedgerRules.KnownIds(new HashSet<string>(), new[] { "here", "", null }));
             Assert.Equal(new[] { "gone", "told" }, missing.Select(e => e.Id));
             Assert.Equal(new[] { "gone" }, LedgerRules.NewlyMissing(missing).Select(e => e.Id));
             Assert.Null(LedgerRules.KnownIds(null, new[] { "here" }));

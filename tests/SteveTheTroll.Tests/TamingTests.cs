@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using UnityEngine;
 using System.Linq;
 using SteveTheTroll.Features.Trolls.Home.Infrastructure;
 using SteveTheTroll.Features.Trolls.Registry.Infrastructure;
@@ -44,7 +46,7 @@ namespace SteveTheTroll.Tests
                 Assert.Same(p.gameObject, troll.GetComponent<MonsterAI>().GetFollowTarget());
                 for (int i = 0; i < 1000 && troll.GetComponent<TrollArrival>() != null; i++) World.Frames(1);
                 Assert.Null(troll.GetComponent<TrollArrival>());
-                Assert.True(UnityEngine.Vector3.Distance(troll.transform.position, p.transform.position) <= 5.5f);
+                Assert.True(Vector3.Distance(troll.transform.position, p.transform.position) <= 5.5f);
                 Assert.Null(troll.GetComponent<MonsterAI>().GetFollowTarget());
                 Assert.EndsWith("] Follow", tame.GetHoverText().Split('\n')[1]);
             }
@@ -94,7 +96,7 @@ namespace SteveTheTroll.Tests
                 Assert.Equal(200f, wild.GetHealth());
                 Assert.True(wild.IsStaggering());
                 Assert.Equal(7f, wild.m_runSpeed);
-                var dwarf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), troll.transform.position + new UnityEngine.Vector3(2f, 0f, 0f), UnityEngine.Quaternion.identity).GetComponent<Character>();
+                var dwarf = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), troll.transform.position + new Vector3(2f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
                 dwarf.SetMaxHealth(10000f);
                 for (int i = 0; i < 600 && dwarf.GetHealth() >= 10000f; i++) World.Frames(1);
                 float left = dwarf.GetHealth(), blow = ((Humanoid)troll).GetCurrentWeapon().GetDamage().GetTotalDamage();
@@ -109,12 +111,12 @@ namespace SteveTheTroll.Tests
         {
             Character troll = World.TamedTroll(20f, 0f), wild = World.SpawnTroll(-60f, 0f);
             ZoneSystem zone = ZoneSystem.instance;
-            var set = new System.Collections.Generic.List<ItemDrop.ItemData>();
+            var set = new List<ItemDrop.ItemData>();
             try
             {
                 World.Frames(2);
                 Assert.Equal(7f * 1.25f, troll.m_runSpeed, 3);
-                Assert.Equal(1.25f, troll.GetComponentInChildren<UnityEngine.Animator>().speed, 3);
+                Assert.Equal(1.25f, troll.GetComponentInChildren<Animator>().speed, 3);
                 zone.m_waterLevel = 2f;
                 World.Frames(2);
                 Assert.Equal(7f * ModSettings.WadeFactor.Value, troll.m_runSpeed, 3);
@@ -149,7 +151,7 @@ namespace SteveTheTroll.Tests
         {
             Player p = World.Start();
             Character own = World.TamedTroll(-100f, 0f), wild = null;
-            var worn = new System.Collections.Generic.List<ItemDrop.ItemData> { World.Wear("STT_TrollSlippers") };
+            var worn = new List<ItemDrop.ItemData> { World.Wear("STT_TrollSlippers") };
             if (set) foreach (string item in new[] { "STT_CostumeHelmet", "STT_CostumeChest", "STT_CostumeLegs" }) worn.Add(World.Wear(item));
             ModSettings.GlobalTameCap.Value = cap;
             p.SetGodMode(true);

@@ -55,6 +55,8 @@ namespace SteveTheTroll.Tests
             TrollRegistry.ForgetMissingForTests();
             var before = Character.GetAllCharacters().ToList();
             Character spawned = null;
+            float boost = ModSettings.SpawnBoostSeconds.Value;
+            ModSettings.SpawnBoostSeconds.Value = 1f; // an earlier boosted pass may have started the 120 s wait
             p.SetGodMode(true);
             try
             {
@@ -72,6 +74,7 @@ namespace SteveTheTroll.Tests
             }
             finally
             {
+                ModSettings.SpawnBoostSeconds.Value = boost;
                 p.SetGodMode(false);
                 World.TakeOff(slippers);
                 World.Remove(spawned);
