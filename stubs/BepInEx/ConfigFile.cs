@@ -103,9 +103,9 @@ namespace BepInEx.Configuration
             File.WriteAllText(ConfigFilePath, text.ToString(), new UTF8Encoding(false));
         }
 
-        internal void OnSettingChanged(object sender, ConfigEntryBase changed)
+        internal void OnSettingChanged(object sender)
         {
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changed));
+            SettingChanged?.Invoke(sender, new SettingChangedEventArgs());
             if (SaveOnConfigSet && !_loading) Save();
         }
 

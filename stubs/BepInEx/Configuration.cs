@@ -58,11 +58,7 @@ namespace BepInEx.Configuration
         public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => x.ToString()).ToArray());
     }
 
-    public sealed partial class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-    }
+    public sealed partial class SettingChangedEventArgs : EventArgs { }
 
     public abstract partial class ConfigEntryBase
     {
@@ -92,7 +88,7 @@ namespace BepInEx.Configuration
 
         protected object ClampValue(object value) => Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
 
-        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
+        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender);
 
         internal static string Serialize(object value)
         {

@@ -45,7 +45,6 @@ namespace UnityEngine
     {
         internal bool m_awoken, m_started, m_enabledSent;
 
-        public void Invoke(string methodName, float time) => EngineLoop.AddInvoke(this, methodName, time, -1f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) =>
             EngineLoop.AddInvoke(this, methodName, time, Math.Max(repeatRate, 0f));
     }

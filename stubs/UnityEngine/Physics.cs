@@ -161,7 +161,7 @@ namespace UnityEngine
 
     public partial class Rigidbody : Component
     {
-        public Vector3 linearVelocity, angularVelocity;
+        public Vector3 linearVelocity;
         public bool isKinematic, useGravity = true;
         public RigidbodyInterpolation interpolation;
 

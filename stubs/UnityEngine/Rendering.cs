@@ -165,7 +165,6 @@ namespace UnityEngine
         public Color GetColor(string name) => m_props.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
         public void SetColor(string name, Color value) => m_props[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
-        public float GetFloat(string name) => m_props.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public void SetFloat(string name, float value) => m_props[name] = value;
     }
 

@@ -124,14 +124,6 @@ namespace KydlCore.Features.Hub.Contracts
         public static IList<KyTab> Tabs(string modGuid) =>
             modGuid != null && Mods.TryGetValue(modGuid, out Mod m) ? m.Tabs.ToList() : new List<KyTab>();
 
-        // Opens the hub on a tab (default: the first tab of the mod, or of the first mod with tabs).
-        public static bool Open(string modGuid = null, string tabId = null)
-        {
-            KeyValuePair<string, Mod> mod = Mods.FirstOrDefault(kv => (modGuid == null || kv.Key == modGuid) && kv.Value.Tabs.Count > 0);
-            if (mod.Value == null) return false;
-            return Show(mod.Key, tabId ?? mod.Value.Tabs[0].Id) != null;
-        }
-
         public static void Close()
         {
             if (!IsOpen) return;

@@ -124,10 +124,6 @@ namespace KydlCore.Features.Hub.Contracts
             return s;
         }
 
-        // The nth cell (of any table) whose text is this, e.g. a button to press.
-        public KyCell Find(string text, int nth = 0) =>
-            Lines("table").SelectMany(l => l.Rows).SelectMany(r => r).Where(c => c != null && c.Text == text).Skip(nth).FirstOrDefault();
-
         // The nth choice line with this label.
         public KyLine Choice(string label, int nth = 0) => Lines("choice").Where(l => l.Texts[0] == label).Skip(nth).FirstOrDefault();
 

@@ -57,9 +57,6 @@ namespace KydlCore.Features.Hub.Contracts
     {
         static readonly HashSet<string> Holders = new();
 
-        // True while any window holds the game's input.
-        public static bool Held => Holders.Count > 0;
-
         public static void Hold(string name) => Holders.Add(name ?? "");
         public static void Release(string name) => Holders.Remove(name ?? "");
     }

@@ -53,7 +53,6 @@ public partial class DropTable
     {
         public GameObject m_item;
         public int m_stackMin;
-        public int m_stackMax;
     }
 
     public List<DropData> m_drops = new List<DropData>();

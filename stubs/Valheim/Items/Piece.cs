@@ -15,7 +15,6 @@ public partial class Piece : MonoBehaviour
     public bool m_groundOnly;
     public bool m_canBeRemoved = true;
     public bool m_canRotate = true;
-    public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
     private long m_creator;
 

@@ -160,7 +160,7 @@ static partial class VanillaPrefabs
     {
         var table = new DropTable();
         foreach (var (item, stack) in drops)
-            table.m_drops.Add(new DropTable.DropData { m_item = s_items.Find(i => i.name == item), m_stackMin = stack, m_stackMax = stack });
+            table.m_drops.Add(new DropTable.DropData { m_item = s_items.Find(i => i.name == item), m_stackMin = stack });
         return table;
     }
 

@@ -127,12 +127,10 @@ public partial class Terminal : MonoBehaviour
     public partial class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Args = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
             Context = context;
         }

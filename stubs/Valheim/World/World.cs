@@ -105,7 +105,7 @@ public partial class TerrainOp : MonoBehaviour
     public partial class Settings
     {
         public bool m_level, m_raise, m_smooth, m_square, m_paintCleared = true;
-        public float m_levelOffset, m_levelRadius = 2f, m_raiseRadius = 2f, m_raisePower, m_raiseDelta, m_smoothRadius = 2f, m_smoothPower = 3f, m_paintRadius = 2f;
+        public float m_levelOffset, m_levelRadius = 2f, m_paintRadius = 2f;
     }
 
     public Settings m_settings = new Settings();
