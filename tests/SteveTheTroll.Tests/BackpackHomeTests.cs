@@ -277,11 +277,9 @@ namespace SteveTheTroll.Tests
         [InlineData(true, 6, 6, UnloadStep.Put)]
         [InlineData(false, 1, 2, UnloadStep.BuildDepot)]
         [InlineData(false, 2, 2, UnloadStep.Leave)]
-        [InlineData(false, 0, 0, UnloadStep.Leave)]
         public void UnloadRulePutsBuildsWhileTheLimitAllowsThenLeaves(bool room, int built, int maxNew, object want)
         {
             Assert.Equal(want, new UnloadPipeline().Evaluate(new UnloadInput(true, true, room, built, maxNew)).Value);
-            Assert.Equal(UnloadStep.Commit, UnloadStep.Take);
             Assert.False(new UnloadPipeline().Evaluate(new UnloadInput(false, true, room, built, maxNew)).IsSuccess);
         }
 

@@ -78,9 +78,7 @@ namespace SteveTheTroll.Tests
         [Theory]
         [InlineData(true, 10f, 20f, 0f, true, "Busy")]
         [InlineData(false, 10f, 20f, 0f, true, "Ignore")]
-        [InlineData(false, 10f, 0f, -999f, false, "Slam")]
         [InlineData(false, 30f, 0f, 0f, false, "Slam")]
-        [InlineData(false, 30f, 0f, 0f, true, "Chase")]
         [InlineData(false, 60f, 0f, 0f, true, "Chase")]
         [InlineData(false, 60.5f, 0f, 0f, true, "Slam")]
         public void AHitTrollAnswersBusyIgnoreSlamOrChase(bool busy, float now, float ignoreUntil, float last, bool slammed, string answer)

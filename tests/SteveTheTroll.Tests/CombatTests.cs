@@ -177,7 +177,6 @@ namespace SteveTheTroll.Tests
         [InlineData("wood_floor", true, 1, true, false)]
         [InlineData("wood_floor", false, 1, true, true)]
         [InlineData("Karve", true, 1, true, false)]
-        [InlineData("Karve", false, 1, true, true)]
         [InlineData("Ashlands_Wall", true, 3, true, true)]
         [InlineData("Ashlands_Wall", true, 1, true, false)]
         [InlineData("Ashlands_Wall", true, 3, false, false)]

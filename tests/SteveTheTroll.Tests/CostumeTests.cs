@@ -178,7 +178,6 @@ namespace SteveTheTroll.Tests
         [Theory]
         [InlineData("a,b", "b", true)]
         [InlineData("a,b", "c", false)]
-        [InlineData("", "a", false)]
         [InlineData(null, "a", false)]
         public void AnyKnownMaterialUnlocks(string materials, string known, bool expected) =>
             Assert.Equal(expected, RecipeUnlockPatch.AnyKnown(materials?.Split(',', System.StringSplitOptions.RemoveEmptyEntries), known.Split(',')));

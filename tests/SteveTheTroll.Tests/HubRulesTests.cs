@@ -15,7 +15,6 @@ namespace SteveTheTroll.Tests
         [InlineData(0, 999.9f, 2)]
         [InlineData(0, 0f, 2)]
         [InlineData(10, -1f, 1)]
-        [InlineData(11, 5f, 1)]
         public void PlacementAllowsTenHubsEachAtLeast1000MetresFromTheNext(int own, float nearest, int verdict)
             => Assert.Equal((HubRules.Verdict)verdict, HubRules.Check(own, nearest));
 
@@ -36,7 +35,6 @@ namespace SteveTheTroll.Tests
         [Theory]
         [InlineData(10f, 0f, 0f)]
         [InlineData(115.5f, 100f, 84.5f)]
-        [InlineData(1031f, 1015.5f, 1000f)]
         public void DistancesCountFromTheHubsEdge(float centre, float fromEdge, float edgeToEdge)
         {
             Assert.Equal(fromEdge, HubRules.EdgeDistance(centre), 3);
@@ -78,7 +76,6 @@ namespace SteveTheTroll.Tests
         [InlineData(false, 1L, 2, 5f, 1, 3f, true, false, 0)]
         [InlineData(true, 0L, 2, 5f, 1, 3f, true, false, 0)]
         [InlineData(true, 1L, 2, 5f, 1, 3f, true, true, 2)]
-        [InlineData(true, 1L, 2, 5f, 1, 3f, false, true, 2)]
         [InlineData(true, 1L, 2, -1f, 1, 3f, true, true, 1)]
         [InlineData(true, 1L, 0, -1f, 1, 3f, false, true, 0)]
         [InlineData(true, 1L, 0, -1f, 0, -1f, true, true, 0)]

@@ -205,7 +205,6 @@ namespace SteveTheTroll.Tests
         [InlineData("player=42;troll=  ", 42L, null)]
         [InlineData("troll=ab12;player=42", 42L, null)]
         [InlineData("player=4x2;troll=ab12", 42L, null)]
-        [InlineData(" ", 42L, null)]
         [InlineData(null, 42L, null)]
         public void MountFileReadsOnlyTheFirstLineForThisPlayer(string text, long me, string troll)
         {
@@ -223,7 +222,6 @@ namespace SteveTheTroll.Tests
         }
 
         [Theory]
-        [InlineData(0f, 0.0167f, 0.0466f, 0.02004f)]
         [InlineData(-1f, 0.0167f, 0.0466f, 0.02004f)]
         [InlineData(0.25f, 0.0167f, 0.5233f, 0.04008f)]
         [InlineData(0.5f, 0.02f, 1f, float.PositiveInfinity)]

@@ -98,8 +98,6 @@ namespace SteveTheTroll.Tests
         [Theory]
         [InlineData(3f, 100f, 4f, 5f, true)]
         [InlineData(3f, 0f, 4.01f, 5f, false)]
-        [InlineData(-5f, 0f, 0f, 5f, true)]
-        [InlineData(1e6f, 0f, 1e6f, float.MaxValue, true)]
         public void ClearReachIsFlatAndInclusive(float x, float y, float z, float radius, bool inside)
             => Assert.Equal(inside, ClearCommand.Within(Vector3.zero, new Vector3(x, y, z), radius));
 

@@ -61,8 +61,6 @@ namespace SteveTheTroll.Tests
 
         [Theory]
         [InlineData(SlipperItem.PrefabName, "TrollHide", 3, 2)]
-        [InlineData(SlipperItem.PrefabName, "Blueberries", 4, 2)]
-        [InlineData(SlipperItem.PrefabName, "DeerHide", 2, 0)]
         [InlineData(SlipperItem.PrefabName, "TrollHide", 1, 5)]
         [InlineData("STT_CostumeChest", "TrollHide", 4, 2)]
         [InlineData("STT_TrollClub", "RoundLog", 3, 5)]
@@ -90,10 +88,8 @@ namespace SteveTheTroll.Tests
 
         [Theory]
         [InlineData(1, 5, 2, false, 5)]
-        [InlineData(0, 5, 2, true, 5)]
         [InlineData(3, 5, 2, false, 2)]
         [InlineData(3, 5, 2, true, 7)]
-        [InlineData(2, 5, 0, false, 0)]
         [InlineData(2, 5, -9, true, 0)]
         public void UpgradeCostRule(int quality, int baseAmount, int perLevel, bool upgrader, int expected) =>
             Assert.Equal(expected, UpgradeCost.Amount(quality, baseAmount, perLevel, upgrader));

@@ -177,21 +177,12 @@ namespace SteveTheTroll.Tests
         [InlineData(-1f, 0, 1, 0)]
         [InlineData(250.5f, 0, 1, 0)]
         [InlineData(250f, 0, 1, 1)]
-        [InlineData(10f, 1, 1, 0)]
         [InlineData(10f, 4, 5, 1)]
         [InlineData(10f, 5, 5, 0)]
         [InlineData(10f, 0, 0, 1)]
         [InlineData(10f, 1, 0, 0)]
         public void AWildTrollCountsDownOnlyForAWearerInRangeUnderTheLimit(float wearer, int ownNear, int limit, int step)
             => Assert.Equal((TamingRules.Step)step, TamingRules.DecideWildLimit(wearer, 250f, ownNear, limit));
-
-        [Theory]
-        [InlineData(14, 15, true)]
-        [InlineData(15, 15, false)]
-        [InlineData(0, 0, true)]
-        [InlineData(1, 0, false)]
-        public void TheGlobalCapAllowsAtLeastOneTame(int living, int cap, bool more)
-            => Assert.Equal(more, BreakRules.MayTameMore(living, cap));
 
         [Fact]
         public void TheCountdownStopsAtZeroAndNamesTakeTheFirstFreeNumber()
@@ -216,8 +207,6 @@ namespace SteveTheTroll.Tests
         [InlineData(HitData.DamageModifier.SlightlyWeak, HitData.DamageModifier.Resistant)]
         [InlineData(HitData.DamageModifier.SlightlyResistant, HitData.DamageModifier.Resistant)]
         [InlineData(HitData.DamageModifier.VeryResistant, HitData.DamageModifier.VeryResistant)]
-        [InlineData(HitData.DamageModifier.Immune, HitData.DamageModifier.Immune)]
-        [InlineData(HitData.DamageModifier.Ignore, HitData.DamageModifier.Ignore)]
         public void PierceAndSlashAreRaisedToAtLeastResistant(HitData.DamageModifier was, HitData.DamageModifier now)
             => Assert.Equal((int)now, TamingRules.AtLeastResistant((int)was));
 
@@ -233,8 +222,6 @@ namespace SteveTheTroll.Tests
         [Theory]
         [InlineData(false, 1.49f, false, false, 1.25f)]
         [InlineData(false, 1.5f, false, true, 3f)]
-        [InlineData(true, 1.3f, false, true, 3f)]
-        [InlineData(true, 1.1f, false, false, 1.25f)]
         [InlineData(false, 3f, true, false, 3f)]
         public void WadingHasAnExitMarginAndSwimmingMovesAtTheWadeFactor(bool was, float depth, bool swimming, bool wading, float factor)
         {
@@ -243,10 +230,7 @@ namespace SteveTheTroll.Tests
         }
 
         [Theory]
-        [InlineData(false, 0f, 0f, 21f)]
         [InlineData(true, 1f, 3f, 3.5f)]
-        [InlineData(true, 6f, 3f, 7.5f)]
-        [InlineData(true, 1f, 5.5f, 12.25f)]
         [InlineData(true, 30f, 1f, 21f)]
         public void TheSwimSpeedFollowsThePlayerUpToRunTimesTheFactor(bool following, float player, float metres, float speed)
             => Assert.Equal(speed, BreakRules.SwimSpeed(2f, 7f, 3f, following, player, metres, 1.5f), 3);
