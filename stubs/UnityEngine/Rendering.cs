@@ -36,19 +36,7 @@ namespace UnityEngine
         internal virtual Bounds MeshBounds => new Bounds(Vector3.zero, Vector3.zero);
         public virtual Bounds localBounds { get => MeshBounds; set { } }
 
-        public Bounds bounds
-        {
-            get
-            {
-                var lb = localBounds;
-                var t = transform;
-                var b = new Bounds(t.TransformPoint(lb.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(t.TransformPoint(lb.center + Vector3.Scale(lb.extents,
-                        new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f))));
-                return b;
-            }
-        }
+        public Bounds bounds => transform.TransformBounds(localBounds);
     }
 
     public partial class MeshRenderer : Renderer

@@ -85,6 +85,16 @@ namespace UnityEngine
             return t;
         }
 
+        // The world box around a box given in this transform's local space.
+        internal Bounds TransformBounds(Bounds local)
+        {
+            var b = new Bounds(TransformPoint(local.center), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                b.Encapsulate(TransformPoint(local.center + Vector3.Scale(local.extents,
+                    new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f))));
+            return b;
+        }
+
         public Vector3 TransformPoint(Vector3 p)
         {
             var local = m_localRotation * Vector3.Scale(m_localScale, p) + m_localPosition;
