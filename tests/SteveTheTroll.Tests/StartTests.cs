@@ -23,6 +23,9 @@ namespace SteveTheTroll.Tests
             Assert.Contains(ModInfo.HarmonyId, info.Owners);
             Assert.True(Terminal.commands.ContainsKey("stt_coming"));
             Assert.NotNull(ObjectDB.instance.GetItemPrefab("STT_TrollSlippers"));
+            Assert.Equal("Fluffy Slippers", Localization.instance.Localize("$stevethetroll_slippers"));
+            World.Frames(50); // the troll ticks run from the plug-in's Update: the ledger is written
+            Assert.NotEmpty(Directory.GetFiles(Paths.ConfigPath, "trolls.json", SearchOption.AllDirectories));
         }
     }
 }
