@@ -38,9 +38,8 @@ namespace SteveTheTroll.Bootstrap
 
         private void Awake()
         {
-            ModSettings.Bind(Config);
             ModLog.Sink = Logger.Log;
-            ModLog.DebugOn = ModSettings.DebugLog.Value;
+            ModSettings.Bind(Config);
             ModSettings.DebugLog.SettingChanged += (_, __) => ModLog.DebugOn = ModSettings.DebugLog.Value;
             foreach (var texts in new[] { UiText.En, HubText.En })
             {
@@ -51,17 +50,20 @@ namespace SteveTheTroll.Bootstrap
             Bundle = AssetBundle.LoadFromFile(bundlePath);
             if (Bundle == null) ModLog.Warn("Plugin: no asset bundle at " + bundlePath);
 
-            if (ModSettings.SlippersOn) SlipperItem.Install();
-            if (ModSettings.CostumeOn) CostumeItems.Install();
-            if (ModSettings.TrollsOn) { TrollTaming.Install(); DepotPrefab.Install(); DepotGround.Install(); }
-            if (ModSettings.HubsOn) HubPrefab.Install();
-            if (ModSettings.RidingOn) RideItem.Install();
+            // Each part is installed by its own switch, so that Enable Mod switched on later starts every part that is on.
+            bool slippers = ModSettings.SlippersEnable.Value, costume = ModSettings.CostumeEnable.Value, trolls = ModSettings.TrollsEnable.Value,
+                hubs = trolls && ModSettings.HubEnable.Value, riding = trolls && ModSettings.RidingEnable.Value;
+            if (slippers) SlipperItem.Install();
+            if (costume) CostumeItems.Install();
+            if (trolls) { TrollTaming.Install(); DepotPrefab.Install(); DepotGround.Install(); }
+            if (hubs) HubPrefab.Install();
+            if (riding) RideItem.Install();
 
             var harmony = new Harmony(ModInfo.HarmonyId);
             foreach (Type t in AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly))
                 if (t.Namespace == "SteveTheTroll.Integrations.Harmony") harmony.CreateClassProcessor(t).Patch();
 
-            new ModInstaller(Config).Install(ModSettings.SlippersOn, ModSettings.CostumeOn, ModSettings.TrollsOn, ModSettings.HubsOn, ModSettings.RidingOn);
+            new ModInstaller(Config).Install(slippers, costume, trolls, hubs, riding);
             Config.SettingChanged += (_, __) => ModInstaller.Current?.Refresh();
 
             foreach (var command in new Jotunn.Entities.ConsoleCommand[] { new ComingPreviewCommand(), new LevelGroundCommand(),

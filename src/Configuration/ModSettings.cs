@@ -112,6 +112,7 @@ namespace SteveTheTroll.Configuration
                 KydlCore.Common.ModLog.Info("Config: Enable Mod = " + EnableMod.Value + (EnableMod.Value ? ", the mod is on" : ", the mod is inert (no effects or menus)"));
             // SlippersOn, CostumeOn and TrollsOn are read after all entries are bound, so the
             // logged values are the ones from the file.
+            KydlCore.Common.ModLog.DebugOn = DebugLog.Value;
             KydlCore.Common.ModLog.Verbose("Config: bound (Enable Mod " + EnableMod.Value + ", slippers " + SlippersOn + ", costume " + CostumeOn + ", trolls " + TrollsOn + ", attack key " + AttackKey.Value + ", debug log " + DebugLog.Value + ")");
             // True only when every entry above got bound. On false the properties still work: each
             // missing switch reads as on.

@@ -65,7 +65,7 @@ namespace SteveTheTroll.Tests
             finally { World.Remove(troll); }
         }
 
-        static List<Minimap.PinData> Pins() =>
+        internal static List<Minimap.PinData> Pins() =>
             (List<Minimap.PinData>)HarmonyLib.AccessTools.Field(typeof(Minimap), "m_pins").GetValue(Minimap.instance);
 
         [Fact]

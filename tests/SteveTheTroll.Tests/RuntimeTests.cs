@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.IO;
 using System.Reflection;
+using System.Runtime.Loader;
 using BepInEx.Logging;
 using KydlCore.Common;
 using KydlCore.Features.Hub.Contracts;
@@ -133,22 +135,68 @@ namespace SteveTheTroll.Tests
         static string Tabs() => string.Join(",", TabIds.Where(t => KyHub.HasTab(ModInfo.Guid, t)));
 
         [Fact]
-        public void TrollSwitchStopsAndStartsItsFeatureAndTabsAtOnce()
+        public void TrollSwitchStopsAndStartsItsFeatureTabsAndPinsAtOnce()
         {
-            World.Remove(World.TamedTroll(5f, 0f));
-            World.Frames(110);
-            string tabs = Tabs();
-            Assert.Contains("mytrolls,work,trolls", tabs);
+            Character troll = World.TamedTroll(5f, 0f);
+            string name = troll.GetComponent<Tameable>().GetText();
             try
             {
+                World.Frames(250); // the pins follow the own-troll list, which is refreshed every 2 s
+                string tabs = Tabs();
+                Assert.Contains("mytrolls,work,trolls", tabs);
+                Assert.Contains(RegistryTests.Pins(), pin => pin.m_name == name);
                 ModSettings.TrollsEnable.Value = false;
                 Assert.False(TrollsFeature.Running);
                 Assert.Equal("slippers,costume", Running());
                 Assert.Equal(tabs.Replace("mytrolls,work,trolls", "").Replace(",trollhub", "").Trim(','), Tabs());
+                World.Frames(110);
+                Assert.DoesNotContain(RegistryTests.Pins(), pin => pin.m_name == name);
+                ModSettings.TrollsEnable.Value = true;
+                Assert.Equal("slippers,costume,trolls,hubs,riding", Running());
+                Assert.Equal(tabs, Tabs());
+                World.Frames(110);
+                Assert.Contains(RegistryTests.Pins(), pin => pin.m_name == name);
             }
-            finally { ModSettings.TrollsEnable.Value = true; }
-            Assert.Equal("slippers,costume,trolls,hubs,riding", Running());
-            Assert.Equal(tabs, Tabs());
+            finally { ModSettings.TrollsEnable.Value = true; World.Remove(troll); }
+        }
+
+        // A start of its own (its own loader, game and mod, loaded anew), as the loader makes it from a config file.
+        sealed class SecondStart : AssemblyLoadContext
+        {
+            protected override Assembly Load(AssemblyName name)
+            {
+                string path = Path.Combine(AppContext.BaseDirectory, name.Name + ".dll");
+                return File.Exists(path) && name.Name != "0Harmony" ? LoadFromAssemblyPath(path) : null;
+            }
+        }
+
+        [Fact]
+        public void EnableModOffAtStartStartsEveryPartWhenSwitchedOnAndTheDebugLogShowsTheBoundConfig()
+        {
+            var start = new SecondStart();
+            Type T(string assembly, string type) => start.LoadFromAssemblyName(new AssemblyName(assembly)).GetType(type, true);
+            string config = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "stt-second-start-" + Environment.ProcessId)).FullName;
+            File.WriteAllText(Path.Combine(config, ModInfo.Guid + ".cfg"), "[General]\nEnable Mod = false\n[DebugLog]\nEnable = true\n");
+            T("BepInEx", "BepInEx.Paths").GetProperty("ConfigPath").SetValue(null, config);
+            var log = new StringWriter();
+            var console = System.Console.Out;
+            var error = System.Console.Error;
+            System.Console.SetOut(log); System.Console.SetError(log);
+            try
+            {
+                object manager = Activator.CreateInstance(T("UnityEngine", "UnityEngine.GameObject"), "BepInEx_Manager");
+                manager.GetType().GetMethod("AddComponent", new[] { typeof(Type) }).Invoke(manager, new object[] { T("SteveTheTroll", typeof(Plugin).FullName) });
+                T("assembly_valheim", "GameStandIn").GetMethod("Boot").Invoke(null, null);
+                object enableMod = T("SteveTheTroll", typeof(ModSettings).FullName).GetField("EnableMod").GetValue(null);
+                enableMod.GetType().GetProperty("Value").SetValue(enableMod, true);
+            }
+            finally { System.Console.SetOut(console); System.Console.SetError(error); }
+            object installer = T("SteveTheTroll", typeof(ModInstaller).FullName).GetProperty("Current", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            object features = installer.GetType().GetProperty("Features", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(installer);
+            foreach (string id in Ids)
+                Assert.True((bool)features.GetType().GetMethod("IsRunning").Invoke(features, new object[] { id }), id);
+            Assert.Contains("Config: bound (Enable Mod False", log.ToString());
+            Assert.DoesNotContain("did not start", log.ToString());
         }
 
         [Fact]

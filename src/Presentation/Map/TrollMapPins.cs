@@ -46,7 +46,7 @@ namespace SteveTheTroll.Presentation.Map
 
             // No map, no player, or either setting off: every pin is taken off, while a pass
             // skipped by the timer leaves them in place.
-            if (map == null || Player.m_localPlayer == null || !ModSettings.On || !ModSettings.TrollMapPins.Value)
+            if (map == null || Player.m_localPlayer == null || !ModSettings.TrollsOn || !ModSettings.TrollMapPins.Value)
             { Clear(); return 0; }
 
             Sprite icon = Icon();
