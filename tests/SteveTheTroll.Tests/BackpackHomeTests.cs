@@ -204,17 +204,19 @@ namespace SteveTheTroll.Tests
         }
 
         [Fact]
-        public void WithoutSlippersTheTrollWalksToTheBedAndHealsThere()
+        public void WithoutSlippersTheTrollWalksToTheBedOutOfThePlayersAreaAndHealsThere()
         {
-            Vector3 bed = new Vector3(-30f, 0f, 0f);
+            Vector3 bed = new Vector3(-200f, 0f, -30f); // beyond the player's loaded area: the troll walks out of it
             Character troll = Worker(true, out var worn);
             Game.instance.GetPlayerProfile().SetCustomSpawnPoint(bed);
+            int shown = MessageHud.instance.m_shown.Count;
             try
             {
                 troll.SetHealth(troll.GetMaxHealth() / 2f);
                 World.TakeOff(worn); worn = null;
-                for (int i = 0; i < 1500 && TrollDepot.Flat(troll.transform.position - bed) > ModSettings.HomeRadius.Value + 1f; i++) World.Frames(1);
+                for (int i = 0; i < 3000 && TrollDepot.Flat(troll.transform.position - bed) > ModSettings.HomeRadius.Value + 1f; i++) World.Frames(1);
                 Assert.True(TrollDepot.Flat(troll.transform.position - bed) <= ModSettings.HomeRadius.Value + 1f);
+                Assert.Single(MessageHud.instance.m_shown.Skip(shown), m => m.Contains("goes back to your bed"));
                 float before = troll.GetHealth();
                 World.Frames(120);
                 Assert.True(troll.GetHealth() > before);

@@ -1,6 +1,8 @@
 using System.Linq;
 using SteveTheTroll.Configuration;
+using SteveTheTroll.Features.Trolls.Backpack.Infrastructure;
 using SteveTheTroll.Features.Trolls.Combat.Domain;
+using SteveTheTroll.Features.Trolls.Orders.Commands;
 using SteveTheTroll.Features.Trolls.Registry.Infrastructure;
 using SteveTheTroll.Features.Trolls.Taming.Infrastructure;
 using SteveTheTroll.Features.Trolls.World.Infrastructure;
@@ -84,26 +86,25 @@ namespace SteveTheTroll.Tests
         }
 
         [Fact]
-        public void TheZoneAroundAFarOwnTrollIsKeptSoTheTrollStaysLoaded()
+        public void AnOwnTrollFarmingOutOfThePlayersAreaStaysLoadedAndKeepsFarming()
         {
-            World.Start();
-            Character troll = World.TamedTroll(6f, 0f);
+            Character troll = BackpackHomeTests.Worker(true, out var worn);
             ZDO zdo = TrollTaming.Zdo(troll);
-            var far = new Vector3(400f, 0f, 0f);
+            GameObject tree = Object.Instantiate(ZNetScene.instance.GetPrefab("Beech1"), troll.transform.position + new Vector3(25f, 0f, 8f), Quaternion.identity);
             try
             {
-                troll.transform.position = far;
+                Assert.True(TrollOrderService.Send(new FarmFocusCommand(troll, "Wood")));
+                World.Start().transform.position = troll.transform.position + new Vector3(150f, 0f, 0f); // the troll at the edge of the player's area
                 World.Frames(150);
-                Assert.True(TrollZones.IsZoneKept(far));
+                World.Start().transform.position += new Vector3(150f, 0f, 0f); // and then outside it
+                int wood = 0;
+                for (int i = 0; i < 1500 && wood == 0; i++, World.Frames(1))
+                    for (int k = 0; k < 4; k++) wood += BackpackStore.Read(zdo, k).CountItems("$item_wood");
+                Assert.True(wood > 0, "the troll did not farm the tree");
                 Assert.Contains(zdo.m_uid, TrollZones.TrackedTrolls);
-                Assert.NotNull(ZNetScene.instance.FindInstance(zdo));
-                Assert.False(ZNetScene.instance.FindInstance(zdo).GetComponent<Character>().IsDead());
+                Assert.Same(troll, ZNetScene.instance.FindInstance(zdo).GetComponent<Character>());
             }
-            finally
-            {
-                ZDOMan.instance.DestroyZDO(zdo);
-                World.Frames(1);
-            }
+            finally { BackpackHomeTests.Done(troll, worn, tree?.transform); }
         }
     }
 }

@@ -45,7 +45,7 @@ internal static class TrollZones
     /// <summary>Zones kept right now.</summary>
     internal static int KeptCount => Kept.Count;
 
-    /// <summary>The own trolls outside the player's area whose zones are kept.</summary>
+    /// <summary>The own trolls at the edge of the player's area or outside it whose zones are kept.</summary>
     internal static IEnumerable<ZDOID> TrackedTrolls => Tracked;
 
     internal static bool IsZoneKept(Vector3 pos) => Kept.Contains(ZoneSystem.GetZone(pos));
@@ -137,7 +137,8 @@ internal static class TrollZones
         return Kept.Count > 0;
     }
 
-    // The living own trolls outside the player's near area (and within TestTotal, when set).
+    // The living own trolls at the edge of the player's near area or outside it (and within TestTotal, when set),
+    // so that a troll's zones are already kept when it walks out of the area.
     private static void Scan(Player me)
     {
         _nextScan = Time.time + ScanSeconds;
@@ -152,7 +153,7 @@ internal static class TrollZones
             if (z.GetLong(TrollTaming.OwnerKey, 0L) != me.GetPlayerID() || z.GetFloat(ZDOVars.s_health, 1f) <= 0f) continue;
             Vector2s zone = ZoneSystem.GetZone(z.GetPosition());
             int away = Math.Max(Math.Abs(zone.x - here.x), Math.Abs(zone.y - here.y));
-            if (away > nearArea && (TestTotal <= 0 || away <= TestTotal)) Tracked.Add(z.m_uid);
+            if (away >= nearArea && (TestTotal <= 0 || away <= TestTotal)) Tracked.Add(z.m_uid);
         }
     }
 
