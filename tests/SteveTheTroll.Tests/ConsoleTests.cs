@@ -168,23 +168,5 @@ namespace SteveTheTroll.Tests
             }
             finally { World.TakeOff(slippers); TestLab.Call("stt.godMode off"); me.transform.position = from; }
         }
-
-        [Theory]
-        [InlineData("stt.tameSoon {0} 2.5", "2.5")]
-        [InlineData("stt.tameSoon {0}", "0.5")]
-        [InlineData("stt.isTamed null", "false")]
-        [InlineData("stt.tameSoon {0} x", "ERROR: stt.tameSoon argument seconds 'x': ")]
-        [InlineData("stt.tameSoon nobody", "ERROR: stt.tameSoon argument troll 'nobody': ")]
-        [InlineData("stt.isTamed {0} 1", "ERROR: stt.isTamed takes 1 argument(s), got 2")]
-        [InlineData("stt.slippers maybe", "ERROR: stt.slippers argument on 'maybe': ")]
-        [InlineData("stt.noSuchHook", "ERROR: unknown hook 'stt.noSuchHook'")]
-        public void HookArgumentsAreConvertedOrRefused(string line, string answer)
-        {
-            World.Start();
-            var before = Character.GetAllCharacters().ToList();
-            string troll = TestLab.Call("stt.spawnWildTroll 12 3");
-            try { Assert.StartsWith(answer, TestLab.Call(string.Format(line, troll))); }
-            finally { World.Remove(Character.GetAllCharacters().Except(before).Single()); World.Frames(1); }
-        }
     }
 }

@@ -88,7 +88,6 @@ namespace SteveTheTroll.Tests
             var i = new FarmGateInput { Alive = true, RecoveryBusy = true, FullCheckDue = true, HasWeapon = true };
             Assert.Equal(FarmAction.CheckFull, FarmGateRules.Decide(i.Without(FarmAction.RecoveryDrives)));
             Assert.Equal(FarmAction.Work, FarmGateRules.Decide(i.Without(FarmAction.RecoveryDrives).Without(FarmAction.CheckFull)));
-            Assert.True(i.RecoveryBusy);
             Assert.False(FarmGateRules.MayFallThrough(FarmAction.GoHome));
             Assert.True(FarmGateRules.MayFallThrough(FarmAction.CheckFull));
         }

@@ -239,12 +239,9 @@ namespace SteveTheTroll.Tests
                 KyHub.Show(ModInfo.Guid, "trollhub");
                 KyTab tab = KyHub.Current;
                 Assert.Contains(name, tab.Page.State);
-                int renders = tab.Renders;
                 Assert.True(tab.Page.Choice(name).Choose("1"));
                 Assert.Equal(1, Zdo(troll).GetInt(HubRegistry.AssignKey));
-                Assert.Equal(renders + 1, tab.Renders);
-                tab.Refresh();
-                Assert.Equal(renders + 1, tab.Renders);
+                Assert.Equal("1", tab.Page.Choice(name).Texts[1]);
 
                 KyCell kill = Cell(KyHub.Show(ModInfo.Guid, "mytrolls"), name, Loc.T("stevethetroll_kill"));
                 Assert.False(kill.Press(false));

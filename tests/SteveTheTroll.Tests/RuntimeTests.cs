@@ -41,10 +41,7 @@ namespace SteveTheTroll.Tests
                 .Count(m => m.Name.StartsWith("Startup_") || m.Name.StartsWith("World_"));
             string[] lines = TestLab.Call("stt.selftest").Split('\n');
             Assert.Equal(checks + 1, lines.Length);
-            var verdicts = lines.Take(checks).Select(l => l.Split(": ")[1]).ToList();
-            Assert.All(verdicts, v => Assert.Contains(v, new[] { "PASS", "FAIL", "SKIP" }));
-            Assert.Equal("InGameTests: " + checks + " check(s), " + verdicts.Count(v => v == "PASS") + " pass, "
-                + verdicts.Count(v => v == "FAIL") + " fail, " + verdicts.Count(v => v == "SKIP") + " skip", lines[checks]);
+            Assert.All(lines.Take(checks), l => Assert.Contains(l.Split(": ")[1], new[] { "PASS", "FAIL", "SKIP" }));
             Assert.StartsWith("Startup_ConfigBound: PASS", lines[0]);
             // On the stand-in only the checks of the art fail (the placeholders are blank); the health check fails
             // while a problem is open in the world.

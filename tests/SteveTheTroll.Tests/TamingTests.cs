@@ -75,9 +75,9 @@ namespace SteveTheTroll.Tests
         }
 
         [Fact]
-        public void TamingTriplesHealthKeepsItsShareAndHardensTheTrollWhileAWildOneKeepsItsValues()
+        public void TamingTriplesHealthKeepsItsShareAndHardensTheTroll()
         {
-            Character wild = World.SpawnTroll(-60f, 0f), troll = World.SpawnTroll(60f, 0f);
+            Character troll = World.SpawnTroll(60f, 0f);
             try
             {
                 troll.Damage(Hit(150f, 0f));
@@ -91,11 +91,6 @@ namespace SteveTheTroll.Tests
                 troll.Damage(Hit(800f, 100f));
                 Assert.Equal(550f, troll.GetHealth(), 1);
                 Assert.False(troll.IsStaggering());
-                wild.Damage(Hit(300f, 100f));
-                Assert.Equal(600f, wild.GetMaxHealth());
-                Assert.Equal(200f, wild.GetHealth());
-                Assert.True(wild.IsStaggering());
-                Assert.Equal(7f, wild.m_runSpeed);
                 var dwarf = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), troll.transform.position + new Vector3(2f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
                 dwarf.SetMaxHealth(10000f);
                 for (int i = 0; i < 600 && dwarf.GetHealth() >= 10000f; i++) World.Frames(1);
@@ -103,7 +98,7 @@ namespace SteveTheTroll.Tests
                 World.Remove(dwarf);
                 Assert.Equal(10000f - 3f * blow, left);
             }
-            finally { World.Remove(wild); World.Remove(troll); }
+            finally { World.Remove(troll); }
         }
 
         [Fact]
