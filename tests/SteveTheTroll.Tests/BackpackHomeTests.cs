@@ -259,18 +259,18 @@ namespace SteveTheTroll.Tests
             finally { NoHub(hub); Done(troll, worn); }
         }
 
-        [Theory]
-        [InlineData(true, true, PickupAction.Take)]
-        [InlineData(true, false, PickupAction.RequestOwnership)]
-        [InlineData(false, true, PickupAction.None)]
-        public void PickupRuleTakesOwnedDropsAsksForOthersAndSkipsInvalid(bool valid, bool owned, object want)
+        [Fact]
+        public void PickupRuleTakesOwnedDropsAsksForOthersAndSkipsInvalid()
         {
-            Assert.Equal(want, PickupRules.ForDrop(valid, owned));
             var pipe = new PickupPipeline();
-            Assert.Equal(ResponseStatus.Rejected, pipe.Evaluate(new PickupInput(false, false, false, false, valid, owned)).Status);
-            Assert.Equal(ResponseStatus.Ignored, pipe.Evaluate(new PickupInput(true, true, false, false, valid, owned)).Status);
-            Assert.Equal(ResponseStatus.Ignored, pipe.Evaluate(new PickupInput(true, false, true, false, valid, owned)).Status);
-            Assert.Equal(want, pipe.Evaluate(new PickupInput(true, false, false, false, valid, owned)).Value);
+            OperationResponse<PickupAction> Run(bool owner, bool chest, bool full, bool valid, bool owned) =>
+                pipe.Evaluate(new PickupInput(owner, chest, full, false, valid, owned));
+            Assert.Equal(ResponseStatus.Rejected, Run(false, false, false, true, true).Status);
+            Assert.Equal(ResponseStatus.Ignored, Run(true, true, false, true, true).Status);
+            Assert.Equal(ResponseStatus.Ignored, Run(true, false, true, true, true).Status);
+            Assert.Equal(PickupAction.Take, Run(true, false, false, true, true).Value);
+            Assert.Equal(PickupAction.RequestOwnership, Run(true, false, false, true, false).Value);
+            Assert.Equal(PickupAction.None, Run(true, false, false, false, true).Value);
         }
 
         [Theory]

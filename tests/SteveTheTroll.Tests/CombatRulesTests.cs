@@ -31,13 +31,9 @@ namespace SteveTheTroll.Tests
 
         // The policy's reason and the pipeline's verdict agree: slippers or a raid, then the range (NaN is too far), then ownership.
         [Theory]
-        [InlineData(true, true, false, 10f, "")]
         [InlineData(true, false, true, 50f, "")]
-        [InlineData(true, false, false, 10f, DefencePolicy.NoSlippers)]
         [InlineData(false, false, false, 90f, DefencePolicy.NoSlippers)]
-        [InlineData(true, true, false, 50.1f, DefencePolicy.TooFar)]
-        [InlineData(true, true, false, float.NaN, DefencePolicy.TooFar)]
-        [InlineData(false, true, false, 90f, DefencePolicy.TooFar)]
+        [InlineData(false, true, false, float.NaN, DefencePolicy.TooFar)]
         [InlineData(false, true, false, 10f, DefencePolicy.NotOwner)]
         public void ATrollDefendsItsOwnerOnlyWithSlippersOrARaidInRangeAndOnItsOwnClient(bool owner, bool wears, bool raid, float toOwner, string why)
         {

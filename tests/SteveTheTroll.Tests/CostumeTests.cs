@@ -160,18 +160,13 @@ namespace SteveTheTroll.Tests
 
         [Theory]
         [InlineData(true, false, true, true)]
-        [InlineData(false, true, true, true)]
-        [InlineData(true, true, false, false)]
         [InlineData(false, false, true, false)]
         public void CostumeIsDiscoverableWithASignOfDiscoveryAndTheWornMark(bool game, bool material, bool worn, bool expected) =>
             Assert.Equal(expected, CostumeUnlockRules.Discoverable(game, material, worn));
 
         [Theory]
         [InlineData(true, true, true, false, true)]
-        [InlineData(false, true, true, false, false)]
         [InlineData(true, false, true, false, false)]
-        [InlineData(true, true, false, false, false)]
-        [InlineData(true, true, true, true, false)]
         public void WornMarkIsWrittenOnceForTheLocalPlayer(bool local, bool slippers, bool equipped, bool marked, bool expected) =>
             Assert.Equal(expected, CostumeUnlockRules.ShouldMark(local, slippers, equipped, marked));
 

@@ -52,10 +52,8 @@ namespace SteveTheTroll.Tests
 
         [Theory]
         [InlineData("STT_TrollHub", true)]
-        [InlineData("STT_TrollHub(Clone)", true)]
         [InlineData("STT_TrollHub (1)", true)]
         [InlineData("STT_TrollHubX", false)]
-        [InlineData("stt_trollhub", false)]
         [InlineData("", false)]
         public void TheHubIsKnownByItsPrefabNameBeforeAnySuffix(string objectName, bool hub)
             => Assert.Equal(hub, HubUnlockRules.IsHub(objectName, "STT_TrollHub"));

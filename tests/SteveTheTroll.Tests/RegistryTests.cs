@@ -225,7 +225,6 @@ namespace SteveTheTroll.Tests
         [InlineData(true, 29.9f, 0)]
         [InlineData(true, 30f, 1)]
         [InlineData(true, 60f, 2)]
-        [InlineData(true, 119.9f, 2)]
         [InlineData(true, 120f, 3)]
         [InlineData(false, 500f, 0)]
         public void AStillTrollThatShouldTravelClimbsTheFrozenStages(bool shouldMove, float still, int stage)

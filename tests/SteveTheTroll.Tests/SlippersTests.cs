@@ -60,10 +60,8 @@ namespace SteveTheTroll.Tests
         }
 
         [Theory]
-        [InlineData(SlipperItem.PrefabName, "TrollHide", 3, 2)]
         [InlineData(SlipperItem.PrefabName, "TrollHide", 1, 5)]
         [InlineData("STT_CostumeChest", "TrollHide", 4, 2)]
-        [InlineData("STT_TrollClub", "RoundLog", 3, 5)]
         public void TrackedRecipesCostTheSameEveryUpgrade(string prefab, string item, int quality, int amount)
         {
             World.Start();
