@@ -139,23 +139,23 @@ namespace SteveTheTroll.Tests
         {
             Player p = World.Start();
             var club = World.Wear(CostumeItems.ClubName);
-            var shoot = new GameObject("YggaShoot1").AddComponent<TreeBase>();
-            var beech = new GameObject("Beech1").AddComponent<TreeBase>();
+            TreeBase Tree(string name, float side)
+            {
+                // Above the club's tool tier and its chop: only a hit that ClubBreaks strengthened fells it.
+                var tree = new GameObject(name).AddComponent<TreeBase>();
+                tree.transform.position = p.transform.position + p.transform.forward * 1.5f + p.transform.right * side;
+                (tree.m_minToolTier, tree.m_health) = (3, 100f);
+                return tree;
+            }
+            TreeBase shoot = Tree("YggaShoot1", 0.5f), beech = Tree("Beech1", -0.5f);
             try
             {
-                HitData Hit(TreeBase tree)
-                {
-                    var hit = new HitData();
-                    hit.m_damage.m_blunt = 150f;
-                    hit.SetAttacker(p);
-                    tree.Damage(hit);
-                    return hit;
-                }
-                var broken = Hit(shoot);
-                Assert.Equal(((short)100, 150f, 150f), (broken.m_toolTier, broken.m_damage.m_chop, broken.m_damage.m_pickaxe));
-                Assert.Equal(((short)0, 0f), (Hit(beech).m_toolTier, Hit(beech).m_damage.m_chop));
+                Assert.True(p.StartAttack(null, false));
+                World.Frames(60);
+                Assert.True(shoot == null);
+                Assert.False(beech == null);
             }
-            finally { World.TakeOff(club); Object.Destroy(shoot.gameObject); Object.Destroy(beech.gameObject); }
+            finally { World.TakeOff(club); if (shoot != null) Object.Destroy(shoot.gameObject); Object.Destroy(beech.gameObject); }
         }
 
         [Theory]
