@@ -2,6 +2,7 @@ using KydlCore.Core;
 using SteveTheTroll.Features.Trolls.Combat.Application;
 using SteveTheTroll.Features.Trolls.Combat.Domain;
 using SteveTheTroll.Features.Trolls.Orders.Application;
+using SteveTheTroll.Features.Trolls.Orders.Commands;
 using SteveTheTroll.Features.Trolls.Orders.Domain;
 using Xunit;
 
@@ -28,6 +29,11 @@ namespace SteveTheTroll.Tests
             Assert.Equal(status, r.Status);
             Assert.Equal(outcome, r.IsSuccess ? r.Value.ToString() : r.Reason);
         }
+
+        // An order the dispatcher cannot carry out (no command, no handler, no answer) is warned of, as a refused one is.
+        [Fact]
+        public void AnOrderThatFailsIsWarnedOf() =>
+            Assert.Contains("Warning: TrollOrderService: null failed - no command", RuntimeTests.Logged(() => Assert.False(TrollOrderService.Send(null))));
 
         // The policy's reason and the pipeline's verdict agree: slippers or a raid, then the range (NaN is too far), then ownership.
         [Theory]

@@ -154,6 +154,7 @@ namespace SteveTheTroll.Tests
             {
                 Assert.StartsWith("arena at ", TestLab.Call("stt.arena"));
                 Assert.Equal("true", TestLab.Call("stt.godMode on"));
+                TestLab.Call("stt.reset");
                 var before = Character.GetAllCharacters().ToList();
                 string troll = TestLab.Call("stt.spawnWildTroll 10 0");
                 Character tamed = Character.GetAllCharacters().Except(before).Single();
@@ -161,6 +162,8 @@ namespace SteveTheTroll.Tests
                 Assert.Equal("0.5", TestLab.Call("stt.tameSoon " + troll));
                 World.Frames(300);
                 Assert.Equal("true", TestLab.Call("stt.isTamed " + troll));
+                for (int i = 0; i < 1000 && TestLab.Call("stt.trollContacts") == "0"; i++) World.Frames(1); // its arrival walk ends at the player
+                Assert.Equal("1", TestLab.Call("stt.trollContacts"));
                 Assert.Equal(TrollRegistry.IdOf(tamed), TestLab.Call("stt.followTroll " + troll));
                 Assert.Contains("trolls 1", TestLab.Call("stt.reset"));
                 World.Frames(1);

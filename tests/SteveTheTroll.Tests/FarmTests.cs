@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using KydlCore.Core;
 using SteveTheTroll.Features.Trolls.Backpack.Infrastructure;
 using SteveTheTroll.Features.Trolls.Farming.Domain;
@@ -55,6 +56,28 @@ namespace SteveTheTroll.Tests
                 Assert.True(troll.transform.position.x - from.x > 20f);
             }
             finally { BackpackHomeTests.NoHub(hub); BackpackHomeTests.Done(troll, worn); }
+        }
+
+        [Theory]
+        [InlineData(false, 1)]
+        [InlineData(true, 0)]
+        public void TheNothingToFarmNoticeShowsOnceAndOnlyForAnOrderThatIsNotAutomatic(bool auto, int notices)
+        {
+            Character troll = BackpackHomeTests.Worker(true, out var worn);
+            int shown = MessageHud.instance.m_shown.Count;
+            GameObject tree = null;
+            try
+            {
+                Assert.True(TrollOrderService.Send(new FarmFocusCommand(troll, "Wood", auto)));
+                World.Frames(10);
+                tree = Object.Instantiate(ZNetScene.instance.GetPrefab("Beech1"), troll.transform.position + new Vector3(25f, 0f, 8f), Quaternion.identity);
+                for (int i = 0; i < 1500 && troll.GetComponent<TrollFarmer>().Target != tree; i++) World.Frames(1);
+                Assert.Same(tree, troll.GetComponent<TrollFarmer>().Target);
+                World.Remove(tree.transform); // found and lost: nothing to farm again
+                World.Frames(1200);
+                Assert.Equal(notices, MessageHud.instance.m_shown.Skip(shown).Count(m => m.Contains("found nothing to farm")));
+            }
+            finally { BackpackHomeTests.Done(troll, worn, tree?.transform); }
         }
 
         [Fact]

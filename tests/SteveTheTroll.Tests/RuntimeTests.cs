@@ -23,7 +23,7 @@ namespace SteveTheTroll.Tests
     public class RuntimeTests
     {
         // The lines the mod logs (debug lines too) while the action runs.
-        static List<string> Logged(Action action)
+        internal static List<string> Logged(Action action)
         {
             var said = new List<string>();
             Action<LogLevel, string> sink = ModLog.Sink;

@@ -93,6 +93,7 @@ namespace SteveTheTroll.Testing.TestHooks
             MobSpawnBlock.Disarm();
             if (me != null)
             {
+                if (me.GetComponent<TestProximityWatch>() == null) me.gameObject.AddComponent<TestProximityWatch>();
                 MobClearWatch.Disarm(me);
                 RouteClearWatch.Disarm(me);
             }

@@ -636,8 +636,6 @@ namespace SteveTheTroll.Features.Trolls.Farming.Infrastructure
                     ModLog.Info("TrollFarmer: " + this.Tag() + " found a source after exploring " + _exploreSteps + " step(s)");
                 _exploreHeading = float.NaN;
                 _exploreSteps = 0;
-                // Lets the nothing-to-farm notice show again after the next empty spell.
-                _saidNothing = false;
                 FarmReservations.Hold(_target, Me);
                 ModLog.Info("TrollFarmer: " + this.Tag() + " farms " + item + (_focus.Length > 0 && item != _focus ? " (no " + _focus + " found, farming something else)" : "") + " from " + _target.name + " (" + TrollFarming.KindOf(_target) + ") within " + radius + " m" + (was != item && was.Length > 0 ? ", was " + was : ""));
                 if (_announce && IsMine()) Notify.Show(Loc.T("stevethetroll_farm_auto", Shown(), Loc.T(TrollFocus.KeyOf(item))), Notify.Kind.Farm);
@@ -663,12 +661,12 @@ namespace SteveTheTroll.Features.Trolls.Farming.Infrastructure
             _nextSearch = Time.time + NothingWaitSeconds;
             if (Time.time >= _nextNothingLog)
             {
-                // The log line repeats at most once a minute; the notice below shows once per
-                // empty spell.
+                // The log line repeats at most once a minute; the notice below shows once, and
+                // only for an order that is not automatic.
                 _nextNothingLog = Time.time + 60f;
                 ModLog.Info("TrollFarmer: " + this.Tag() + " finds nothing to farm within " + ModSettings.FarmMaxRange.Value + " m - waits here and searches again in " + NothingWaitSeconds.ToString("0") + " s");
             }
-            if (IsMine() && !_saidNothing)
+            if (IsMine() && !Auto && !_saidNothing)
             {
                 _saidNothing = true;
                 Notify.Show(Loc.T("stevethetroll_farm_nothing", Shown(), (hub != null ? 950f : Mathf.Max(ModSettings.FarmMaxRange.Value, ModSettings.FarmLongRange.Value)).ToString("0")), Notify.Kind.Farm);

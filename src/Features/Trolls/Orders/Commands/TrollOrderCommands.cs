@@ -190,9 +190,9 @@ internal static class TrollOrderService
     internal static bool Send(ICommand<bool> command)
     {
         var response = Dispatcher.Dispatch(command);
-        // Only a Rejected status is logged; any other unsuccessful status returns false without a
-        // line.
-        if (response.Status == ResponseStatus.Rejected)
+        // A Rejected or Failure status is logged; any other unsuccessful status returns false
+        // without a line.
+        if (response.Status == ResponseStatus.Rejected || response.Status == ResponseStatus.Failure)
             ModLog.Warn("TrollOrderService: " + (command != null ? command.GetType().Name : "null") + " failed - " + response.Reason);
         // A success whose value is false also counts as not taken.
         return response.IsSuccess && response.Value;
