@@ -51,7 +51,7 @@ namespace UnityEngine
             hitInfo = default;
             return false;
         }
-        // Plain ray test against the bounds box of every active collider on a masked layer, in no set order.
+        // Plain ray test against the bounds box of every active collider on a masked layer, in no set order; a box that holds the ray's start is not hit.
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -82,7 +82,7 @@ namespace UnityEngine
                 far = Math.Min(far, Math.Max(t1, t2));
             }
             enter = near;
-            return near <= far;
+            return near > 0f && near <= far;
         }
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
         {

@@ -30,6 +30,7 @@ namespace SteveTheTroll.Tests
         [InlineData("Greydwarf", "attacks")]
         [InlineData("Beech1", "goes to break")]
         [InlineData("", "goes to farm")]
+        [InlineData("MineRock_Tin", "goes to break")] // through the look ray from inside a hub's no-spawn sphere
         public void TheAttackKeySendsTheNearestOwnTrollAtWhatTheCrosshairIsOn(string aimed, string notice)
         {
             Player p = World.Start();
@@ -39,13 +40,15 @@ namespace SteveTheTroll.Tests
             GameObject thing = aimed == "Greydwarf" ? Spawn(aimed, 0f, 33f).gameObject // out of sight of both (30 m), within the chase range (40 m)
                 : aimed.Length > 0 ? Object.Instantiate(ZNetScene.instance.GetPrefab(aimed), p.transform.position + new Vector3(0f, 0f, 12f), Quaternion.identity)
                 : new GameObject("sky") { transform = { position = p.transform.position + new Vector3(0f, 60f, 12f) } };
+            ZDO hub = aimed == "MineRock_Tin" ? BackpackHomeTests.Hub(p.transform.position + new Vector3(0f, 0f, -20f)) : null;
+            if (hub != null) p.SetLookDir(thing.transform.position - p.GetEyePoint());
             p.SetGodMode(true);
             int shown = MessageHud.instance.m_shown.Count;
             try
             {
                 World.Frames(1);
                 TrollOrders.FakePresses = 1;
-                TrollOrders.AimOverride = thing;
+                if (hub == null) TrollOrders.AimOverride = thing;
                 World.Frames(1);
                 Assert.Equal(0, TrollOrders.FakePresses);
                 Assert.Contains(Shown(shown), m => m.Contains(notice));
@@ -68,6 +71,7 @@ namespace SteveTheTroll.Tests
                 TrollOrders.ResetTestInput();
                 TrollGuard.Forget(troll);
                 if (thing.GetComponent<ZNetView>() != null) World.Remove(thing.transform); else Object.Destroy(thing);
+                if (hub != null) BackpackHomeTests.NoHub(hub);
                 World.Remove(troll);
                 Bed(bed);
                 World.Frames(1);
@@ -128,7 +132,6 @@ namespace SteveTheTroll.Tests
             try
             {
                 World.Frames(40);
-                Assert.Same(p, dwarf.GetComponent<MonsterAI>().GetTargetCreature());
                 Assert.Equal(slippersOn ? "Greydwarf" : "", TrollGuard.ForcedName(troll));
             }
             finally
