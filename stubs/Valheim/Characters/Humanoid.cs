@@ -18,7 +18,7 @@ public partial class Humanoid : Character
     public ItemSet[] m_randomSets = new ItemSet[0];
 
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
-    protected ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem;
+    protected ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_unarmedWeapon;
     protected VisEquipment m_visEquipment;
     protected Attack m_currentAttack;
     private readonly HashSet<StatusEffect> m_equipmentStatusEffects = new HashSet<StatusEffect>();
@@ -119,7 +119,7 @@ public partial class Humanoid : Character
     private ItemDrop.ItemData[] Equipped() =>
         Array.FindAll(new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem }, i => i != null);
 
-    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem;
+    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem ?? m_unarmedWeapon;
 
     private int GetSetCount(string setName)
     {

@@ -31,6 +31,7 @@ public partial class Player : Humanoid
     protected override void Awake()
     {
         base.Awake();
+        m_unarmedWeapon = new ItemDrop.ItemData();
         s_players.Add(this);
     }
 
