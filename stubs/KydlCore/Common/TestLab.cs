@@ -109,13 +109,7 @@ namespace KydlCore.Common
 
         static string[] Words(string line) => (line ?? "").Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 
-        static object Missing(ParameterInfo p)
-        {
-            if (p.HasDefaultValue) return p.DefaultValue;
-            if (p.ParameterType.IsValueType) return Activator.CreateInstance(p.ParameterType);
-            if (p.ParameterType == typeof(string)) return "";
-            return null;
-        }
+        static object Missing(ParameterInfo p) => p.HasDefaultValue ? p.DefaultValue : throw new ArgumentException("required, not given");
 
         static object Convert(string word, Type type)
         {
