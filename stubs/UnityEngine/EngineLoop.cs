@@ -38,18 +38,6 @@ namespace UnityEngine
             for (int i = 0; i < frames; i++) Frame(dt);
         }
 
-        public static void Reset()
-        {
-            foreach (var g in Object.s_live.OfType<GameObject>().Where(g => !g.m_destroyed && g.m_transform.m_parent == null).ToArray())
-                Lifecycle.DestroyNow(g);
-            foreach (var o in Object.s_live.ToArray()) o.m_destroyed = true;
-            Object.s_live.Clear();
-            s_behaviours.Clear();
-            s_invokes.Clear();
-            s_pendingDestroys.Clear();
-            Time.Zero();
-        }
-
         private static readonly Dictionary<Type, int> s_order = new Dictionary<Type, int>();
 
         private static int Order(Type t)
@@ -228,13 +216,6 @@ namespace UnityEngine
             deltaTime = dt * s_timeScale;
             time += deltaTime;
             frameCount++;
-        }
-
-        internal static void Zero()
-        {
-            time = deltaTime = unscaledDeltaTime = 0f;
-            frameCount = 0;
-            s_timeScale = 1f;
         }
     }
 }
