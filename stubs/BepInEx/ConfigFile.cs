@@ -92,7 +92,6 @@ namespace BepInEx.Configuration
                         foreach (string d in row.Entry.Description.Description.Split('\n')) text.Append("## ").Append(d.TrimEnd('\r')).Append('\n');
                         text.Append("# Setting type: ").Append(row.Entry.SettingType.Name).Append('\n');
                         text.Append("# Default value: ").Append(ConfigEntryBase.Serialize(row.Entry.DefaultValue)).Append('\n');
-                        if (row.Entry.Description.AcceptableValues != null) text.Append(row.Entry.Description.AcceptableValues.ToDescriptionString()).Append('\n');
                     }
                     text.Append(row.Definition.Key).Append(" = ").Append(row.Value).Append('\n');
                 }

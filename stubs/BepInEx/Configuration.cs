@@ -1,7 +1,6 @@
-// Stand-in for the BepInEx loader's configuration types (definition, description, entries, value list), not the real BepInEx.
+// Stand-in for the BepInEx loader's configuration types (definition, description, entries), not the real BepInEx.
 using System;
 using System.Globalization;
-using System.Linq;
 
 namespace BepInEx.Configuration
 {
@@ -25,38 +24,16 @@ namespace BepInEx.Configuration
     public partial class ConfigDescription
     {
         public string Description { get; }
-        public AcceptableValueBase AcceptableValues { get; }
         public object[] Tags { get; }
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description ?? "";
-            AcceptableValues = acceptableValues;
             Tags = tags ?? new object[0];
         }
     }
 
-    public abstract partial class AcceptableValueBase
-    {
-        public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
-        public abstract string ToDescriptionString();
-    }
-
-    public partial class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public T[] AcceptableValues { get; }
-
-        public AcceptableValueList(params T[] acceptableValues)
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("no acceptable values");
-            AcceptableValues = acceptableValues;
-        }
-
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
-        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => x.ToString()).ToArray());
-    }
+    public abstract partial class AcceptableValueBase { }
 
     public sealed partial class SettingChangedEventArgs : EventArgs { }
 
@@ -85,8 +62,6 @@ namespace BepInEx.Configuration
         {
             if (TryParse(value, SettingType, out object parsed)) BoxedValue = parsed;
         }
-
-        protected object ClampValue(object value) => Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
 
         protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender);
 
@@ -131,17 +106,16 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(configFile, definition, typeof(T), defaultValue, description)
         {
-            _value = (T)ClampValue(defaultValue);
+            _value = defaultValue;
         }
 
-        internal void Load(T value) => _value = (T)ClampValue(value);
+        internal void Load(T value) => _value = value;
 
         public T Value
         {
             get => _value;
             set
             {
-                value = (T)ClampValue(value);
                 if (Equals(_value, value)) return;
                 _value = value;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
