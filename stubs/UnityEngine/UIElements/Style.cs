@@ -1,7 +1,6 @@
 // Stand-in for Unity's UI Toolkit inline style and style value types (plain values, no layout), not the real engine.
 namespace UnityEngine.UIElements
 {
-    public enum StyleKeyword { Undefined, Null, Auto, None, Initial }
     public enum LengthUnit { Pixel, Percent }
     public enum Overflow { Visible, Hidden }
     public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween, SpaceAround, SpaceEvenly }
@@ -24,38 +23,30 @@ namespace UnityEngine.UIElements
     public partial struct StyleLength
     {
         public Length value;
-        public StyleKeyword keyword;
 
         public static implicit operator StyleLength(float v) => new StyleLength { value = v };
         public static implicit operator StyleLength(Length v) => new StyleLength { value = v };
-        public static implicit operator StyleLength(StyleKeyword k) => new StyleLength { keyword = k };
     }
 
     public partial struct StyleFloat
     {
         public float value;
-        public StyleKeyword keyword;
 
         public static implicit operator StyleFloat(float v) => new StyleFloat { value = v };
-        public static implicit operator StyleFloat(StyleKeyword k) => new StyleFloat { keyword = k };
     }
 
     public partial struct StyleColor
     {
         public Color value;
-        public StyleKeyword keyword;
 
         public static implicit operator StyleColor(Color v) => new StyleColor { value = v };
-        public static implicit operator StyleColor(StyleKeyword k) => new StyleColor { keyword = k };
     }
 
     public partial struct StyleEnum<T> where T : struct
     {
         public T value;
-        public StyleKeyword keyword;
 
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T> { value = v };
-        public static implicit operator StyleEnum<T>(StyleKeyword k) => new StyleEnum<T> { keyword = k };
     }
 
     // The element's inline style: what the code sets is kept, nothing is laid out.
