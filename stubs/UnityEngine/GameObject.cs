@@ -59,10 +59,8 @@ namespace UnityEngine
         private IEnumerable<Component> Live => m_components.Where(c => !c.m_destroyed);
 
         public T GetComponent<T>() => Live.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => Live.FirstOrDefault(type.IsInstanceOfType);
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T[] GetComponents<T>() => Live.OfType<T>().ToArray();
-        public Component[] GetComponents(Type type) => Live.Where(type.IsInstanceOfType).ToArray();
 
         internal IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
         {
@@ -75,8 +73,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) =>
             SelfAndDescendants(includeInactive).SelectMany(g => g.GetComponents<T>()).FirstOrDefault();
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) =>
-            SelfAndDescendants(includeInactive).Select(g => g.GetComponent(type)).FirstOrDefault(c => c != null);
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) =>
             SelfAndDescendants(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
