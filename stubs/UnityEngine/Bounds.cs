@@ -27,8 +27,6 @@ namespace UnityEngine
             Encapsulate(b.min);
             Encapsulate(b.max);
         }
-        public bool Contains(Vector3 p) =>
-            p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
 
         public override string ToString() => $"Center: {m_center}, Extents: {m_extents}";

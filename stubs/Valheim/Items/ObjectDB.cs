@@ -25,8 +25,6 @@ public partial class ObjectDB : MonoBehaviour
 
     public GameObject GetItemPrefab(string name) => m_items.Find(i => i != null && i.name == name);
 
-    public GameObject GetItemPrefab(int hash) => m_items.Find(i => i != null && i.name.GetStableHashCode() == hash);
-
     public Recipe GetRecipe(ItemDrop.ItemData item) =>
         item == null ? null : m_recipes.Find(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 

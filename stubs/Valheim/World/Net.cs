@@ -92,11 +92,9 @@ public partial class ZDO
     public void Set(int hash, byte[] value) => Write(hash, value);
     public void Set(string key, int value) => Set(key.GetStableHashCode(), value);
     public void Set(string key, long value) => Set(key.GetStableHashCode(), value);
-    public void Set(string key, float value) => Set(key.GetStableHashCode(), value);
     public void Set(string key, bool value) => Set(key.GetStableHashCode(), value);
     public void Set(string key, string value) => Set(key.GetStableHashCode(), value);
     public void Set(string key, Vector3 value) => Set(key.GetStableHashCode(), value);
-    public void Set(string key, byte[] value) => Set(key.GetStableHashCode(), value);
 
     public int GetInt(int hash, int defaultValue = 0) => Read(hash, defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Read(hash, defaultValue);
@@ -107,11 +105,9 @@ public partial class ZDO
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Read(hash, defaultValue);
     public int GetInt(string key, int defaultValue = 0) => GetInt(key.GetStableHashCode(), defaultValue);
     public long GetLong(string key, long defaultValue = 0L) => GetLong(key.GetStableHashCode(), defaultValue);
-    public float GetFloat(string key, float defaultValue = 0f) => GetFloat(key.GetStableHashCode(), defaultValue);
     public bool GetBool(string key, bool defaultValue = false) => GetBool(key.GetStableHashCode(), defaultValue);
     public string GetString(string key, string defaultValue = "") => GetString(key.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(string key, Vector3 defaultValue) => GetVec3(key.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(string key, byte[] defaultValue = null) => GetByteArray(key.GetStableHashCode(), defaultValue);
 
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) => m_position = pos;
