@@ -1,6 +1,5 @@
 using System.Linq;
 using SteveTheTroll.Configuration;
-using SteveTheTroll.Features.Trolls.Backpack.Infrastructure;
 using SteveTheTroll.Features.Trolls.Combat.Domain;
 using SteveTheTroll.Features.Trolls.Orders.Commands;
 using SteveTheTroll.Features.Trolls.Registry.Infrastructure;
@@ -97,10 +96,16 @@ namespace SteveTheTroll.Tests
                 World.Start().transform.position = troll.transform.position + new Vector3(150f, 0f, 0f); // the troll at the edge of the player's area
                 World.Frames(150);
                 World.Start().transform.position += new Vector3(150f, 0f, 0f); // and then outside it
-                int wood = 0;
-                for (int i = 0; i < 1500 && wood == 0; i++, World.Frames(1))
-                    for (int k = 0; k < 4; k++) wood += BackpackStore.Read(zdo, k).CountItems("$item_wood");
-                Assert.True(wood > 0, "the troll did not farm the tree");
+                Vector3 spot = tree.transform.position;
+                bool Left() => new[] { "Beech1", "beech_log" }.Any(prefab =>
+                {
+                    var zdos = new System.Collections.Generic.List<ZDO>();
+                    int index = 0;
+                    ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefab, zdos, ref index);
+                    return zdos.Any(z => Flat(z.GetPosition(), spot) < 10f);
+                });
+                for (int i = 0; i < 1500 && Left(); i++) World.Frames(1);
+                Assert.False(Left(), "the troll did not fell the tree and break its log");
                 Assert.Contains(zdo.m_uid, TrollZones.TrackedTrolls);
                 Assert.Same(troll, ZNetScene.instance.FindInstance(zdo).GetComponent<Character>());
             }
