@@ -204,24 +204,24 @@ namespace SteveTheTroll.Tests
         }
 
         [Fact]
-        public void WithoutSlippersTheTrollWalksToTheBedOutOfThePlayersAreaAndHealsThere()
+        public void WithoutSlippersTheTrollWalksHomeToTheHubOutOfThePlayersAreaAndHealsThere()
         {
-            Vector3 bed = new Vector3(-200f, 0f, -30f); // beyond the player's loaded area: the troll walks out of it
             Character troll = Worker(true, out var worn);
-            Game.instance.GetPlayerProfile().SetCustomSpawnPoint(bed);
+            ZDO hub = Hub(new Vector3(-200f, 0f, -30f)); // beyond the player's loaded area: the troll walks out of it
             int shown = MessageHud.instance.m_shown.Count;
             try
             {
+                Vector3 home = hub.GetPosition();
                 troll.SetHealth(troll.GetMaxHealth() / 2f);
                 World.TakeOff(worn); worn = null;
-                for (int i = 0; i < 3000 && TrollDepot.Flat(troll.transform.position - bed) > ModSettings.HomeRadius.Value + 1f; i++) World.Frames(1);
-                Assert.True(TrollDepot.Flat(troll.transform.position - bed) <= ModSettings.HomeRadius.Value + 1f);
+                for (int i = 0; i < 3000 && TrollDepot.Flat(troll.transform.position - home) > 16f; i++) World.Frames(1);
+                Assert.True(TrollDepot.Flat(troll.transform.position - home) <= 16f);
                 Assert.Single(MessageHud.instance.m_shown.Skip(shown), m => m.Contains("goes back to your bed"));
                 float before = troll.GetHealth();
-                World.Frames(120);
+                World.Frames(300);
                 Assert.True(troll.GetHealth() > before);
             }
-            finally { Done(troll, worn); }
+            finally { NoHub(hub); Done(troll, worn); }
         }
 
         [Fact]
