@@ -141,9 +141,11 @@ internal static class TrollListKyPages
             {
                 choices.Add(new KyChoice(value, text(TrollFocus.KeyOf(value))));
             }
-            // State holds id, current focus and how many choices there are, e.g. "a1:wood:4|"; a
-            // focus or biome change that alters the choices re-renders the tab.
-            state.Append(shownRow.Id).Append(':').Append(current).Append(':').Append(values.Count).Append('|');
+            // State holds id, current focus, how many choices there are, status, loaded mark and
+            // what it farms; a change to any of them re-renders the tab.
+            state.Append(shownRow.Id).Append(':').Append(current).Append(':').Append(values.Count)
+                .Append(':').Append(shownRow.Status).Append(':').Append(shownRow.Loaded ? 'l' : 'u')
+                .Append(':').Append(TrollFocus.Shown(shownRow.Farming, text)).Append('|');
             rows.Add(new List<KyCell>
             {
                 KyCell.Label(shownRow.Shown(text)),
