@@ -229,6 +229,11 @@ namespace SteveTheTroll.Tests
                 string name = troll.GetComponent<Tameable>().GetText();
                 MonsterAI ai = troll.GetComponent<MonsterAI>();
 
+                // The work tab, left open while the troll ends its farm work with nothing found, shows its new doing.
+                KyHub.Show(ModInfo.Guid, "work");
+                World.Frames(300);
+                Assert.Contains(Tree(KyHub.View).OfType<Label>(), l => l.text == Loc.T("stevethetroll_status_staying"));
+
                 Assert.True(Cell(KyHub.Show(ModInfo.Guid, "mytrolls"), name, Loc.T("stevethetroll_follow")).Press());
                 Assert.Same(p.gameObject, ai.GetFollowTarget());
 
