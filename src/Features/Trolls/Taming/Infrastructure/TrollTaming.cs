@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 {
@@ -27,13 +26,13 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 
 		internal static string ShownName(this Component any)
 		{
-			Tameable val = ((any != null) ? any.GetComponent<Tameable>() : null);
+			Tameable tameable = any != null ? any.GetComponent<Tameable>() : null;
 			string text = "";
 			try
 			{
 				// GetText can throw while the Tameable's network view is not ready yet. In that
 				// case the code falls back to the GameObject name.
-				text = ((val != null) ? val.GetText() : "");
+				text = tameable != null ? tameable.GetText() : "";
 			}
 			catch (NullReferenceException)
 			{
@@ -43,20 +42,20 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 			{
 				return text;
 			}
-			if (!((Object)(object)any != (Object)null))
+			if (any == null)
 			{
 				return "?";
 			}
-			return ((Object)any.gameObject).name;
+			return any.gameObject.name;
 		}
 
 		internal static string Tag(this Component any)
 		{
-			if ((Object)(object)any == (Object)null)
+			if (any == null)
 			{
 				return "?";
 			}
-			int instanceID = ((Object)any.gameObject).GetInstanceID();
+			int instanceID = any.gameObject.GetInstanceID();
 			KeyValuePair<float, string> value;
 			// Cached tags stay valid for 5 s per GameObject. Only tags that carry an stt_id are
 			// cached, so a troll whose id appears later is not stuck with its untagged name.
@@ -64,7 +63,7 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 			{
 				return value.Value;
 			}
-			string text = ((Object)any.gameObject).name;
+			string text = any.gameObject.name;
 			ZDO zdo = null;
 			try
 			{
@@ -73,11 +72,11 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 			catch (NullReferenceException)
 			{
 			}
-			string text2 = ShownName(any);
-			string text3 = ((zdo != null) ? zdo.GetString("stt_id", "") : "");
-			if (text2.Length > 0 || text3.Length > 0)
+			string shown = ShownName(any);
+			string id = zdo != null ? zdo.GetString("stt_id", "") : "";
+			if (shown.Length > 0 || id.Length > 0)
 			{
-				text = ((text2.Length > 0) ? text2 : text) + ((text3.Length > 0) ? (" [" + text3 + "]") : "");
+				text = (shown.Length > 0 ? shown : text) + (id.Length > 0 ? " [" + id + "]" : "");
 			}
 			// The cache is cleared in full once it passes 300 entries, which bounds memory without
 			// tracking the age of each entry.
@@ -85,7 +84,7 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 			{
 				Tags.Clear();
 			}
-			if (text3.Length > 0)
+			if (id.Length > 0)
 			{
 				Tags[instanceID] = new KeyValuePair<float, string>(Time.time, text);
 			}
@@ -104,65 +103,65 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 			// It unsubscribes first so the prefab is only patched once, even if vanilla prefabs
 			// become available again.
 			PrefabManager.OnVanillaPrefabsAvailable -= AddTameable;
-			GameObject prefab = PrefabManager.Instance.GetPrefab("Troll");
-			GameObject prefab2 = PrefabManager.Instance.GetPrefab("Wolf");
-			Tameable val = ((prefab2 != null) ? prefab2.GetComponent<Tameable>() : null);
-			ModLog.Verbose("TrollTaming: prefabs troll " + (prefab != null) + ", donor Wolf " + (prefab2 != null) + " (Tameable " + (val != null) + ")");
-			if ((Object)(object)prefab == (Object)null)
+			GameObject prefab = PrefabManager.Instance.GetPrefab(TrollPrefab);
+			GameObject wolf = PrefabManager.Instance.GetPrefab(DonorPrefab);
+			Tameable wolfTameable = wolf != null ? wolf.GetComponent<Tameable>() : null;
+			ModLog.Verbose("TrollTaming: prefabs troll " + (prefab != null) + ", donor Wolf " + (wolf != null) + " (Tameable " + (wolfTameable != null) + ")");
+			if (prefab == null)
 			{
 				ModLog.Error("TrollTaming: prefab 'Troll' not found - no troll taming");
 				return;
 			}
-			Tameable val2 = prefab.GetComponent<Tameable>();
-			bool num = (Object)(object)val2 != (Object)null;
-			if ((Object)(object)val2 == (Object)null)
+			Tameable tameable = prefab.GetComponent<Tameable>();
+			bool existed = tameable != null;
+			if (tameable == null)
 			{
-				val2 = prefab.AddComponent<Tameable>();
+				tameable = prefab.AddComponent<Tameable>();
 			}
-			if ((Object)(object)val != (Object)null)
+			if (wolfTameable != null)
 			{
 				// The troll's idle sound becomes its tamed effect. The Wolf Tameable only decides
 				// which branch runs, because no donor effects are passed in (donor is null).
-				EffectList growl = (((Object)(object)prefab.GetComponent<BaseAI>() != (Object)null) ? prefab.GetComponent<BaseAI>().m_idleSound : null);
-				val2.m_tamedEffect = TrollSounds(null, growl, "tamed");
-				val2.m_sootheEffect = new EffectList();
-				val2.m_petEffect = new EffectList();
-				val2.m_unSummonEffect = new EffectList();
+				EffectList growl = prefab.GetComponent<BaseAI>() != null ? prefab.GetComponent<BaseAI>().m_idleSound : null;
+				tameable.m_tamedEffect = TrollSounds(null, growl, "tamed");
+				tameable.m_sootheEffect = new EffectList();
+				tameable.m_petEffect = new EffectList();
+				tameable.m_unSummonEffect = new EffectList();
 			}
 			else
 			{
 				ModLog.Warn("TrollTaming: no Wolf Tameable to copy effects from - empty effects");
-				val2.m_tamedEffect = new EffectList();
-				val2.m_sootheEffect = new EffectList();
-				val2.m_petEffect = new EffectList();
-				val2.m_unSummonEffect = new EffectList();
+				tameable.m_tamedEffect = new EffectList();
+				tameable.m_sootheEffect = new EffectList();
+				tameable.m_petEffect = new EffectList();
+				tameable.m_unSummonEffect = new EffectList();
 			}
-			val2.m_tamingTime = ModSettings.TameSeconds.Value;
-			val2.m_commandable = true;
-			val2.m_startsTamed = false;
+			tameable.m_tamingTime = ModSettings.TameSeconds.Value;
+			tameable.m_commandable = true;
+			tameable.m_startsTamed = false;
 			// With a fed duration of 0 the troll never counts as fed. Hunger is then hidden
 			// through the GetStatusString postfix.
-			val2.m_fedDuration = 0f;
-			ModLog.Info("TrollTaming: Troll tameable (component " + (num ? "existed" : "added") + ", taming " + val2.m_tamingTime.ToString() + " s, commandable " + val2.m_commandable.ToString() + ", effects: troll growl when tamed, nothing on follow / stay / pet)");
-			ModLog.Check("TrollTaming: troll taming time", val2.m_tamingTime, ModSettings.TameSeconds.Value, 0.001, "s");
+			tameable.m_fedDuration = 0f;
+			ModLog.Info("TrollTaming: Troll tameable (component " + (existed ? "existed" : "added") + ", taming " + tameable.m_tamingTime.ToString() + " s, commandable " + tameable.m_commandable.ToString() + ", effects: troll growl when tamed, nothing on follow / stay / pet)");
+			ModLog.Check("TrollTaming: troll taming time", tameable.m_tamingTime, ModSettings.TameSeconds.Value, 0.001, "s");
 		}
 
 		private static EffectList TrollSounds(EffectList donor, EffectList growl, string what)
 		{
 			List<EffectList.EffectData> list = new List<EffectList.EffectData>();
-			int num = 0;
-			int num2 = 0;
+			int removed = 0;
+			int growlParts = 0;
 			if (donor != null && donor.m_effectPrefabs != null)
 			{
 				foreach (EffectList.EffectData effectData in donor.m_effectPrefabs)
 				{
-					if (effectData != null && !((Object)(object)effectData.m_prefab == (Object)null))
+					if (effectData != null && effectData.m_prefab != null)
 					{
 						// Donor parts whose prefab name starts with "sfx" are dropped and counted,
 						// so only the troll's own growl is heard. Visual parts are kept.
-						if (((Object)effectData.m_prefab).name.StartsWith("sfx", StringComparison.OrdinalIgnoreCase))
+						if (effectData.m_prefab.name.StartsWith("sfx", StringComparison.OrdinalIgnoreCase))
 						{
-							num++;
+							removed++;
 						}
 						else
 						{
@@ -173,19 +172,19 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 			}
 			if (growl != null && growl.m_effectPrefabs != null)
 			{
-				foreach (EffectList.EffectData effectData2 in growl.m_effectPrefabs)
+				foreach (EffectList.EffectData effectData in growl.m_effectPrefabs)
 				{
-					if (effectData2 != null && (Object)(object)effectData2.m_prefab != (Object)null)
+					if (effectData != null && effectData.m_prefab != null)
 					{
-						list.Add(effectData2);
-						num2++;
+						list.Add(effectData);
+						growlParts++;
 					}
 				}
 			}
-			ModLog.Verbose("TrollTaming: " + what + " effect: " + list.Count + " part(s), wolf sounds removed " + num + ", troll growl parts " + num2);
+			ModLog.Verbose("TrollTaming: " + what + " effect: " + list.Count + " part(s), wolf sounds removed " + removed + ", troll growl parts " + growlParts);
 			if (growl != null)
 			{
-				ModLog.CheckRange("TrollTaming: troll growl parts in the " + what + " effect", num2, 1.0, 100.0, "");
+				ModLog.CheckRange("TrollTaming: troll growl parts in the " + what + " effect", growlParts, 1.0, 100.0, "");
 			}
 			return new EffectList
 			{
@@ -195,37 +194,37 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 
 		public static bool IsTroll(Component c)
 		{
-			if ((Object)(object)c != (Object)null)
+			if (c != null)
 			{
-				return Utils.GetPrefabName(c.gameObject) == "Troll";
+				return Utils.GetPrefabName(c.gameObject) == TrollPrefab;
 			}
 			return false;
 		}
 
 		public static void StopFollow(MonsterAI? ai)
 		{
-			if ((Object)(object)ai == (Object)null)
+			if (ai == null)
 			{
 				return;
 			}
 			ai.SetFollowTarget(null);
-			ZNetView component = ((Component)ai).GetComponent<ZNetView>();
-			if ((Object)(object)component != (Object)null && component.IsValid() && component.IsOwner())
+			ZNetView view = ai.GetComponent<ZNetView>();
+			if (view != null && view.IsValid() && view.IsOwner())
 			{
 				// Clearing the follow target in the ZDO only works on the owning client.
 				// Elsewhere, only the local AI target is cleared.
-				component.GetZDO().Set(ZDOVars.s_follow, "");
+				view.GetZDO().Set(ZDOVars.s_follow, "");
 			}
 		}
 
 		public static ZDO? Zdo(Character? c)
 		{
-			ZNetView val = ((c != null) ? CharView(c) : null);
-			if ((Object)(object)val == (Object)null || !val.IsValid())
+			ZNetView view = c != null ? CharView(c) : null;
+			if (view == null || !view.IsValid())
 			{
 				return null;
 			}
-			return val.GetZDO();
+			return view.GetZDO();
 		}
 
 		public static long Owner(Character troll)
@@ -235,46 +234,45 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 			{
 				return 0L;
 			}
-			return zdo.GetLong("stt_owner", 0L);
+			return zdo.GetLong(OwnerKey, 0L);
 		}
 
 		public static bool SetOwner(Character troll, Player? player)
 		{
 			ZDO zdo = Zdo(troll);
-			if (zdo == null || (Object)(object)player == (Object)null)
+			if (zdo == null || player == null)
 			{
-				ModLog.Warn("TrollTaming: cannot set the owner (zdo " + (zdo != null) + ", player " + ((Object)(object)player != (Object)null) + ")");
+				ModLog.Warn("TrollTaming: cannot set the owner (zdo " + (zdo != null) + ", player " + (player != null) + ")");
 				if (zdo != null)
 				{
 					// Reaching this point means the player is null, so the result is always false
 					// here and only the log wording differs.
-					return (Object)(object)player != (Object)null;
+					return player != null;
 				}
 				return false;
 			}
-			zdo.Set("stt_owner", player.GetPlayerID());
-			zdo.Set("stt_owner_name", player.GetPlayerName());
+			zdo.Set(OwnerKey, player.GetPlayerID());
+			zdo.Set(OwnerNameKey, player.GetPlayerName());
 			ModLog.Verbose("TrollTaming: " + Tag(troll) + " owner = " + player.GetPlayerName() + " (" + player.GetPlayerID().ToString() + ")");
 			// Success is confirmed by reading the value back rather than assuming the write
 			// worked.
-			return zdo.GetLong("stt_owner", 0L) == player.GetPlayerID();
+			return zdo.GetLong(OwnerKey, 0L) == player.GetPlayerID();
 		}
 
 		public static bool Wears(Player? p)
 		{
 			// A slipper hash of 0 means the slipper item is not registered, so nobody counts as a
 			// wearer.
-			bool flag = (Object)(object)p != (Object)null && SlipperItem.Hash != 0 && ModSettings.On;
-			if (!flag)
-			{
-				return flag;
-			}
-			VisEquipment component = ((Component)p).GetComponent<VisEquipment>();
-			if (!((Object)(object)component != (Object)null))
+			if (p == null || SlipperItem.Hash == 0 || !ModSettings.On)
 			{
 				return false;
 			}
-			return UtilityHash(component) == SlipperItem.Hash;
+			VisEquipment equipment = p.GetComponent<VisEquipment>();
+			if (equipment == null)
+			{
+				return false;
+			}
+			return UtilityHash(equipment) == SlipperItem.Hash;
 		}
 
 		public static Player? NearestWearer(Vector3 pos, out float distance)
@@ -283,15 +281,15 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 			// When there is no wearer, distance stays at -1 and the result is null. TamingRules
 			// then receives -1 as the distance.
 			distance = -1f;
-			foreach (Player allPlayer in Player.GetAllPlayers())
+			foreach (Player player in Player.GetAllPlayers())
 			{
-				if (!((Object)(object)allPlayer == (Object)null) && !((Character)allPlayer).IsDead() && Wears(allPlayer))
+				if (player != null && !player.IsDead() && Wears(player))
 				{
-					float num = Vector3.Distance(pos, ((Component)allPlayer).transform.position);
-					if ((Object)(object)result == (Object)null || num < distance)
+					float away = Vector3.Distance(pos, player.transform.position);
+					if (result == null || away < distance)
 					{
-						result = allPlayer;
-						distance = num;
+						result = player;
+						distance = away;
 					}
 				}
 			}
@@ -300,20 +298,20 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 
 		public static int OwnTrollCount(Player? p, float range)
 		{
-			if ((Object)(object)p == (Object)null)
+			if (p == null)
 			{
 				return 0;
 			}
 			long playerID = p.GetPlayerID();
-			int num = 0;
-			foreach (Character allCharacter in Character.GetAllCharacters())
+			int count = 0;
+			foreach (Character character in Character.GetAllCharacters())
 			{
-				if ((Object)(object)allCharacter != (Object)null && !allCharacter.IsDead() && allCharacter.IsTamed() && IsTroll(allCharacter) && Owner(allCharacter) == playerID && Vector3.Distance(((Component)p).transform.position, ((Component)allCharacter).transform.position) <= range)
+				if (character != null && !character.IsDead() && character.IsTamed() && IsTroll(character) && Owner(character) == playerID && Vector3.Distance(p.transform.position, character.transform.position) <= range)
 				{
-					num++;
+					count++;
 				}
 			}
-			return num;
+			return count;
 		}
 
 		public static int TrollLimit(Player? p)
@@ -321,7 +319,7 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 			int setEffectHash = CostumeItems.SetEffectHash;
 			// A player wearing the costume set effect may have 5 trolls, and everyone else 1. A
 			// costume hash of 0 means the costume is not registered, so the limit is 1.
-			if (!((Object)(object)p != (Object)null) || setEffectHash == 0 || (object)((Character)p).GetSEMan() == null || !((Character)p).GetSEMan().HaveStatusEffect(setEffectHash))
+			if (p == null || setEffectHash == 0 || p.GetSEMan() == null || !p.GetSEMan().HaveStatusEffect(setEffectHash))
 			{
 				return 1;
 			}
@@ -333,7 +331,7 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 			Character result = null;
 			// When there is no match, distance stays at -1 and the result is null.
 			distance = -1f;
-			if ((Object)(object)p == (Object)null)
+			if (p == null)
 			{
 				return null;
 			}
@@ -341,20 +339,20 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 			// This static list is reused to avoid allocating on every tick. It is not safe to
 			// reuse from more than one thread.
 			Trolls.Clear();
-			foreach (Character allCharacter in Character.GetAllCharacters())
+			foreach (Character character in Character.GetAllCharacters())
 			{
-				if ((Object)(object)allCharacter != (Object)null && !allCharacter.IsDead() && allCharacter.IsTamed() && IsTroll(allCharacter) && Owner(allCharacter) == playerID)
+				if (character != null && !character.IsDead() && character.IsTamed() && IsTroll(character) && Owner(character) == playerID)
 				{
-					Trolls.Add(allCharacter);
+					Trolls.Add(character);
 				}
 			}
-			foreach (Character trolls in Trolls)
+			foreach (Character troll in Trolls)
 			{
-				float num = Vector3.Distance(((Component)p).transform.position, ((Component)trolls).transform.position);
-				if ((Object)(object)result == (Object)null || num < distance)
+				float away = Vector3.Distance(p.transform.position, troll.transform.position);
+				if (result == null || away < distance)
 				{
-					result = trolls;
-					distance = num;
+					result = troll;
+					distance = away;
 				}
 			}
 			return result;
@@ -398,7 +396,7 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 			{
 				// Trolls are never fed, so the game would report them as hungry. The hungry string
 				// is swapped for a happy or in-progress one, and any other status is left alone.
-				if (!(__result != "$hud_tamehungry") && TrollTaming.IsTroll(__instance))
+				if (__result == "$hud_tamehungry" && TrollTaming.IsTroll(__instance))
 				{
 					__result = (__instance.IsTamed() ? "$hud_tamehappy" : "$hud_tameinprogress");
 				}
@@ -433,38 +431,37 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 				// m_tameDeltaTime may be a const, a static or missing. A const is read through
 				// GetRawConstantValue, an instance field cannot be read without an object, and a
 				// missing or non-positive value falls back to 3 s.
-				object obj = ((fieldInfo != null && fieldInfo.IsLiteral) ? fieldInfo.GetRawConstantValue() : ((fieldInfo == null || !fieldInfo.IsStatic) ? null : fieldInfo.GetValue(null)));
-				float num = ((obj is float num2 && num2 > 0f) ? num2 : 3f);
-				ModLog.Verbose("TrollTamingPatch: m_tameDeltaTime " + ((fieldInfo == null) ? "not found" : ((fieldInfo.IsLiteral ? "const" : (fieldInfo.IsStatic ? "static" : "instance")) + " = " + ((obj != null) ? obj.ToString() : null))) + " -> tick " + num.ToString() + " s");
-				return num;
+				object value = fieldInfo != null && fieldInfo.IsLiteral ? fieldInfo.GetRawConstantValue() : fieldInfo == null || !fieldInfo.IsStatic ? null : fieldInfo.GetValue(null);
+				float tick = value is float read && read > 0f ? read : FallbackTick;
+				ModLog.Verbose("TrollTamingPatch: m_tameDeltaTime " + (fieldInfo == null ? "not found" : (fieldInfo.IsLiteral ? "const" : fieldInfo.IsStatic ? "static" : "instance") + " = " + value) + " -> tick " + tick.ToString() + " s");
+				return tick;
 			}
 			catch (InvalidOperationException ex)
 			{
-				ModLog.Warn("TrollTamingPatch: m_tameDeltaTime unreadable (" + ex.Message + ") - tick " + 3f.ToString() + " s");
-				return 3f;
+				ModLog.Warn("TrollTamingPatch: m_tameDeltaTime unreadable (" + ex.Message + ") - tick " + FallbackTick.ToString() + " s");
+				return FallbackTick;
 			}
 		}
 
 		internal static string SelfCheck()
 		{
-			float tickSeconds = TickSeconds;
-			bool flag = tickSeconds > 0f && GetRemaining != null && DoTame != null;
-			ModLog.Verbose("TrollTamingPatch: self check tick " + tickSeconds.ToString() + " s, delegates " + (GetRemaining != null) + "/" + (DoTame != null));
-			return (flag ? "PASS: " : "FAIL: ") + "tick " + tickSeconds.ToString() + " s, GetRemainingTime " + (GetRemaining != null) + ", Tame " + (DoTame != null);
+			bool ok = TickSeconds > 0f && GetRemaining != null && DoTame != null;
+			ModLog.Verbose("TrollTamingPatch: self check tick " + TickSeconds.ToString() + " s, delegates " + (GetRemaining != null) + "/" + (DoTame != null));
+			return (ok ? "PASS: " : "FAIL: ") + "tick " + TickSeconds.ToString() + " s, GetRemainingTime " + (GetRemaining != null) + ", Tame " + (DoTame != null);
 		}
 
 		private static void Tick(Tameable t)
 		{
-			ZNetView val = TView(t);
-			Character val2 = TCharacter(t);
-			if ((Object)(object)val == (Object)null || !val.IsValid() || !val.IsOwner() || (Object)(object)val2 == (Object)null || val2.IsDead())
+			ZNetView view = TView(t);
+			Character troll = TCharacter(t);
+			if (view == null || !view.IsValid() || !view.IsOwner() || troll == null || troll.IsDead())
 			{
 				return;
 			}
 			// This is sampled before the early exits so that a single throttle window covers every
 			// diagnostic line in this tick. Diag moves the window 5 s forward.
-			bool flag = Time.time >= _nextDiag;
-			if (val2.IsTamed())
+			bool diag = Time.time >= _nextDiag;
+			if (troll.IsTamed())
 			{
 				return;
 			}
@@ -472,35 +469,35 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 			// AddTameable only set the prefab once.
 			if (!Mathf.Approximately(t.m_tamingTime, ModSettings.TameSeconds.Value))
 			{
-				ModLog.Verbose("TrollTamingPatch: " + TrollTaming.Tag(val2) + " taming time " + t.m_tamingTime.ToString() + " -> " + ModSettings.TameSeconds.Value.ToString() + " s (Tunable changed)");
+				ModLog.Verbose("TrollTamingPatch: " + TrollTaming.Tag(troll) + " taming time " + t.m_tamingTime.ToString() + " -> " + ModSettings.TameSeconds.Value.ToString() + " s (Tunable changed)");
 				t.m_tamingTime = ModSettings.TameSeconds.Value;
 			}
 			float distance;
-			Player val3 = TrollTaming.NearestWearer(((Component)val2).transform.position, out distance);
-			float distance2;
-			Character val4 = TrollTaming.OwnTroll(val3, out distance2);
-			int num = TrollTaming.OwnTrollCount(val3, ModSettings.OwnTrollRange.Value);
-			int num2 = TrollTaming.TrollLimit(val3);
-			SteveTheTroll.Features.Trolls.Taming.Domain.TamingRules.Step step = SteveTheTroll.Features.Trolls.Taming.Domain.TamingRules.DecideWildLimit(distance, ModSettings.TameRange.Value, num, num2);
+			Player wearer = TrollTaming.NearestWearer(troll.transform.position, out distance);
+			float ownDistance;
+			Character own = TrollTaming.OwnTroll(wearer, out ownDistance);
+			int owned = TrollTaming.OwnTrollCount(wearer, ModSettings.OwnTrollRange.Value);
+			int limit = TrollTaming.TrollLimit(wearer);
+			SteveTheTroll.Features.Trolls.Taming.Domain.TamingRules.Step step = SteveTheTroll.Features.Trolls.Taming.Domain.TamingRules.DecideWildLimit(distance, ModSettings.TameRange.Value, owned, limit);
 			// The global cap is only checked when the tamer is the local player, because
 			// TrollRegistry counts trolls as this client sees them. Remote tamers are limited by
 			// their own client.
-			if (step == SteveTheTroll.Features.Trolls.Taming.Domain.TamingRules.Step.CountDown && (Object)(object)val3 == (Object)(object)Player.m_localPlayer && !SteveTheTroll.Features.Trolls.Combat.Domain.BreakRules.MayTameMore(TrollRegistry.LivingCount(), ModSettings.GlobalTameCap.Value))
+			if (step == SteveTheTroll.Features.Trolls.Taming.Domain.TamingRules.Step.CountDown && wearer == Player.m_localPlayer && !SteveTheTroll.Features.Trolls.Combat.Domain.BreakRules.MayTameMore(TrollRegistry.LivingCount(), ModSettings.GlobalTameCap.Value))
 			{
-				if (flag)
+				if (diag)
 				{
-					Diag(val2, "wild - " + val3.GetPlayerName() + " already has " + TrollRegistry.LivingCount().ToString() + " living tamed trolls (cap " + ModSettings.GlobalTameCap.Value.ToString() + ")");
+					Diag(troll, "wild - " + wearer.GetPlayerName() + " already has " + TrollRegistry.LivingCount().ToString() + " living tamed trolls (cap " + ModSettings.GlobalTameCap.Value.ToString() + ")");
 				}
 				return;
 			}
 			float remainingTime = GetRemaining(t);
-			if (flag)
+			if (diag)
 			{
-				Diag(val2, "wild, nearest wearer " + ((val3 != null) ? val3.GetPlayerName() : "none") + " at " + distance.ToString("F1") + " m (range " + ModSettings.TameRange.Value.ToString() + "), own tamed troll " + ((val4 != null) ? ((Object)val4).name : "none") + " at " + distance2.ToString("F1") + " m (limit " + ModSettings.OwnTrollRange.Value.ToString() + " m: " + num.ToString() + " of " + num2.ToString() + " allowed), left " + remainingTime.ToString("F1") + " s (" + SteveTheTroll.Features.Trolls.Taming.Domain.TamingRules.Percent(remainingTime, t.m_tamingTime).ToString() + " %), step " + step.ToString());
+				Diag(troll, "wild, nearest wearer " + ((wearer != null) ? wearer.GetPlayerName() : "none") + " at " + distance.ToString("F1") + " m (range " + ModSettings.TameRange.Value.ToString() + "), own tamed troll " + ((own != null) ? own.name : "none") + " at " + ownDistance.ToString("F1") + " m (limit " + ModSettings.OwnTrollRange.Value.ToString() + " m: " + owned.ToString() + " of " + limit.ToString() + " allowed), left " + remainingTime.ToString("F1") + " s (" + SteveTheTroll.Features.Trolls.Taming.Domain.TamingRules.Percent(remainingTime, t.m_tamingTime).ToString() + " %), step " + step.ToString());
 			}
 			if (step == SteveTheTroll.Features.Trolls.Taming.Domain.TamingRules.Step.CallOwnTroll)
 			{
-				CallTroll(val4, val3);
+				CallTroll(own, wearer);
 				return;
 			}
 			if (step != SteveTheTroll.Features.Trolls.Taming.Domain.TamingRules.Step.CountDown)
@@ -510,84 +507,84 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 			// The remaining time is written straight into the ZDO, so it persists and other
 			// clients see the same countdown. Each tick removes TickSeconds, for example 3 s, so a
 			// 30 s taming takes 10 owner ticks.
-			float num3 = SteveTheTroll.Features.Trolls.Taming.Domain.TamingRules.CountDown(remainingTime, TickSeconds);
-			val.GetZDO().Set(ZDOVars.s_tameTimeLeft, num3);
-			float remainingTime2 = GetRemaining(t);
-			ModLog.Check("TrollTamingPatch: " + TrollTaming.Tag(val2) + " stored taming time", remainingTime2, num3, 0.01, "s");
-			ModLog.Verbose("TrollTamingPatch: " + TrollTaming.Tag(val2) + " taming by " + val3.GetPlayerName() + " at " + distance.ToString("F1") + " m: " + remainingTime.ToString("F1") + " -> " + num3.ToString("F1") + " s left");
-			if (!SteveTheTroll.Features.Trolls.Taming.Domain.TamingRules.Done(num3))
+			float left = SteveTheTroll.Features.Trolls.Taming.Domain.TamingRules.CountDown(remainingTime, TickSeconds);
+			view.GetZDO().Set(ZDOVars.s_tameTimeLeft, left);
+			float stored = GetRemaining(t);
+			ModLog.Check("TrollTamingPatch: " + TrollTaming.Tag(troll) + " stored taming time", stored, left, 0.01, "s");
+			ModLog.Verbose("TrollTamingPatch: " + TrollTaming.Tag(troll) + " taming by " + wearer.GetPlayerName() + " at " + distance.ToString("F1") + " m: " + remainingTime.ToString("F1") + " -> " + left.ToString("F1") + " s left");
+			if (!SteveTheTroll.Features.Trolls.Taming.Domain.TamingRules.Done(left))
 			{
 				return;
 			}
 			// The owner is set before DoTame, so anything that reacts to taming already finds the
 			// stt_owner fields on the ZDO.
-			bool flag2 = TrollTaming.SetOwner(val2, val3);
-			string text = TrollRegistry.IdOf(val2);
-			string text2 = TrollRegistry.NameFor(val2);
-			t.SetText(text2);
+			bool ownerSet = TrollTaming.SetOwner(troll, wearer);
+			string id = TrollRegistry.IdOf(troll);
+			string name = TrollRegistry.NameFor(troll);
+			t.SetText(name);
 			// The greeting uses the name without its last word. "Big Steve 2" becomes "Big Steve",
 			// and a name with no space is used as it is.
-			string text3 = (text2.Contains(" ") ? text2.Substring(0, text2.LastIndexOf(' ')) : text2);
+			string greeting = (name.Contains(" ") ? name.Substring(0, name.LastIndexOf(' ')) : name);
 			DoTame(t);
-			if ((Object)(object)val3 == (Object)(object)Player.m_localPlayer)
+			if (wearer == Player.m_localPlayer)
 			{
 				// Only the first taming ever on this character shows the big notice. After that
 				// the marker in m_customData switches it to the normal notice.
-				if (!val3.m_customData.ContainsKey("stevethetroll_first_tame"))
+				if (!wearer.m_customData.ContainsKey(FirstTameKey))
 				{
-					val3.m_customData["stevethetroll_first_tame"] = "1";
-					Notify.Big(Loc.T("stevethetroll_troll_coming", text3), Notify.Kind.Good);
+					wearer.m_customData[FirstTameKey] = "1";
+					Notify.Big(Loc.T("stevethetroll_troll_coming", greeting), Notify.Kind.Good);
 				}
 				else
 				{
-					Notify.Show(Loc.T("stevethetroll_troll_coming", text3), Notify.Kind.Good);
+					Notify.Show(Loc.T("stevethetroll_troll_coming", greeting), Notify.Kind.Good);
 				}
 			}
 			else
 			{
-				ModLog.Verbose("TrollTamingPatch: tamer " + val3.GetPlayerName() + " is on another client - no 'is coming' message here");
+				ModLog.Verbose("TrollTamingPatch: tamer " + wearer.GetPlayerName() + " is on another client - no 'is coming' message here");
 			}
-			ModLog.Info("TrollTamingPatch: " + TrollTaming.Tag(val2) + " tamed by " + val3.GetPlayerName() + " as '" + text2 + "' (owner set " + flag2 + ", tamed " + val2.IsTamed() + ")");
-			ModLog.Check("TrollTamingPatch: " + TrollTaming.Tag(val2) + " tamed after the countdown", (val2.IsTamed() ? 1 : 0), 1.0, 0.0, "");
-			TamedTrollStats.Refresh(val2);
-			ModLog.Verbose("TrollTamingPatch: " + TrollTaming.Tag(val2) + " item set kept: '" + TrollSpawnBoost.Remember(val2) + "' (D-063)");
-			SteveTheTroll.Features.Trolls.Home.Infrastructure.TrollArrival.Begin(val2, val3);
-			ModLog.Verbose("TrollTamingPatch: " + TrollTaming.Tag(val2) + " id " + text + ", walking to " + val3.GetPlayerName());
+			ModLog.Info("TrollTamingPatch: " + TrollTaming.Tag(troll) + " tamed by " + wearer.GetPlayerName() + " as '" + name + "' (owner set " + ownerSet + ", tamed " + troll.IsTamed() + ")");
+			ModLog.Check("TrollTamingPatch: " + TrollTaming.Tag(troll) + " tamed after the countdown", (troll.IsTamed() ? 1 : 0), 1.0, 0.0, "");
+			TamedTrollStats.Refresh(troll);
+			ModLog.Verbose("TrollTamingPatch: " + TrollTaming.Tag(troll) + " item set kept: '" + TrollSpawnBoost.Remember(troll) + "' (D-063)");
+			SteveTheTroll.Features.Trolls.Home.Infrastructure.TrollArrival.Begin(troll, wearer);
+			ModLog.Verbose("TrollTamingPatch: " + TrollTaming.Tag(troll) + " id " + id + ", walking to " + wearer.GetPlayerName());
 		}
 
 		private static void CallTroll(Character? own, Player? wearer)
 		{
-			MonsterAI val = ((own != null) ? ((Component)own).GetComponent<MonsterAI>() : null);
-			ZNetView val2 = ((own != null) ? ((Component)own).GetComponent<ZNetView>() : null);
-			if ((Object)(object)val == (Object)null || (Object)(object)wearer == (Object)null)
+			MonsterAI ai = ((own != null) ? own.GetComponent<MonsterAI>() : null);
+			ZNetView view = ((own != null) ? own.GetComponent<ZNetView>() : null);
+			if (ai == null || wearer == null)
 			{
-				ModLog.VerboseWarn("TrollTamingPatch: cannot call the own troll (ai " + ((Object)(object)val != (Object)null) + ", wearer " + ((Object)(object)wearer != (Object)null) + ")");
+				ModLog.VerboseWarn("TrollTamingPatch: cannot call the own troll (ai " + (ai != null) + ", wearer " + (wearer != null) + ")");
 			}
 			else
 			{
 				// The call is skipped if the troll already follows the wearer, so calling every
 				// tick does not log or reset the follow again.
-				if ((Object)(object)val.GetFollowTarget() == (Object)(object)((Component)wearer).gameObject)
+				if (ai.GetFollowTarget() == wearer.gameObject)
 				{
 					return;
 				}
 				// Only the ZDO owner may change the follow target, so on other clients the call is
 				// left to the owning client.
-				if ((Object)(object)val2 == (Object)null || !val2.IsValid() || !val2.IsOwner())
+				if (view == null || !view.IsValid() || !view.IsOwner())
 				{
 					ModLog.Verbose("TrollTamingPatch: own troll " + TrollTaming.Tag(own) + " is owned by another client - it is called on that client");
 					return;
 				}
-				val.SetFollowTarget(((Component)wearer).gameObject);
+				ai.SetFollowTarget(wearer.gameObject);
 				ModLog.Info("TrollTamingPatch: " + wearer.GetPlayerName() + " already has a tamed troll (" + TrollTaming.Tag(own) + ") - no second taming, it now follows the wearer");
-				ModLog.Check("TrollTamingPatch: called troll follows the wearer", (((Object)val.GetFollowTarget() == (Object)(object)((Component)wearer).gameObject) ? 1 : 0), 1.0, 0.0, "");
+				ModLog.Check("TrollTamingPatch: called troll follows the wearer", (ai.GetFollowTarget() == wearer.gameObject ? 1 : 0), 1.0, 0.0, "");
 			}
 		}
 
 		private static void Diag(Character? troll, string what)
 		{
-			_nextDiag = Time.time + 5f;
-			ModLog.Verbose("TrollTamingPatch: " + TrollTaming.Tag(troll) + " at " + ((Component)troll).transform.position.ToString("F0") + " " + what);
+			_nextDiag = Time.time + DiagEverySeconds;
+			ModLog.Verbose("TrollTamingPatch: " + TrollTaming.Tag(troll) + " at " + troll.transform.position.ToString("F0") + " " + what);
 		}
 	}
 }
