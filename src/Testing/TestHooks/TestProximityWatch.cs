@@ -78,7 +78,7 @@ internal sealed class TestProximityWatch : MonoBehaviour
             Contacts++;
             ModLog.Warn($"TestProximityWatch: {TrollTaming.Tag(character)} is {distance:F1} m from the "
                         + $"player (contact {Contacts} since stt.reset) at "
-                        + $"{((Component)character).transform.position:F0}");
+                        + $"{character.transform.position:F0}");
         }
     }
 }

@@ -96,10 +96,10 @@ namespace SteveTheTroll.Features.Trolls.Registry.Infrastructure
             var zdo = TrollTaming.Zdo(troll);
             if (zdo == null) return "";
             var id = zdo.GetString(IdKey);
-            var zdo2 = ((Component)troll).GetComponent<ZNetView>();
+            var view = troll.GetComponent<ZNetView>();
             // Only the owning client mints the id, so two clients cannot give one troll different
             // ids. A non-owner gets "" until the owner's write reaches its copy of the ZDO.
-            if (id.Length == 0 && zdo2 != null && zdo2.IsOwner())
+            if (id.Length == 0 && view != null && view.IsOwner())
             {
                 // The "N" format is 32 hex digits without dashes, and the first 12 are kept as the
                 // id.
@@ -117,7 +117,7 @@ namespace SteveTheTroll.Features.Trolls.Registry.Infrastructure
             var t = Known.Find(k => k.Id == id);
             if (t != null) t.Focus = focus;
             var troll = FindLoaded(id);
-            var zn = troll != null ? ((Component)troll).GetComponent<ZNetView>() : null;
+            var zn = troll != null ? troll.GetComponent<ZNetView>() : null;
             // The ZDO is written only when it is valid and owned here. Any other case queues the
             // focus, and the method returns false.
             var writesNow = zn != null && zn.IsValid() && zn.IsOwner();
@@ -209,13 +209,13 @@ namespace SteveTheTroll.Features.Trolls.Registry.Infrastructure
                 }
                 // an unnamed troll we own gets a name chosen here (NameFor), picked against the
                 // names already taken, so it never shows the game's prefab name "Troll".
-                if (((Component)c).GetComponent<ZNetView>() != null
-                    && ((Component)c).GetComponent<ZNetView>().IsOwner()
-                    && ((Component)c).GetComponent<Tameable>() != null
-                    && ((Component)c).GetComponent<Tameable>().GetText().Length == 0)
+                if (c.GetComponent<ZNetView>() != null
+                    && c.GetComponent<ZNetView>().IsOwner()
+                    && c.GetComponent<Tameable>() != null
+                    && c.GetComponent<Tameable>().GetText().Length == 0)
                 {
                     var bn = NameFor(c);
-                    ((Component)c).GetComponent<Tameable>().SetText(bn);
+                    c.GetComponent<Tameable>().SetText(bn);
                     ModLog.Info($"TrollRegistry: unnamed tamed troll [{id}] named '{bn}' (D-047: never 'Troll')");
                 }
                 Read(c, t);
@@ -244,7 +244,7 @@ namespace SteveTheTroll.Features.Trolls.Registry.Infrastructure
         private static void Read(Character c, TrollInfo t)
         {
             var zdo = TrollTaming.Zdo(c);
-            var zn = ((Component)c).GetComponent<ZNetView>();
+            var zn = c.GetComponent<ZNetView>();
             // A queued focus is written only by the client that owns the ZDO. Otherwise it stays
             // queued for a later pass.
             if (PendingFocus.TryGetValue(t.Id, out var pending) && zn != null && zn.IsOwner())
@@ -254,7 +254,7 @@ namespace SteveTheTroll.Features.Trolls.Registry.Infrastructure
                 ModLog.Info($"TrollRegistry: pending focus '{pending}' written to {TrollTaming.Tag(c)}");
             }
 
-            var tm = ((Component)c).GetComponent<Tameable>();
+            var tm = c.GetComponent<Tameable>();
             t.Loaded = true;
             t.Name = tm != null ? (tm.GetText() ?? "") : "";
             t.Status = StatusOf(c);
@@ -281,7 +281,7 @@ namespace SteveTheTroll.Features.Trolls.Registry.Infrastructure
             t.Stars = Math.Max(0, c.GetLevel() - 1);
             t.DamageFactor = ModSettings.TamedDamageFactor.Value;
 
-            var pos = ((Component)c).transform.position;
+            var pos = c.transform.position;
             t.X = pos.x; t.Y = pos.y; t.Z = pos.z;
             SetDestination(t, pos, HubRegistry.For(c));
 
@@ -308,14 +308,14 @@ namespace SteveTheTroll.Features.Trolls.Registry.Infrastructure
         private static string StatusOf(Character c)
         {
             if (c.IsDead()) return "stevethetroll_status_dead";
-            var ai = ((Component)c).GetComponent<MonsterAI>();
+            var ai = c.GetComponent<MonsterAI>();
             if (ai == null) return "stevethetroll_status_unknown";
             if (ai.GetTargetCreature() != null) return "stevethetroll_status_fighting";
             // the home trip shows as "coming" - the trip is a component, not a ZDO write
-            if (((Component)c).GetComponent<TrollArrival>() != null) return "stevethetroll_status_coming";
+            if (c.GetComponent<TrollArrival>() != null) return "stevethetroll_status_coming";
             // a troll sent to farm: active at the job - the component is the sign, like
             // TrollArrival for the home trip
-            if (((Component)c).GetComponent<TrollFarmer>() != null) return "stevethetroll_status_farming";
+            if (c.GetComponent<TrollFarmer>() != null) return "stevethetroll_status_farming";
             var fd = ai.GetFollowTarget();
             return fd != null ? "stevethetroll_status_following" : "stevethetroll_status_staying";
         }
@@ -535,7 +535,7 @@ namespace SteveTheTroll.Features.Trolls.Registry.Infrastructure
             // holds the troll's ZDO
             internal static void Postfix(Tameable __instance)
             {
-                var c = __instance != null ? ((Component)__instance).GetComponent<Character>() : null;
+                var c = __instance != null ? __instance.GetComponent<Character>() : null;
                 if (c == null || !TrollTaming.IsTroll(c)) return;
                 var me = Player.m_localPlayer;
                 // Only the owner's client marks the death, so each player's list and notice cover
