@@ -39,11 +39,11 @@ namespace SteveTheTroll.Features.Trolls.Registry.Infrastructure
 
         private const float RefreshSeconds = 2f;
 
-        // R-017: the expensive reads - attacks and resistances (item damage tables), biome and
+        // The expensive reads - attacks and resistances (item damage tables), biome and
         // backpack (chest scan) - refresh once per this period, not every tick.
         private const float SlowSeconds = 30f;
 
-        // R-018: the backpack fill refreshes faster than the slow half, the biome only when the
+        // The backpack fill refreshes faster than the slow half, the biome only when the
         // troll really moved.
         private const float BackpackSeconds = 6f;
         private const float BiomeMoveMeters = 48f;
@@ -142,7 +142,7 @@ namespace SteveTheTroll.Features.Trolls.Registry.Infrastructure
             return WorldGenerator.instance.GetBiome(pos).ToString();
         }
 
-        /// <summary>Record a confirmed in-game move: new position, destination distance and, via <paramref name="pos"/>, the biome (R-018).</summary>
+        /// <summary>Record a confirmed in-game move: new position, destination distance and, via <paramref name="pos"/>, the biome.</summary>
         internal static void MovedTo(string id, Vector3 pos)
         {
             if (string.IsNullOrEmpty(id)) return;
@@ -263,7 +263,7 @@ namespace SteveTheTroll.Features.Trolls.Registry.Infrastructure
             t.Focus = zdo != null ? zdo.GetString(FocusKey, t.Focus) : t.Focus;
             t.Farming = TrollFarming.Farming(c);
 
-            // R-017: the slow half - recomputing it on every refresh re-read every equipped item's
+            // The slow half - recomputing it on every refresh re-read every equipped item's
             // damages; it runs at most every SlowSeconds (and at once when the agent page opens).
             var now = Time.time;
             // The first sight of a troll has no SlowAt entry and reads at once. After that it
@@ -285,7 +285,7 @@ namespace SteveTheTroll.Features.Trolls.Registry.Infrastructure
             t.X = pos.x; t.Y = pos.y; t.Z = pos.z;
             SetDestination(t, pos, HubRegistry.For(c));
 
-            // R-018: biome and backpack fill - the pack every BackpackSeconds, the biome when the
+            // Biome and backpack fill - the pack every BackpackSeconds, the biome when the
             // troll really moved.
             Vector3 lastBiome;
             // Squared distances avoid a square root. The biome re-reads after a move of more than
@@ -373,7 +373,7 @@ namespace SteveTheTroll.Features.Trolls.Registry.Infrastructure
             ModLog.Info($"TrollRegistry: {shown} [{id}] died - removed in {ModSettings.DeadKeepSeconds.Value} s");
         }
 
-        /// <summary>R-016 light reconcile: drop stored living trolls whose ZDO no longer exists
+        /// <summary>Light reconcile: drop stored living trolls whose ZDO no longer exists
         /// anywhere - the one case RemoveDead cannot meet.</summary>
         internal static int ForgetMissingForTests()
         {
@@ -441,7 +441,7 @@ namespace SteveTheTroll.Features.Trolls.Registry.Infrastructure
             return name;
         }
 
-        /// <summary>"Name~dmg,dmg~interval;Name~dmg,dmg~interval" - damages scaled like combat (troll level + taming factor, BUG-069). The ";" / "~" separators are replaced in the names first (a name with a ';' would otherwise break the split, and a '~' the pair), and numbers use the invariant culture - '.' as the decimal point under every client language (BUG-075 part 1).</summary>
+        /// <summary>"Name~dmg,dmg~interval;Name~dmg,dmg~interval" - damages scaled like combat (troll level + taming factor). The ";" / "~" separators are replaced in the names first (a name with a ';' would otherwise break the split, and a '~' the pair), and numbers use the invariant culture - '.' as the decimal point under every client language.</summary>
         private static string AttacksOf(Character c)
         {
             if (!(c is Humanoid h)) return "";
@@ -514,7 +514,7 @@ namespace SteveTheTroll.Features.Trolls.Registry.Infrastructure
                 }
             }
             ModLog.Verbose($"TrollRegistry: loaded {Known.Count} troll(s) of {me.GetPlayerName()} from the profile{(bad > 0 ? $", {bad} bad line(s) dropped" : "")}");
-            // a persisted bad line is a writer bug (R-023), not a user mistake
+            // a persisted bad line is a writer bug, not a user mistake
             ModLog.Check("TrollRegistry: bad profile lines", bad, 0, 0);
         }
 
