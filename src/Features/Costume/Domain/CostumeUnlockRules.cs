@@ -1,7 +1,7 @@
 namespace SteveTheTroll.Features.Costume.Domain
 {
     /// <summary>
-    /// T-201, the rules that tie the costume to the slippers: the costume pieces only
+    /// The rules that tie the costume to the slippers: the costume pieces only
     /// become discoverable once the slippers have been worn.
     /// </summary>
     internal static class CostumeUnlockRules
@@ -12,7 +12,7 @@ namespace SteveTheTroll.Features.Costume.Domain
         internal const string WornKey = "stt_slippers_worn";
 
         /// <summary>
-        /// T-201: a costume piece shows up in the crafting menu once the slippers have been
+        /// A costume piece shows up in the crafting menu once the slippers have been
         /// worn once <b>and</b> either the game already discovers it or one of its materials
         /// is known.
         /// </summary>
@@ -24,7 +24,7 @@ namespace SteveTheTroll.Features.Costume.Domain
         }
 
         /// <summary>
-        /// T-201: the mark 'slippers worn' is set when the local player equips the slippers
+        /// The mark 'slippers worn' is set when the local player equips the slippers
         /// and the mark is not set yet.
         /// </summary>
         internal static bool ShouldMark(bool localPlayer, bool isSlippers, bool equipped, bool alreadyMarked)

@@ -10,7 +10,7 @@ namespace SteveTheTroll.Features.Costume.Infrastructure
 {
     /// <summary>
     /// The slippers and the costume pieces appear in the crafting menu once the player
-    /// knows at least one material of their recipe. T-201: the costume pieces additionally
+    /// knows at least one material of their recipe. The costume pieces additionally
     /// need the slippers to have been worn once; until then they are held back.
     /// </summary>
     internal static class RecipeUnlockPatch
@@ -28,7 +28,7 @@ namespace SteveTheTroll.Features.Costume.Infrastructure
             return _known(p);
         }
 
-        /// <summary>T-201 - the rule of every piece: discoverable as soon as at least one
+        /// <summary>The rule of every piece: discoverable as soon as at least one
         /// of its materials is known.</summary>
         internal static bool AnyKnown(System.Collections.Generic.IEnumerable<string> materials,
                                       System.Collections.Generic.ICollection<string> known)
@@ -41,7 +41,7 @@ namespace SteveTheTroll.Features.Costume.Infrastructure
 
         /// <summary>Decides whether one of our recipes is discovered: the slippers as soon
         /// as a material is known, the costume pieces only once the slippers have been
-        /// worn as well (T-201).</summary>
+        /// worn as well.</summary>
         internal static void Postfix(Player __instance, Recipe piece, bool discover, ref bool __result)
         {
             // Leaves every recipe that is not one of this mod's items untouched, and only acts
@@ -67,7 +67,7 @@ namespace SteveTheTroll.Features.Costume.Infrastructure
 
             if (costumePiece)
             {
-                // T-201: a costume piece needs the game's own yes or a known material,
+                // A costume piece needs the game's own yes or a known material,
                 // and the slippers worn at least once.
                 bool worn = CostumeUnlock.WornOnce(__instance);
                 // Even when the game says yes, the result turns false until the slippers have been
@@ -98,7 +98,7 @@ namespace SteveTheTroll.Features.Costume.Infrastructure
             { "STT_CostumeHelmet", "STT_CostumeChest", "STT_CostumeLegs", "STT_TrollClub" };
         static readonly HashSet<string> Held = new HashSet<string>();
 
-        /// <summary>True when the player knows all of the items (T-202 - ICollection lets
+        /// <summary>True when the player knows all of the items (ICollection lets
         /// the rule be proved without a Player).</summary>
         internal static bool AllKnown(ICollection<string> items, ICollection<string> known)
         {
@@ -110,7 +110,7 @@ namespace SteveTheTroll.Features.Costume.Infrastructure
             return true;
         }
 
-        /// <summary>T-202 - the player knows the whole costume (helmet, chest, legs, club).</summary>
+        /// <summary>The player knows the whole costume (helmet, chest, legs, club).</summary>
         internal static bool CostumeComplete(Player p, ObjectDB db)
         {
             if (p == null || db == null) return false;

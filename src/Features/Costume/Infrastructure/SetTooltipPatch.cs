@@ -8,7 +8,7 @@ using SteveTheTroll.Core;
 namespace SteveTheTroll.Features.Costume.Infrastructure
 {
     /// <summary>
-    /// The costume set's status-effect tooltip (T-106): the stamina lines the game writes
+    /// The costume set's status-effect tooltip: the stamina lines the game writes
     /// are replaced by one compact line, and the set's carry bonus is appended.
     /// </summary>
     internal static class SetTooltipPatch

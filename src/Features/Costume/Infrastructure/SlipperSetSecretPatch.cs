@@ -7,7 +7,7 @@ using SteveTheTroll.Features.Slippers.Infrastructure;
 namespace SteveTheTroll.Features.Costume.Infrastructure
 {
     /// <summary>
-    /// T-205 - the slippers tooltip leaves out the costume set bonus until the player knows
+    /// The slippers tooltip leaves out the costume set bonus until the player knows
     /// the whole costume (RecipeUnlockPatch.CostumeComplete). The set status effect is taken
     /// off the item while the tooltip is built and put back afterwards.
     /// </summary>
