@@ -35,12 +35,12 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
         /// </summary>
         private const double BudgetMs = 6d;
 
-        // f1/correctness-01 - the items the backpack takes are the ones the troll FINDS (the mod's scavenger list,
+        // The items the backpack takes are the ones the troll FINDS (the mod's scavenger list,
         // TrollFocus.PickupItems); an unlisted item on the ground is left alone. (pickable-check / owner-receiver /
         // reject-check are covered in PickupExecutor.)
         private static readonly HashSet<string> Allowed = new HashSet<string>(TrollFocus.PickupItems);
         private static readonly FieldInfo InstancesField = AccessTools.Field(typeof(ItemDrop), "s_instances");
-        // Reused per Tick - rebuilt, never reallocated per frame (AL1).
+        // Reused per Tick - rebuilt, never reallocated per frame.
         private static readonly List<Character> Trolls = new List<Character>();
 
         private static readonly List<Job> Jobs = new List<Job>();
@@ -68,13 +68,13 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
         /// always cut off.
         /// </summary>
         private static int _rotate;
-        // The current command's item and destination store - the delegates the executor fires, no per-item closures (AL1).
+        // The current command's item and destination store - the delegates the executor fires, no per-item closures.
         private static ItemDrop _drop;
         private static ZDO _zdo;
         private static Container _store;
         private static int _chest;
 
-        // f0/execution-behaviour-01 - the SERVER's view of the world (RequestOwn is push-invalidating HOTPATH AL6).
+        // The SERVER's view of the world (RequestOwn is push-invalidating).
         private static void RequestCurrent()
         {
             // Asks for ownership of the item on the ground; nothing happens when no current drop
@@ -82,7 +82,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
             if (_drop != null) _drop.RequestOwn();
         }
 
-        // f3/server-only-mutation-01 - the serialized per-troll chest write is the only persistent effect.
+        // The serialized per-troll chest write is the only persistent effect.
         private static bool TakeCurrent()
         {
             // The item is cloned into the first chest with room, and the drop is destroyed only
@@ -96,7 +96,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
 
         // Returns how many items were taken this tick. One item at a time - several trolls taking from the same pile at
         // once was the duplication bug. Reads ItemDrop.s_instances (a downstream, unguarded vanilla surface -
-        // T-ADAPTER-MISS, the backpack's one signal open item). f0/execution-behaviour-01 - Tick is the decision:
+        // the backpack's one signal open item). Tick is the decision:
         // pipeline (gates) then Executor.Execute (transaction mechanism - server request + chest write).
         internal static int Tick()
         {
@@ -108,8 +108,8 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
             Clock.Reset();
             Clock.Start();
 
-            // f2/perf - ONE pass over all characters shared across all trolls this tick,
-            // instead of a full scan per troll (HOTPATH AL7). Reused lists, cleared, no per-frame allocation (AL1).
+            // ONE pass over all characters shared across all trolls this tick,
+            // instead of a full scan per troll. Reused lists, cleared, no per-frame allocation.
             Trolls.Clear();
             Jobs.Clear();
             foreach (Character ch in Character.GetAllCharacters())
@@ -125,7 +125,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
                 ZNetView vtroll = troll.GetComponent<ZNetView>();
                 if (vtroll == null || !vtroll.IsValid()) continue;
 
-                // Server only, an owned root object, and a store that is not being used. f0/execution-behaviour-01: this
+                // Server only, an owned root object, and a store that is not being used. This
                 // is the pipeline's decision, run for its gates (the same object the loose path runs).
                 if (Pipeline.Evaluate(new PickupInput(
                     vtroll.IsOwner(),
@@ -166,7 +166,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
             {
                 // For example with 3 jobs and _rotate 4, the order is jobs 1, 2, 0.
                 Job job = Jobs[(k + _rotate) % Jobs.Count];
-                if (Clock.Elapsed.TotalMilliseconds >= BudgetMs) break;   // f2/perf - bounded slice
+                if (Clock.Elapsed.TotalMilliseconds >= BudgetMs) break;   // bounded slice
                 taken += Collect(job);
             }
             _rotate++;
@@ -191,7 +191,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
             Character troll = job.Troll;
             if (troll == null) return 0;
             ZNetView vtroll = troll.GetComponent<ZNetView>();
-            var vt = TrollOwner;   // the reused holder - no per-troll allocation (AL1)
+            var vt = TrollOwner;   // the reused holder - no per-troll allocation
             vt.View = vtroll;
             _store = BackpackStore.Store(troll);   // backpack state - unchanged within one troll
             // A troll without a valid view gets a null ZDO here.
@@ -203,7 +203,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
                 var vi = drop != null ? drop.GetComponent<ZNetView>() : null;
                 bool hasTarget = vi != null && vi.IsValid();
 
-                // f0/execution-behaviour-01 - the SERVER's view of the item + the TROLL (owner) are the pipeline's inputs.
+                // The SERVER's view of the item + the TROLL (owner) are the pipeline's inputs.
                 var input = new PickupInput(vt.IsOwner, BackpackStore.Busy(_store), false,
                     Clock.Elapsed.TotalMilliseconds >= BudgetMs, hasTarget, hasTarget && vi.IsOwner());
                 var decision = Pipeline.Evaluate(input);

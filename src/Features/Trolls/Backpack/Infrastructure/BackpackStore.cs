@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
 {
-    // f2/domain-weight-01 - the backpack's chest SLOT RULES live in BackpackRules.Full (ChestCount/ChestPrefab names
+    // The backpack's chest SLOT RULES live in BackpackRules.Full (ChestCount/ChestPrefab names
     // stay here as the Valheim shape). One troll = ChestCount chests.
     internal static class BackpackStore
     {
@@ -52,7 +52,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
         // from the vanilla prefab below, so it always matches vanilla.
         private static int _w = 6, _h = 4;
 
-        // Fail-loud gate (NF03) - the delegate referenced in Read() is the brittle part; if this throws, the TROLL
+        // Fail-loud gate - the delegate referenced in Read() is the brittle part; if this throws, the TROLL
         // PLUGIN is Fatal-blocked to Error at Awake instead of crashing at first chest read.
         internal static bool SelfCheck() => LoadNow != null;
 
