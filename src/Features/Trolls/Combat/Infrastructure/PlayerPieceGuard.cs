@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace SteveTheTroll.Features.Trolls.Combat.Infrastructure
 {
-    /// <summary>A tamed troll's hit may not break a piece a player built (D-172). The prefix skips the damage for such a hit and logs each piece once; everything else, the troll's own containers included, keeps taking the hits exactly as before.</summary>
+    /// <summary>A tamed troll's hit may not break a piece a player built. The prefix skips the damage for such a hit and logs each piece once; everything else, the troll's own containers included, keeps taking the hits exactly as before.</summary>
     internal static class PlayerPieceGuard
     {
         /// <summary>

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace SteveTheTroll.Features.Trolls.Combat.Infrastructure
 {
-    /// <summary>State of a troll that got hit while it worked (D-167): a hit is answered with ground slams toward the attacker and then a chase, as CounterRules decides; once the answer is done the troll ignores hits for a quiet time and goes back to work.</summary>
+    /// <summary>State of a troll that got hit while it worked: a hit is answered with ground slams toward the attacker and then a chase, as CounterRules decides; once the answer is done the troll ignores hits for a quiet time and goes back to work.</summary>
     internal static class TrollCounter
     {
         /// <summary>Ground slams toward the attacker in a first answer.</summary>
@@ -117,7 +117,7 @@ namespace SteveTheTroll.Features.Trolls.Combat.Infrastructure
             ModLog.Info("TrollCounter: " + TrollOrders.Shown(troll) + " back to " + (farmer == null ? "what it did" : (ordered ? "its ordered source" : "farming (nearest source from here)")) + ", ignores hits for " + ModSettings.CounterIgnoreSeconds.Value.ToString("0") + " s");
             return state.IgnoreUntil;
         }
-        /// <summary>End of the owner's guard chase (D-167, D-168): cleans up like Done, without a quiet time. True when the troll has a farmer.</summary>
+        /// <summary>End of the owner's guard chase: cleans up like Done, without a quiet time. True when the troll has a farmer.</summary>
         internal static bool GuardDone(Character troll)
         {
             // Unlike Done, IgnoreUntil is left as it was, so a following hit is judged with no new
