@@ -2,7 +2,7 @@ using SteveTheTroll.Features.Trolls.Contracts;
 
 namespace SteveTheTroll.Features.Trolls.Core
 {
-    /// <summary>The three section capabilities one context carries (D-104): every field stays null when the Valheim parts it needs are unavailable, and Complete asks whether all three are usable.</summary>
+    /// <summary>The three section capabilities one context carries: every field stays null when the Valheim parts it needs are unavailable, and Complete asks whether all three are usable.</summary>
     internal sealed class TrollCapabilities
     {
         internal TrollCapabilities(ITrollMovement movement, ITrollCombat combat, ITrollInventory inventory)

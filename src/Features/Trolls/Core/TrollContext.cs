@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace SteveTheTroll.Features.Trolls.Core
 {
-    /// <summary>Owns the character that belongs to one spawned troll plus the Valheim references the decorators need, and assembles the three section capabilities (D-87, D-145, D-151): every field is resolved once here instead of at each call site.</summary>
+    /// <summary>Owns the character that belongs to one spawned troll plus the Valheim references the decorators need, and assembles the three section capabilities: every field is resolved once here instead of at each call site.</summary>
     internal sealed class TrollContext : ITrollIdentity, ITrollOwnership
     {
         /// <summary>
