@@ -4,7 +4,7 @@ using SteveTheTroll.Features.Trolls.Farming.Domain;
 
 namespace SteveTheTroll.Features.Trolls.Farming.Application
 {
-    /// <summary>The farming airlock as an operation (D-166): an owner guard in front of the FarmGateRules policy, under a trace. Only the owner computes (D-164): the guard rejects anyone else first.</summary>
+    /// <summary>The farming airlock as an operation: an owner guard in front of the FarmGateRules policy, under a trace. Only the owner computes: the guard rejects anyone else first.</summary>
     internal sealed class FarmingPipeline
     {
         /// <summary>

@@ -2,7 +2,7 @@ using System;
 
 namespace SteveTheTroll.Features.Trolls.Farming.Domain
 {
-    /// <summary>Where a troll with nothing to farm explores next (D-175): outward from its hub in steps, turning
+    /// <summary>Where a troll with nothing to farm explores next: outward from its hub in steps, turning
     /// away from places known to be spent and from the edge of the farm zone. Headings are degrees on the ground
     /// plane, 0 along +x and 90 along +z.</summary>
     internal static class ExploreRules

@@ -1,6 +1,6 @@
 namespace SteveTheTroll.Features.Trolls.Farming.Domain
 {
-    /// <summary>What the airlock may see, nothing else (D-166).</summary>
+    /// <summary>What the airlock may see, nothing else.</summary>
     internal struct FarmGateInput
     {
         /// <summary>
@@ -17,7 +17,7 @@ namespace SteveTheTroll.Features.Trolls.Farming.Domain
         internal bool Home { get; set; }
         internal bool HasWeapon { get; set; }
 
-        /// <summary>The same input with one owed step struck off: the caller ran it and the verdict moves it past (D-168).</summary>
+        /// <summary>The same input with one owed step struck off: the caller ran it and the verdict moves it past.</summary>
         internal FarmGateInput Without(FarmAction done)
         {
             // A struct copy: the caller's input keeps both flags, only the returned value loses

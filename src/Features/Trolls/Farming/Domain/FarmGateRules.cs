@@ -5,7 +5,7 @@ namespace SteveTheTroll.Features.Trolls.Farming.Domain
 
     internal static class FarmGateRules
     {
-        /// <summary>The pure judgement (D-164, D-166, D-172). The order is the decision: death, then a follow order yields, then a fight (D-172), then the two steps that run inside a tick (D-168), then home and weapon.</summary>
+        /// <summary>The pure judgement. The order is the decision: death, then a follow order yields, then a fight, then the two steps that run inside a tick, then home and weapon.</summary>
         internal static FarmAction Decide(FarmGateInput i)
         {
             // A follow order yields only outside an unload; an unloading troll falls through to
@@ -20,7 +20,7 @@ namespace SteveTheTroll.Features.Trolls.Farming.Domain
             return FarmAction.Work;
         }
 
-        /// <summary>True for the two steps that run and then judge again (D-168).</summary>
+        /// <summary>True for the two steps that run and then judge again.</summary>
         internal static bool MayFallThrough(FarmAction a)
         {
             // Only these two steps are cleared by Without, so a caller may run one, strike it off
