@@ -5,25 +5,25 @@ namespace SteveTheTroll.Features.Trolls.Farming.Domain
     /// <summary>What IdleRules.Gate lets the idle tick do with one troll: count idle time, leave it alone, send it to unload, or say why a full troll stays busy.</summary>
     internal enum IdleGate { Continue, Skip, Unload, Blocked }
 
-    /// <summary>The rule text of the idle controller (D-153): when it may unload and where it wanders, with the world handed in.</summary>
+    /// <summary>The rule text of the idle controller: when it may unload and where it wanders, with the world handed in.</summary>
     internal static class IdleRules
     {
-        /// <summary>Seconds the troll looks around before it moves off on its own (D-160).</summary>
+        /// <summary>Seconds the troll looks around before it moves off on its own.</summary>
         internal const float WanderSeconds = 10f;
 
-        /// <summary>Metres it must have moved in those seconds to count as wandering (D-160).</summary>
+        /// <summary>Metres it must have moved in those seconds to count as wandering.</summary>
         internal const float WanderMetres = 6f;
 
-        /// <summary>The status and wave texts (D-160); WhyBusy routes to them.</summary>
+        /// <summary>The status and wave texts; WhyBusy routes to them.</summary>
         internal const string FollowReason = "has a follow target";
-        /// <summary>The farmer gate (D-164).</summary>
+        /// <summary>The farmer gate.</summary>
         internal const string FarmReason = "TrollFarmer is active";
-        /// <summary>The height band one unload search accepts, in metres up or down from the troll (D-153).</summary>
+        /// <summary>The height band one unload search accepts, in metres up or down from the troll.</summary>
         internal const float MaxHeightDiff = 12f;
 
-        /// <summary>The farmer is unloading (D-168).</summary>
+        /// <summary>The farmer is unloading.</summary>
         internal const string UnloadingReason = "TrollFarmer is unloading";
-        /// <summary>The slipper gate (D-167, D-169, D-170): no slippers means no work at all.</summary>
+        /// <summary>The slipper gate: no slippers means no work at all.</summary>
         internal const string NoSlippersReason = "owner does not wear the slippers";
 
         /// <summary>
@@ -31,16 +31,16 @@ namespace SteveTheTroll.Features.Trolls.Farming.Domain
         /// </summary>
         internal const string ArrivalReason = "still walking to its tamer (TrollArrival)";
 
-        /// <summary>The troll is fighting (D-172).</summary>
+        /// <summary>The troll is fighting.</summary>
         internal const string FightReason = "fighting";
 
-        /// <summary>Whether the troll currently has a job (D-153); null when it has none.</summary>
+        /// <summary>Whether the troll currently has a job; null when it has none.</summary>
         internal static string BusyReason(bool hasFarmer, bool farmerUnloading, bool arriving, bool ownerWears,
                                           bool follow, bool fighting)
         {
-            // An unloading farmer stays with the farmer (D-168).
+            // An unloading farmer stays with the farmer.
             if (hasFarmer && farmerUnloading) return UnloadingReason;
-            // No slippers, no work on the farm at all (D-167).
+            // No slippers, no work on the farm at all.
             if (!ownerWears) return NoSlippersReason;
             // The order sets which reason wins: unloading beats missing slippers, which beats
             // farming, then arrival, follow and fighting.
@@ -51,7 +51,7 @@ namespace SteveTheTroll.Features.Trolls.Farming.Domain
             return null;
         }
 
-        /// <summary>True when the troll is roughly level with the searched spot, within MaxHeightDiff up or down (D-153).</summary>
+        /// <summary>True when the troll is roughly level with the searched spot, within MaxHeightDiff up or down.</summary>
         internal static bool Reachable(float heightDiff)
         {
             // The band is inclusive: a difference of exactly 12 up or down still counts as
@@ -59,7 +59,7 @@ namespace SteveTheTroll.Features.Trolls.Farming.Domain
             return Math.Abs(heightDiff) <= MaxHeightDiff;
         }
 
-        /// <summary>What time lets the troll do right now (D-160, D-164). A busy troll is simply left alone, except the follower and the farmer: they still unload when full, and never twice inside their own back-off (D-164).</summary>
+        /// <summary>What time lets the troll do right now. A busy troll is simply left alone, except the follower and the farmer: they still unload when full, and never twice inside their own back-off.</summary>
         internal static IdleGate Gate(string busyReason, bool full, bool triedRecently)
         {
             // A busy follower or farmer that is full still gets through to the unload checks; any

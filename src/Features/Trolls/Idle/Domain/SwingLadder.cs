@@ -3,7 +3,7 @@ namespace SteveTheTroll.Features.Trolls.Farming.Domain
     /// <summary>What SwingLadder.Next asks for: swing again, step forward to a fresh spot, or give up.</summary>
     internal enum SwingAction { Swing, StepForward, GiveUp }
 
-    /// <summary>The patient unload's ladder (D-155): a few swings on a spot, a step forward when they stay dry, and giving up after the last try.</summary>
+    /// <summary>The patient unload's ladder: a few swings on a spot, a step forward when they stay dry, and giving up after the last try.</summary>
     internal sealed class SwingLadder
     {
         /// <summary>
@@ -14,7 +14,7 @@ namespace SteveTheTroll.Features.Trolls.Farming.Domain
         internal int Dry { get; private set; }
         internal uint LastRevision { get; private set; }
 
-        /// <summary>Reports what to do after the latest swing (D-153). A swing that left the revision unchanged counts as dry; a swing that changed it starts the ladder over.</summary>
+        /// <summary>Reports what to do after the latest swing. A swing that left the revision unchanged counts as dry; a swing that changed it starts the ladder over.</summary>
         internal SwingAction Next(uint revision)
         {
             // The first call of a try has no earlier swing to compare against, so it only records

@@ -3,7 +3,7 @@ using SteveTheTroll.Features.Trolls.Farming.Domain;
 
 namespace SteveTheTroll.Features.Trolls.Farming.Domain
 {
-    /// <summary>The rules for getting around another troll (D-174): Blocked tests whether a straight walk to the goal runs into the other troll's standing space, Waypoint and SideStep compute where to go instead, HeldByOther tells whether another troll holds a goal, and NearSearchWhileTravelling whether a walk to a remembered spot counts as arrived.</summary>
+    /// <summary>The rules for getting around another troll: Blocked tests whether a straight walk to the goal runs into the other troll's standing space, Waypoint and SideStep compute where to go instead, HeldByOther tells whether another troll holds a goal, and NearSearchWhileTravelling whether a walk to a remembered spot counts as arrived.</summary>
     internal static class TargetRules
     {
         /// <summary>How far along the way the other troll counts, how wide its standing space is, how far off the way the detour goes.</summary>
@@ -14,13 +14,13 @@ namespace SteveTheTroll.Features.Trolls.Farming.Domain
         internal const float HalfWidth = 1.8f;
         internal const float Side = 4f;
 
-        /// <summary>How long a troll's hold counts (D-174).</summary>
+        /// <summary>How long a troll's hold counts.</summary>
         internal const float HoldSeconds = 6f;
 
-        /// <summary>How close to a remembered spot the troll must be for a search there to count (D-153).</summary>
+        /// <summary>How close to a remembered spot the troll must be for a search there to count.</summary>
         internal const float SpotSearchMetres = 12f;
 
-        /// <summary>True when an open way to the goal runs through the other troll (D-174): between here and the goal, near the way, and nearer than the goal itself. Only that blocks: a troll on the far side or behind us does not.</summary>
+        /// <summary>True when an open way to the goal runs through the other troll: between here and the goal, near the way, and nearer than the goal itself. Only that blocks: a troll on the far side or behind us does not.</summary>
         internal static bool Blocked(GroundPoint me, GroundPoint goal, GroundPoint other, float ahead, float halfWidth)
         {
             // Vector from here to the goal, then its length for normalising.
@@ -41,7 +41,7 @@ namespace SteveTheTroll.Features.Trolls.Farming.Domain
             return Math.Abs(fx * pz - fz * px) <= halfWidth;
         }
 
-        /// <summary>One point around the other troll (D-174): `side` away from its middle, on the side the way does not pass, and one metre past it toward the goal.</summary>
+        /// <summary>One point around the other troll: `side` away from its middle, on the side the way does not pass, and one metre past it toward the goal.</summary>
         internal static GroundPoint Waypoint(GroundPoint me, GroundPoint goal, GroundPoint other, float side)
         {
             float fx = goal.X - me.X, fz = goal.Z - me.Z;
@@ -59,7 +59,7 @@ namespace SteveTheTroll.Features.Trolls.Farming.Domain
             return new GroundPoint(other.X + (-fz * sign) * side + fx, other.Z + fx * sign * side + fz);
         }
 
-        /// <summary>A step for one push: `side` sideways, always away from the middle of the other troll (D-174), so it helps whichever way it is moved instead of sometimes undoing what the other does.</summary>
+        /// <summary>A step for one push: `side` sideways, always away from the middle of the other troll, so it helps whichever way it is moved instead of sometimes undoing what the other does.</summary>
         internal static GroundPoint SideStep(GroundPoint me, GroundPoint goal, GroundPoint other, float side)
         {
             float fx = goal.X - me.X, fz = goal.Z - me.Z;
@@ -73,21 +73,21 @@ namespace SteveTheTroll.Features.Trolls.Farming.Domain
             return new GroundPoint(me.X + (-fz * sign) * side, me.Z + fx * sign * side);
         }
 
-        /// <summary>Whether another troll holds this goal and the hold is still fresh (D-174): 0 is nobody, our own hold does not count, and an old hold runs out so a troll that gave up does not block the goal afterwards.</summary>
+        /// <summary>Whether another troll holds this goal and the hold is still fresh: 0 is nobody, our own hold does not count, and an old hold runs out so a troll that gave up does not block the goal afterwards.</summary>
         internal static bool HeldByOther(int holder, float heldAt, int me, float now, float ttl)
         {
             // A hold exactly ttl seconds old has run out.
             return holder != 0 && holder != me && now - heldAt < ttl;
         }
 
-        /// <summary>Whether a searching troll counts as having reached its remembered spot (D-175, D-176): a walk to a remembered spot only counts within SpotSearchMetres of it. A search without a remembered spot always counts.</summary>
+        /// <summary>Whether a searching troll counts as having reached its remembered spot: a walk to a remembered spot only counts within SpotSearchMetres of it. A search without a remembered spot always counts.</summary>
         internal static bool NearSearchWhileTravelling(bool toRememberedSpot, float metresToSpot)
         {
             // Example: a walk ending 12 m from the spot counts; 12.1 m does not.
             return !toRememberedSpot || metresToSpot <= SpotSearchMetres;
         }
 
-        /// <summary>How long one detour leg may take (D-174): its length at a safe walking pace, never under LegFloorSeconds.</summary>
+        /// <summary>How long one detour leg may take: its length at a safe walking pace, never under LegFloorSeconds.</summary>
         internal static float LegSeconds(float metres)
         {
             // Example: a 4 m leg gets 1.6 s, a 2 m leg the 1.5 s floor.

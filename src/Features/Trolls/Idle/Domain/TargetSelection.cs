@@ -4,7 +4,7 @@ using KydlCore.Core;
 
 namespace SteveTheTroll.Features.Trolls.Farming.Domain
 {
-    /// <summary>Where a successful search pass found something (D-153): the range it was found at and the goal that fit.</summary>
+    /// <summary>Where a successful search pass found something: the range it was found at and the goal that fit.</summary>
     internal readonly struct SelectionHit
     {
         /// <summary>
@@ -25,13 +25,13 @@ namespace SteveTheTroll.Features.Trolls.Farming.Domain
         }
     }
 
-    /// <summary>Runs the search pass that chooses where to unload and reports which range and which goal fit (D-153, D-174): the first (range, goal) pair that tryFind accepts wins, ranges outside, goals within, in the orders the caller passes.</summary>
+    /// <summary>Runs the search pass that chooses where to unload and reports which range and which goal fit: the first (range, goal) pair that tryFind accepts wins, ranges outside, goals within, in the orders the caller passes.</summary>
     internal static class TargetSelection
     {
         /// <summary>The reason given when no pair was accepted.</summary>
         internal const string NothingFound = "nothing in any range";
 
-        /// <summary>Runs the pass and reports where it hit (D-153). Ok carries the hit; null lists or finder fail; a pass that hit nothing is ignored with NothingFound as reason.</summary>
+        /// <summary>Runs the pass and reports where it hit. Ok carries the hit; null lists or finder fail; a pass that hit nothing is ignored with NothingFound as reason.</summary>
         internal static OperationResponse<SelectionHit> FirstHit<TGoal>(
             IList<float> ranges, IList<TGoal> goals, Func<float, TGoal, bool> tryFind)
         {
