@@ -54,7 +54,7 @@ internal sealed class ValheimTrollMovement : ITrollMovement
 
     public void Stop()
     {
-        // D-050: a ridden troll is left alone here.
+        // A ridden troll is left alone here.
         if (TrollRiding.Is(_body)) return;
         // The AI stop comes first. The body's move direction and run flag are then cleared as
         // well, so the body does not keep the last ones it was given.
