@@ -82,7 +82,7 @@ internal static class TrollOrderHandlers
         }
     }
 
-    /// <summary>Right-click a stone, a tree or a birch pole: farming, on that source (D-120).</summary>
+    /// <summary>Right-click a stone, a tree or a birch pole: farming, on that source.</summary>
     internal sealed class BreakSource : ICommandHandler<BreakSourceCommand, bool>
     {
         // Delegates to the FarmFocus handler so the AI steering and the error messages stay one path.
@@ -105,12 +105,12 @@ internal static class TrollOrderHandlers
         }
     }
 
-    /// <summary>Right-click a wall or a workbench: eyes on that piece only (D-124). Refused on 1-star.</summary>
+    /// <summary>Right-click a wall or a workbench: eyes on that piece only. Refused on 1-star.</summary>
     internal sealed class BreakWall : ICommandHandler<BreakWallCommand, bool>
     {
         public OperationResponse<bool> Handle(BreakWallCommand c)
         {
-            // One gate for the rule (D-124).
+            // One gate for the rule.
             var ok = TrollWalls.Order(c.Troll, c.Wall, c.Focus);
             return ok
                 ? OperationResponse<bool>.Success(true)
@@ -118,7 +118,7 @@ internal static class TrollOrderHandlers
         }
     }
 
-    /// <summary>Right-click a character: guard or attack it (D-93), through the one gate that keeps the rule.</summary>
+    /// <summary>Right-click a character: guard or attack it, through the one gate that keeps the rule.</summary>
     internal sealed class AttackTarget : ICommandHandler<AttackTargetCommand, bool>
     {
         public OperationResponse<bool> Handle(AttackTargetCommand c)
@@ -132,7 +132,7 @@ internal static class TrollOrderHandlers
         }
     }
 
-    /// <summary>Right-click the bed: the troll leaves its work and walks to it (D-130).</summary>
+    /// <summary>Right-click the bed: the troll leaves its work and walks to it.</summary>
     internal sealed class SendHome : ICommandHandler<SendHomeCommand, bool>
     {
         public OperationResponse<bool> Handle(SendHomeCommand c)
@@ -146,7 +146,7 @@ internal static class TrollOrderHandlers
         }
     }
 
-    /// <summary>Right-click an own cart or the depot chest: empty the backpack at the depot (D-138).</summary>
+    /// <summary>Right-click an own cart or the depot chest: empty the backpack at the depot.</summary>
     internal sealed class Unload : ICommandHandler<UnloadCommand, bool>
     {
         public OperationResponse<bool> Handle(UnloadCommand c)

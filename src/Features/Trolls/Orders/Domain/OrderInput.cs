@@ -1,8 +1,8 @@
 namespace SteveTheTroll.Features.Trolls.Orders.Domain
 {
     /// <summary>
-    /// D-139: the facts ONE attack-key press leaves behind - the order pipeline is pure over
-    /// this (D-068). The defaults are "the press did not establish it", so a bare OrderInput
+    /// The facts ONE attack-key press leaves behind - the order pipeline is pure over
+    /// this. The defaults are "the press did not establish it", so a bare OrderInput
     /// (e.g. a press blocked by the UI) decides to do nothing.
     /// </summary>
     internal struct OrderInput
@@ -25,7 +25,7 @@ namespace SteveTheTroll.Features.Trolls.Orders.Domain
         internal bool HasCreature { get; set; }
         /// <summary>Otherwise, the ray met a source the troll could break.</summary>
         internal bool HasSource { get; set; }
-        /// <summary>That source is the troll's salt wall (D-124) and may take a wall order.</summary>
+        /// <summary>That source is the troll's salt wall and may take a wall order.</summary>
         internal bool SourceIsWall { get; set; }
 
         /// <summary>

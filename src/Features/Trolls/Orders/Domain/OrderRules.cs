@@ -1,18 +1,18 @@
 namespace SteveTheTroll.Features.Trolls.Orders.Domain
 {
     /// <summary>
-    /// D-139: which command one attack-key press becomes, on ONE own troll - attack wins over
+    /// Which command one attack-key press becomes, on ONE own troll - attack wins over
     /// a source, a source over plain farming.
     /// </summary>
     internal enum OrderKind
     {
-        /// <summary>Attack that creature (D-120's combat-AI path).</summary>
+        /// <summary>Attack that creature (the combat-AI path).</summary>
         Attack,
-        /// <summary>Chop that tree / mine that ore - exactly D-130, from the crosshair (D-134).</summary>
+        /// <summary>Chop that tree / mine that ore, from the crosshair.</summary>
         BreakSource,
-        /// <summary>D-124: tear down the troll's own salt wall, not broad farming.</summary>
+        /// <summary>Tear down the troll's own salt wall, not broad farming.</summary>
         BreakWall,
-        /// <summary>Plain farming around the troll (D-130).</summary>
+        /// <summary>Plain farming around the troll.</summary>
         FarmFocus
     }
 
