@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 {
-    // A tamed troll is slow: its jog, walk and run speeds - which its own movement and animator use - are cut by ModSettings.TamedSpeedFactor, on the ground AND swimming (D-129-6).
+    // A tamed troll is slow: its jog, walk and run speeds - which its own movement and animator use - are cut by ModSettings.TamedSpeedFactor, on the ground AND swimming.
     // Its vanilla speeds are stored per troll; a troll that is no longer tamed gets them back.
     internal static class TamedTrollSpeed
     {
@@ -72,7 +72,7 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
             return Mathf.Approximately(c.m_runSpeed, b.Run * factor);
         }
 
-        // D-131: a troll wades in knee-deep water and swims when it gets deep; wading or swimming applies the wade factor.
+        // A troll wades in knee-deep water and swims when it gets deep; wading or swimming applies the wade factor.
         internal static float Wade(Character c, float tamedFactor)
         {
             Base b;
@@ -132,7 +132,7 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
             // With no player as follow target, both speed and distance stay 0.
             float targetSpeed = tp != null ? tp.GetVelocity().magnitude : 0f;
             float targetDist = tp != null ? Vector3.Distance(c.transform.position, tp.transform.position) : 0f;
-            // D-131: the water keep - what it is closing in on is the RING around the player, not the player.
+            // The water keep - what it is closing in on is the RING around the player, not the player.
             if (tp != null && TrollWaterKeep.Keeps(c))
             {
                 // With the water keep active, the distance counts to the ring around the player,
@@ -146,7 +146,7 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
             {
                 c.m_swimSpeed = swim;
             }
-            // D-131 depth: at acceleration 0.02 it takes 50 s to get up to swim speed - it is dragged along like a log. Respond faster; Mathf.Max with the live value so option changes take effect without a restart.
+            // Depth: at acceleration 0.02 it takes 50 s to get up to swim speed - it is dragged along like a log. Respond faster; Mathf.Max with the live value so option changes take effect without a restart.
             float accel = Mathf.Max(b.SwimAccel, ModSettings.SwimAcceleration.Value);
             if (!Mathf.Approximately(c.m_swimAcceleration, accel))
             {
@@ -236,7 +236,7 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
         }
 
         // SwimUpdate sets the swim speeds before each physics update.
-        // Free adds the same factor to the ANIMATION SPEED - or the troll glides without touching the ground (D-129-7).
+        // Free adds the same factor to the ANIMATION SPEED - or the troll glides without touching the ground.
         [HarmonyPatch(typeof(Character), "UpdateCharacterPhysics")]
         internal static class SwimUpdate
         {
@@ -273,7 +273,7 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
                     }
                     return;
                 }
-                // D-131: wading slows it down - the wade factor goes into the movement speeds and its animation (below).
+                // Wading slows it down - the wade factor goes into the movement speeds and its animation (below).
                 float factor = TamedTrollSpeed.Wade(c, TamedTrollSpeed.FactorOf(c));
                 TamedTrollSpeed.Movement(c, factor);
                 Animator anim = EventAnimator(__instance);
@@ -298,7 +298,7 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
             }
         }
 
-        // the attack clips are scaled down by the speed factor too (D-129-7).
+        // the attack clips are scaled down by the speed factor too.
         [HarmonyPatch(typeof(CharacterAnimEvent), "SetTrigger")]
         internal static class AttackClip
         {

@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 {
-    // D-29-d / D-43-k / D-128: a tamed troll is stronger than a wild one - health and damage multiplied.
+    // A tamed troll is stronger than a wild one - health and damage multiplied.
     // Damage: through the attack's damage factor.
     // Health: SetupMaxHealth resets health to full; after it the health is scaled back to the original percentage.
     internal static class TamedTrollStats
@@ -90,7 +90,7 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
             }
         }
 
-        // no heat damage (D-128): a tamed troll skips its environment status effects.
+        // no heat damage: a tamed troll skips its environment status effects.
         [HarmonyPatch(typeof(Character), "UpdateEnvStatusEffects")]
         internal static class NoLava
         {
@@ -112,7 +112,7 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
             }
         }
 
-        // D-129-6: the hit that killed a troll - how big, by whom, and how full its health bar was - must be in the log.
+        // The hit that killed a troll - how big, by whom, and how full its health bar was - must be in the log.
         [HarmonyPatch(typeof(Character), "Damage")]
         internal static class HitLog
         {
@@ -137,12 +137,12 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
                 {
                     ModLog.Verbose(info);
                 }
-                // D-133: a wild monster hitting its owner's troll is an attack - the troll counters.
+                // A wild monster hitting its owner's troll is an attack - the troll counters.
                 if (attacker != null && !attacker.IsPlayer() && !attacker.IsTamed() && !__instance.IsDead() &&
                     Player.m_localPlayer != null && TrollTaming.Owner(__instance) == Player.m_localPlayer.GetPlayerID())
                 {
                     Tameable owned = __instance.GetComponent<Tameable>();
-                    // D-133-3: the warning first - then the hit: the message arrives while the blow lands.
+                    // The warning first - then the hit: the message arrives while the blow lands.
                     TrollDefend.UnderAttack(owned != null && !string.IsNullOrEmpty(owned.GetText()) ? owned.GetText() : __instance.name);
                     TrollCounter.OnHit(__instance, attacker);
                 }
@@ -172,7 +172,7 @@ namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
             }
         }
 
-        // resistances (D-128): max up the pierce AND slash mods, harmless-to-resistant; Fire/Frost/Lightning/Poison/Spirit all Immune.
+        // resistances: max up the pierce AND slash mods, harmless-to-resistant; Fire/Frost/Lightning/Poison/Spirit all Immune.
         // The other damage types stay as they are.
         [HarmonyPatch(typeof(Character), "GetDamageModifiers")]
         internal static class Resistances

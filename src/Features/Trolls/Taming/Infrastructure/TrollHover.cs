@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace SteveTheTroll.Features.Trolls.Taming.Infrastructure
 {
-    // D-11a / localization: the pet's name from its tameable text first line, action hints on the second.
+    // Localization: the pet's name from its tameable text first line, action hints on the second.
     [HarmonyPatch(typeof(Tameable), "GetHoverText")]
     internal static class TrollHover
     {
