@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace SteveTheTroll.Features.Trolls.Water.Infrastructure
 {
-    // D-131: a tamed troll stays away from water and keeps its distance in water.
+    // A tamed troll stays away from water and keeps its distance in water.
     internal static class TrollWaterKeep
     {
         private static float _nextLog;
