@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace SteveTheTroll.Features.Trolls.World.Infrastructure;
 
-/// <summary>Keeps the zones around the local player's own far trolls loaded (D-084, D-142), so a troll outside the
+/// <summary>Keeps the zones around the local player's own far trolls loaded, so a troll outside the
 /// player's area keeps farming: before the game creates its near objects, the objects of every zone within
 /// ZoneRadius of such a troll (and of points asked for by KeepAround) join the near list, which the game then
 /// also keeps from removing. After the creation, unowned objects the zones brought in are claimed by this
