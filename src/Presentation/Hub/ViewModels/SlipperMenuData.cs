@@ -16,7 +16,7 @@ namespace SteveTheTroll.Presentation.Hub.ViewModels
         private const string ViewerPrefab = "CostumeViewer"; // assetbundle item, shown idle
 
         // Costume tab data - hidden until the whole costume set is crafted,
-        // then level/ingredients per item, the set and the club (D-088).
+        // then level/ingredients per item, the set and the club.
         internal static CostumeData Read()
         {
             ObjectDB db = ObjectDB.instance;
@@ -25,7 +25,7 @@ namespace SteveTheTroll.Presentation.Hub.ViewModels
                 ModLog.Verbose("CostumeMenuData: no ObjectDB yet - no Costume tab");
                 return null;
             }
-            // the tab exists only after the whole set is crafted (D-088)
+            // the tab exists only after the whole set is crafted
             if (!RecipeUnlockPatch.CostumeComplete(Player.m_localPlayer, db))
             {
                 ModLog.Verbose("CostumeMenuData: not all 4 costume items crafted yet - no Costume tab (D-088)");
@@ -297,7 +297,7 @@ namespace SteveTheTroll.Presentation.Hub.ViewModels
 
         internal static bool GoFarm(string id)
         {
-            // the order goes through the command service (D-025)
+            // the order goes through the command service
             Character troll = TrollRegistry.FindLoaded(id);
             TrollInfo info = TrollRegistry.Trolls().Find(t => t.Id == id);
             string title = info != null ? info.Shown(k => Loc.T(k)) : id;
@@ -317,7 +317,7 @@ namespace SteveTheTroll.Presentation.Hub.ViewModels
                 : Loc.T("stevethetroll_gofarm_far", title), ok ? Notify.Kind.Farm : Notify.Kind.Warn);
             // The return value is unused; the call refreshes the registry snapshot after the
             // order.
-            TrollRegistry.Trolls(); // refresh the snapshot (D-038)
+            TrollRegistry.Trolls(); // refresh the snapshot
             ModLog.Info("SlipperMenuData: Go farm for " + title + " focus '" + focus + "' -> " + ok);
             return ok;
         }
@@ -327,7 +327,7 @@ namespace SteveTheTroll.Presentation.Hub.ViewModels
             Notify.Show(msg, kind);
         }
 
-        // The hub's focus list was changed - stored at once (D-038). When the
+        // The hub's focus list was changed - stored at once. When the
         // troll is loaded and following, the player is told the new duty.
         // Returns true when that note was shown.
         internal static bool FocusChosen(string id, string value)
