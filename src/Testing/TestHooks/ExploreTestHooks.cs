@@ -8,7 +8,7 @@ using static SteveTheTroll.Features.Trolls.Farming.Infrastructure.TrollFarming;
 
 namespace SteveTheTroll.Testing.TestHooks;
 
-/// <summary>Console hooks for the visitor trolls of szenario J (phase 8.5c) and the shared
+/// <summary>Console hooks for the visitor trolls and the shared
 /// exploration policy they drive: far wanderings to natural resources, a depot somewhere on the
 /// map, and an area that ends up empty once cleared.</summary>
 internal static class ExploreTestHooks
@@ -26,7 +26,7 @@ internal static class ExploreTestHooks
     }
 
     /// <summary>stt.followedPurposeful: the followed visitor troll is travelling, carrying an item,
-    /// unloading or going home (phase 8.5d).</summary>
+    /// unloading or going home.</summary>
     [TestHook("stt.followedPurposeful")]
     static bool FollowedPurposeful()
     {
@@ -45,7 +45,7 @@ internal static class ExploreTestHooks
     static string ExploreStats() => "explore steps " + TrollFarmer.ExploreStepsTotal;
 
     /// <summary>stt.exploredAtLeast: at least the given number of tour points were taken on this
-    /// session (phase 10.11).</summary>
+    /// session.</summary>
     [TestHook("stt.exploredAtLeast")]
     static bool ExploredAtLeast(int min) => TrollFarmer.ExploreStepsTotal >= min;
 
@@ -58,7 +58,7 @@ internal static class ExploreTestHooks
         List<TrollFarming.Candidate> found = new List<TrollFarming.Candidate>();
         // The count runs across both passes, so it is the total destroyed by this call.
         int cleared = 0;
-        // Two passes - the second pass clears what the first one left behind (phase 8.5d)
+        // Two passes - the second pass clears what the first one left behind
         for (int pass = 0; pass < 2; pass++)
         {
         Gather(player.transform.position, radius, found);
@@ -81,7 +81,7 @@ internal static class ExploreTestHooks
 
     /// <summary>stt.nearDepot: finds the nearest depot chest owned by the local player. While it is
     /// more than 40 m away the player is teleported next to it, at most once every 15 seconds, so
-    /// repeated calls do not spam (phase 10.11).</summary>
+    /// repeated calls do not spam.</summary>
     /// <returns>True when the depot chest is within 40 m and loaded in the scene.</returns>
     [TestHook("stt.nearDepot")]
     static bool NearDepot()
@@ -133,7 +133,7 @@ internal static class ExploreTestHooks
     }
 
     /// <summary>stt.areaEmpty: no source within the radius for the whole waiting time. Any still
-    /// living source restarts the waiting time and is cleared on the spot (phase 8.5d).</summary>
+    /// living source restarts the waiting time and is cleared on the spot.</summary>
     /// <returns>True when nothing is left and stayed that way.</returns>
     [TestHook("stt.areaEmpty")]
     static bool AreaEmpty(float radius, float seconds)
@@ -176,7 +176,7 @@ internal static class ExploreTestHooks
 
     /// <summary>stt.sourcesLeft: logs up to five farm sources within the radius of the player with
     /// their position and ZNetView state, and returns how many are left - the diagnosis hook for
-    /// bounded-area tests (phase 8.5d).</summary>
+    /// bounded-area tests.</summary>
     [TestHook("stt.sourcesLeft")]
     static int SourcesLeft(float radius)
     {

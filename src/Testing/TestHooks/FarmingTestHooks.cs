@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace SteveTheTroll.Testing.TestHooks;
 
-/// <summary>Console hooks for phase 8.5b farming tests. Two checks that do not live in the test
+/// <summary>Console hooks for farming tests. Two checks that do not live in the test
 /// file: the navigation probe names the blocking node(s) on failure, and the planted-tree hooks
 /// watch which trees in the area a troll actually struck with the club.
 /// Registration is contract Pattern C.</summary>
@@ -21,7 +21,7 @@ internal static class FarmingTestHooks
     private static float _nextPathMissLog;
 
     /// <summary>Plants a beech this many metres from the player's current position, on the ground.
-    /// stt.plantTree &lt;dx&gt; &lt;dz&gt; (phase 8.5b).
+    /// stt.plantTree &lt;dx&gt; &lt;dz&gt;.
     /// Returns the new GameObject so the caller can test for null; the handle is remembered for
     /// ClearPlanted after the test.</summary>
     [TestHook("stt.plantTree")]
@@ -45,7 +45,7 @@ internal static class FarmingTestHooks
 
     /// <summary>True when a troll-sized navmesh path connects the two points, both placed on the
     /// ground relative to the player.
-    /// stt.pathReady &lt;fromDx&gt; &lt;fromDz&gt; &lt;toDx&gt; &lt;toDz&gt; (phase 8.5b).</summary>
+    /// stt.pathReady &lt;fromDx&gt; &lt;fromDz&gt; &lt;toDx&gt; &lt;toDz&gt;.</summary>
     [TestHook("stt.pathReady")]
     static bool PathReady(float fromDx, float fromDz, float toDx, float toDz)
     {
@@ -63,8 +63,7 @@ internal static class FarmingTestHooks
 
     /// <summary>On a failed reachability answer logs what the navmesh says about the points and
     /// what stands in the way, at most every three seconds - the test host retries the very same
-    /// probe each observation frame, and the log carries the one line that says why
-    /// (phase 8.5b).</summary>
+    /// probe each observation frame, and the log carries the one line that says why.</summary>
     private static void LogPathMiss(Vector3 player, Vector3 from, Vector3 to)
     {
         // Throttled to one log line every 3 s; misses in between return silently.
@@ -90,9 +89,8 @@ internal static class FarmingTestHooks
         ModLog.Info(string.Format("FarmingTestHooks: pathReady false - player {0:F0}, from {1:F0}, to {2:F0}; " + "navmesh at 'from' (1 m step) {3}, at 'to' (1 m step) {4}, player -> from {5}, player -> to {6}; " + "{7} collider(s) within 3 m of 'to', first: {8}", player, from, to, fromOnNav, toOnNav, playerReached, playerTargetReached, square.Length, names.Count == 0 ? "none" : string.Join("; ", names)));
     }
 
-    /// <summary>Number of planted trees whose health is still at the prefab's full value (phase
-    /// 8.5b). -1 while a planted tree cannot be read - the hit counter is the other measure
-    /// (phase 10.13).</summary>
+    /// <summary>Number of planted trees whose health is still at the prefab's full value.
+    /// -1 while a planted tree cannot be read - the hit counter is the other measure.</summary>
     [TestHook("stt.plantedUntouched")]
     static int PlantedUntouched()
     {
@@ -120,18 +118,16 @@ internal static class FarmingTestHooks
     /// <summary>True when the GameObject is one of the trees planted by this session's hook.</summary>
     internal static bool IsPlanted(GameObject g) => g != null && _planted.Contains(g);
 
-    /// <summary>Number of troll hits on planted trees counted by TreeDamageLog since its last reset
-    /// (farmColonisation step 11.5).</summary>
+    /// <summary>Number of troll hits on planted trees counted by TreeDamageLog since its last reset.</summary>
     [TestHook("stt.plantedHitByTroll")]
     static int PlantedHitByTroll() => TreeDamageLog.TrollHitsOnPlanted;
 
     /// <summary>True once the troll hit a planted tree at least the given number of times.
-    /// stt.plantedHitAtLeast &lt;n&gt; (farmColonisation step 11.5).</summary>
+    /// stt.plantedHitAtLeast &lt;n&gt;.</summary>
     [TestHook("stt.plantedHitAtLeast")]
     static bool PlantedHitAtLeast(int min) => TreeDamageLog.TrollHitsOnPlanted >= min;
 
-    /// <summary>Attempted woodcutting swings of the given troll, -1 while it has no farmer
-    /// (farmColonisation step 11.3).</summary>
+    /// <summary>Attempted woodcutting swings of the given troll, -1 while it has no farmer.</summary>
     [TestHook("stt.farmAttacks")]
     static int FarmAttacks(GameObject troll)
     {
@@ -140,13 +136,12 @@ internal static class FarmingTestHooks
     }
 
     /// <summary>True once the given troll has made at least the given number of woodcutting
-    /// attempts. stt.farmAttacksAtLeast &lt;n&gt; (farmColonisation step 11.6).</summary>
+    /// attempts. stt.farmAttacksAtLeast &lt;n&gt;.</summary>
     [TestHook("stt.farmAttacksAtLeast")]
     static bool FarmAttacksAtLeast(GameObject troll, int min) => FarmAttacks(troll) >= min;
 
     /// <summary>Resets the planted hit counter, removes every hook-planted tree and the stumps, logs
-    /// and debris left near the planting spots, so none of the next test's runs ends next to them
-    /// (phase 10.13).</summary>
+    /// and debris left near the planting spots, so none of the next test's runs ends next to them.</summary>
     internal static int ClearPlanted()
     {
         // The counter is reset even when nothing was planted.

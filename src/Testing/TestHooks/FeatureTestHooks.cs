@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace SteveTheTroll.Testing.TestHooks;
 
-/// <summary>Console hooks for phase 4 feature tests and the acceptance runner. Registration is
+/// <summary>Console hooks for feature tests and the acceptance runner. Registration is
 /// contract Pattern C.</summary>
 internal static class FeatureTestHooks
 {
@@ -44,7 +44,7 @@ internal static class FeatureTestHooks
     }
 
     /// <summary>Probe: which sprite the hub's cost-bar icon shows.
-    /// Phase 4 follow-up 4d: stt.hubIcon.</summary>
+    /// stt.hubIcon.</summary>
     [TestHook("stt.hubIcon")]
     static string HubIcon()
     {
@@ -55,8 +55,7 @@ internal static class FeatureTestHooks
             : p.m_icon.name;
     }
 
-    /// <summary>True when the local player has worn the troll slippers at least once
-    /// (phase 8.7).</summary>
+    /// <summary>True when the local player has worn the troll slippers at least once.</summary>
     [TestHook("stt.slippersWornOnce")]
     static bool SlippersWornOnce() => CostumeUnlock.WornOnce(Player.m_localPlayer);
 
@@ -69,7 +68,7 @@ internal static class FeatureTestHooks
     };
 
     /// <summary>Number of costume recipes the local player knows right now, and logs the
-    /// slippers worn flag next to it (phase 4 feature test 4c, stt.costumeRecipesKnown).
+    /// slippers worn flag next to it (stt.costumeRecipesKnown).
     /// Returns -1 while the ObjectDB is not loaded yet.</summary>
     [TestHook("stt.costumeRecipesKnown")]
     static int CostumeRecipesKnown()
@@ -94,7 +93,7 @@ internal static class FeatureTestHooks
 
     /// <summary>Test driver: lets the local player forget the costume unlock, removes the four
     /// specials' recipe names from their known recipes, adds their materials to the known
-    /// materials, then runs the unlock pass again (phase 4 feature test 4c). Returns a short
+    /// materials, then runs the unlock pass again. Returns a short
     /// summary.</summary>
     [TestHook("stt.forgetCostume")]
     static string ForgetCostume()

@@ -15,7 +15,7 @@ using KydlCore.Common;
 namespace SteveTheTroll.Testing.TestHooks
 {
     /// <summary>
-    /// The test hooks of the gap test series A - ungated.
+    /// The test hooks of the gap tests - ungated.
     /// </summary>
     internal static class GapTestHooks
     {
@@ -31,7 +31,7 @@ namespace SteveTheTroll.Testing.TestHooks
         private static int _lastHitFull;
 
         /// <summary>
-        /// Gap series A: troll-contact count of the proximity watch.
+        /// Troll-contact count of the proximity watch.
         /// </summary>
         [TestHook("stt.trollContacts")]
         private static int TrollContacts()
@@ -40,7 +40,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A: remove every natural tree, log, bush and rock within a radius of a troll.
+        /// Remove every natural tree, log, bush and rock within a radius of a troll.
         /// </summary>
         [TestHook("stt.clearAroundTroll")]
         private static int ClearAroundTroll(GameObject troll, float radius)
@@ -86,7 +86,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A: move the local player back along the z axis, out of the trolls' way.
+        /// Move the local player back along the z axis, out of the trolls' way.
         /// </summary>
         [TestHook("stt.observe")]
         private static string Observe(float back = 15f)
@@ -102,7 +102,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A: whether a troll has the farmer's home-marching flag set.
+        /// Whether a troll has the farmer's home-marching flag set.
         /// </summary>
         [TestHook("stt.goingHome")]
         private static bool GoingHome(GameObject troll)
@@ -112,7 +112,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A: the bad-spot count of the movement layer.
+        /// The bad-spot count of the movement layer.
         /// </summary>
         [TestHook("stt.badSpots")]
         private static int BadSpots()
@@ -121,7 +121,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A: spawn a wild troll a short walk from the player.
+        /// Spawn a wild troll a short walk from the player.
         /// </summary>
         [TestHook("stt.spawnWildTroll")]
         private static GameObject SpawnWildTroll(float dx, float dz)
@@ -143,7 +143,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A: put a troll's remaining taming time near zero, as if vanilla were about to tame it.
+        /// Put a troll's remaining taming time near zero, as if vanilla were about to tame it.
         /// </summary>
         [TestHook("stt.tameSoon")]
         private static float TameSoon(GameObject troll, float seconds = 0.5f)
@@ -157,7 +157,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A: whether a troll is tamed.
+        /// Whether a troll is tamed.
         /// </summary>
         [TestHook("stt.isTamed")]
         private static bool IsTamed(GameObject troll)
@@ -167,7 +167,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A: whether a troll has arrived at the player - "walking" while it still
+        /// Whether a troll has arrived at the player - "walking" while it still
         /// walks in, "arrived" within 6 m and not following anyone.
         /// </summary>
         [TestHook("stt.arrival")]
@@ -184,7 +184,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A: remove every troll ZDO in a radius of the player's bed, keeping the
+        /// Remove every troll ZDO in a radius of the player's bed, keeping the
         /// tamed trolls that no test made.
         /// </summary>
         [TestHook("stt.clearTrollZdos")]
@@ -231,7 +231,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A: the size of the troll population census.
+        /// The size of the troll population census.
         /// </summary>
         [TestHook("stt.censusCount")]
         private static int CensusCount()
@@ -240,7 +240,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A: force the census-controlled spawn decision on the zone's spawn list and
+        /// Force the census-controlled spawn decision on the zone's spawn list and
         /// report the outcome - the boosted max, or why the zone stays vanilla.
         /// </summary>
         [TestHook("stt.spawnBoostDecision")]
@@ -302,7 +302,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A: whether the troll costume's set bonus is active on the player.
+        /// Whether the troll costume's set bonus is active on the player.
         /// </summary>
         [TestHook("stt.setActive")]
         private static bool SetActive()
@@ -314,7 +314,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A: the hub troll's run speed as the game's tamed factor, in per mille.
+        /// The hub troll's run speed as the game's tamed factor, in per mille.
         /// </summary>
         [TestHook("stt.hubSpeedPermille")]
         private static int HubSpeedPermille(GameObject troll)
@@ -324,7 +324,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A - defect 4: a troll's actual run speed and the prefab's, in per mille.
+        /// A troll's actual run speed and the prefab's, in per mille.
         /// </summary>
         [TestHook("stt.runSpeedPermille")]
         private static int RunSpeedPermille(GameObject troll)
@@ -338,7 +338,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A - defect 5: the largest number of farmer trolls targeting the same object.
+        /// The largest number of farmer trolls targeting the same object.
         /// </summary>
         [TestHook("stt.farmersOnOneSource")]
         private static int FarmersOnOneSource()
@@ -384,7 +384,7 @@ namespace SteveTheTroll.Testing.TestHooks
         private static string _maxWhere = "";
 
         /// <summary>
-        /// Gap series A - defect 5: sample the on-source count over several seconds.
+        /// Sample the on-source count over several seconds.
         /// </summary>
         [TestHook("stt.watchFarmers")]
         private static bool WatchFarmers(float seconds)
@@ -404,7 +404,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A - defect 5: the on-source maximum of the watch, -1 before any watch.
+        /// The on-source maximum of the watch, -1 before any watch.
         /// </summary>
         [TestHook("stt.farmersOnOneSourceMax")]
         private static int FarmersOnOneSourceMax()
@@ -413,7 +413,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A - defect 8: move the local player to open water, at least the given depth
+        /// Move the local player to open water, at least the given depth
         /// below the surface and with the given radius of equally deep ground around it.
         /// </summary>
         [TestHook("stt.toWater")]
@@ -462,7 +462,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A - defect 8: a wild troll standing in the water near the player.
+        /// A wild troll standing in the water near the player.
         /// </summary>
         [TestHook("stt.spawnTrollInWater")]
         private static GameObject SpawnTrollInWater(float dx, float dz)
@@ -474,7 +474,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A - defect 8: the troll's distance to the player and whether it swims.
+        /// The troll's distance to the player and whether it swims.
         /// </summary>
         [TestHook("stt.waterRing")]
         private static string WaterRing(GameObject troll)
@@ -486,7 +486,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A - defect 8: whether the troll keeps water and holds the configured ring.
+        /// Whether the troll keeps water and holds the configured ring.
         /// </summary>
         [TestHook("stt.holdsWaterRing")]
         private static bool HoldsWaterRing(GameObject troll, float tolerance)
@@ -498,7 +498,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A - defect 9: a Karve at the water surface near the player.
+        /// A Karve at the water surface near the player.
         /// </summary>
         [TestHook("stt.spawnShip")]
         private static GameObject SpawnShip(float dx, float dz)
@@ -511,7 +511,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A - defect 9: hit a ship with a troll as the attacker, or with nobody,
+        /// Hit a ship with a troll as the attacker, or with nobody,
         /// and report the resulting hull health.
         /// </summary>
         [TestHook("stt.hitShip")]
@@ -533,7 +533,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A - defect 9: the ship hull health in per mille of the maximum.
+        /// The ship hull health in per mille of the maximum.
         /// </summary>
         [TestHook("stt.shipHealth")]
         private static int ShipHealth(GameObject ship)
@@ -559,7 +559,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A - defect 9: hit a target with the player's equipped weapon, with the player as
+        /// Hit a target with the player's equipped weapon, with the player as
         /// the attacker, and report the resulting tool tier.
         /// </summary>
         [TestHook("stt.hitWithWeapon")]
@@ -589,7 +589,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A - defect 9: whether the object hit by the last hit test has taken damage.
+        /// Whether the object hit by the last hit test has taken damage.
         /// </summary>
         [TestHook("stt.lastHitHurt")]
         private static bool LastHitHurt()
@@ -606,7 +606,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A - defect 9: whether a target has lost health; true when it is gone.
+        /// Whether a target has lost health; true when it is gone.
         /// </summary>
         [TestHook("stt.objectHurt")]
         private static bool ObjectHurt(GameObject target)
@@ -650,7 +650,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Gap series A - defect 9: a target's current health.
+        /// A target's current health.
         /// </summary>
         [TestHook("stt.objectHealth")]
         private static int ObjectHealth(GameObject target)

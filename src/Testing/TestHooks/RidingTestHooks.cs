@@ -149,7 +149,7 @@ namespace SteveTheTroll.Testing.TestHooks
         }
 
         /// <summary>
-        /// Centimetres between this player and the saddle seat. The V4 rule is
+        /// Centimetres between this player and the saddle seat. The rule is
         /// that this stays near zero for as long as the ride lasts.
         /// </summary>
         [TestHook("stt.rideSeatDelta")]
