@@ -16,7 +16,7 @@ namespace SteveTheTroll.Features.Trolls.Taming.Domain
 		{
 			if (full && !unloading && !fighting)
 			{
-				return fullForSeconds > 90f;
+				return fullForSeconds > FullGraceSeconds;
 			}
 			return false;
 		}
@@ -27,7 +27,7 @@ namespace SteveTheTroll.Features.Trolls.Taming.Domain
 			// 50 m leash, it is flagged beyond 80 m.
 			if (farming && !following && hasHub)
 			{
-				return trollToHub > leash + 30f;
+				return trollToHub > leash + LeashSlack;
 			}
 			return false;
 		}
@@ -40,7 +40,7 @@ namespace SteveTheTroll.Features.Trolls.Taming.Domain
 
 		internal static bool DepotStuck(float emptyWaitingSeconds)
 		{
-			return emptyWaitingSeconds > 120f;
+			return emptyWaitingSeconds > DepotWaitSeconds;
 		}
 	}
 }
