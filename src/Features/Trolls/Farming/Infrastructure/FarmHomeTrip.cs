@@ -315,7 +315,7 @@ namespace SteveTheTroll.Features.Trolls.Farming.Infrastructure
                 if (pending) return _unloading;
                 // The 8 m stop sits inside the 10 m arrival distance, so stopping never leaves the
                 // troll just out of range.
-                _f.Movement.MoveTo(dt, _unloadAt, 8f, false);
+                _f.Movement.MoveTo(dt, _unloadAt, UnloadStopMetres, false);
                 return _unloading;
             }
 
