@@ -174,7 +174,7 @@ namespace SteveTheTroll.Features.Trolls.Recovery.Domain
         internal static float LegSeconds(float planned)
         {
             // A 10 m leg gets 8 s (the floor), a 25 m leg 10 s.
-            return Math.Max(8f, planned / MinLegSpeed);
+            return Math.Max(LegMaxSeconds, planned / MinLegSpeed);
         }
 
         // A step is usable when it is passable at all and the ground does not
