@@ -228,7 +228,7 @@ namespace SteveTheTroll.Features.Trolls.Recovery.Domain
         {
             // A plan under a metre ends at once; otherwise within half a metre of the plan counts
             // as done.
-            return planned < 1f || walked >= planned - 0.5f || legSeconds >= LegSeconds(planned)
+            return planned < MinLegMetres || walked >= planned - 0.5f || legSeconds >= LegSeconds(planned)
                 || stalledSeconds >= LegStallSeconds;
         }
 
