@@ -50,10 +50,10 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Domain {
         /// line, under the two floors at x -1 and 1.
         /// </summary>
         internal static readonly Part[] Chests = new[] {
-            new Part("piece_chest", -1.00f, 0.0f, -0.52f, 180f),
-            new Part("piece_chest",  1.00f, 0.0f, -0.52f, 180f),
-            new Part("piece_chest", -1.00f, 0.0f,  0.52f,   0f),
-            new Part("piece_chest",  1.00f, 0.0f,  0.52f,   0f),
+            new Part(ChestPrefab, -1.00f, 0.0f, -0.52f, 180f),
+            new Part(ChestPrefab,  1.00f, 0.0f, -0.52f, 180f),
+            new Part(ChestPrefab, -1.00f, 0.0f,  0.52f,   0f),
+            new Part(ChestPrefab,  1.00f, 0.0f,  0.52f,   0f),
         };
     }
 
