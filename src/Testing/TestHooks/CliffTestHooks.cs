@@ -66,8 +66,8 @@ internal static class CliffTestHooks
 		// The bottom sits 2 m before the foot at z = -118 and the top 2 m past the end of the run,
 		// so both ground samples stay clear of the slope. For 'medium' the top is z = -118 - (6 +
 		// 2) = -126 at y = 60.
-		_bottom = new Vector3(x, 53f, -116f);
-		_top = new Vector3(x, 53f + rise, -118f - (run + 2f));
+		_bottom = new Vector3(x, BakedGround, -116f);
+		_top = new Vector3(x, BakedGround + rise, BakedFootZ - (run + 2f));
 		_bakedRise = rise;
 		return Format(_bottom) + " | " + Format(_top) + " | " + rise.ToString("F1", CultureInfo.InvariantCulture) + " m";
 	}
