@@ -112,7 +112,7 @@ internal static class CliffTestHooks
 	{
 		// _goal and _dir are only set by SpawnAtCliff and are zero vectors before that. The hub is
 		// passed to AddHub as an x,z offset from the local player.
-		Vector3 offset = _goal + _dir * 70f - Player.m_localPlayer.transform.position;
+		Vector3 offset = _goal + _dir * HubBeyond - Player.m_localPlayer.transform.position;
 		ModLog.Info("CliffTestHooks: hub 70 m beyond the cliff's far side (cliff goal " + _goal.ToString("F0") + ")");
 		return TestHooks.AddHub(1, offset.x, offset.z, "");
 	}
