@@ -45,7 +45,7 @@ internal static class TrollPath
         Prune();
         // Expired spots are pruned first, so the 64-entry cap evicts the oldest live spot only
         // when all 64 are still live.
-        if (BadSpots.Count >= 64) BadSpots.RemoveAt(0);
+        if (BadSpots.Count >= PathRules.MaxBadSpots) BadSpots.RemoveAt(0);
         BadSpots.Add(new KeyValuePair<Vector3, float>(at, Time.time));
         // The 120 here is text only; how long a spot is kept is decided by PathRules.StillBad.
         ModLog.Info("TrollPath: bad spot at " + at.ToString("F0") + " (" + who + ") - " + BadSpots.Count
