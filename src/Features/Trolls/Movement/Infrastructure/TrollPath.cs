@@ -61,8 +61,8 @@ internal static class TrollPath
         {
             var at = bad.Key;
             // A spot at the start itself is not passed on the way out.
-            if (Flat(at - from) < 4f) continue;
-            if (DistanceToSegment(at, from, to) < 4f) return true;
+            if (Flat(at - from) < PathRules.BadSpotRadius) continue;
+            if (DistanceToSegment(at, from, to) < PathRules.BadSpotRadius) return true;
         }
         return false;
     }
