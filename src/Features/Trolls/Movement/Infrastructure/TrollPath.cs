@@ -147,9 +147,9 @@ internal static class TrollPath
         foreach (var angle in PathRules.FeelerAngles)
         {
             var dir = Quaternion.Euler(0f, angle, 0f) * toGoal;
-            var hit = Cast(troll, ignore, chest, dir, 10f, out var wall);
+            var hit = Cast(troll, ignore, chest, dir, PathRules.FeelerLength, out var wall);
             // A ray that hits nothing counts as the full 10 m free.
-            var free = hit ? wall.distance : 10f;
+            var free = hit ? wall.distance : PathRules.FeelerLength;
             // The bad-spot test covers the step actually taken, not the whole free length.
             var step = at + dir * Mathf.Min(free, stepMetres);
             var bad = PassesBadSpot(at, step);
