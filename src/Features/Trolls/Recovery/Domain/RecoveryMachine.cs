@@ -82,7 +82,7 @@ namespace SteveTheTroll.Features.Trolls.Recovery.Domain
 
                 case RecoveryStage.Rage:
                     // The rage lasts 5 s from its start, whatever the progress.
-                    if (now - _stageStart < 5f) { return RecoveryCmd.None; }
+                    if (now - _stageStart < StuckRules.RageSeconds) { return RecoveryCmd.None; }
                     Stage = RecoveryStage.Travel;
                     return RecoveryCmd.EndRage;
 

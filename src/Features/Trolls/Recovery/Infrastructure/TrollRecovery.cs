@@ -379,7 +379,7 @@ namespace SteveTheTroll.Features.Trolls.Recovery.Infrastructure
             // The spot is recorded as bad so later paths route around it.
             TrollPath.RecordBadSpot(transform.position, $"{TrollTaming.Tag(this)} recovery rage");
             // The rage lasts 5 s from its start.
-            _rageEnd = Time.time + 5f;
+            _rageEnd = Time.time + StuckRules.RageSeconds;
             ModLog.Info($"TrollRecovery: {TrollTaming.Tag(this)} is blocked {_meter.StuckSeconds:F1} s " +
                         $"by {_obstacleName} ({_kind}) {_d:F1} m from its goal - rage for 5 s");
         }
