@@ -44,7 +44,7 @@ namespace SteveTheTroll.Features.Trolls.Recovery.Domain
 
             // Sustained time grows while the series best improved within the last 1.5 s; a gap
             // longer than that drops it to zero.
-            SustainedSeconds = _sinceSeries <= 1.5f ? SustainedSeconds + dt : 0f;
+            SustainedSeconds = _sinceSeries <= StuckRules.GainWindow ? SustainedSeconds + dt : 0f;
         }
     }
 }
