@@ -36,10 +36,10 @@ namespace SteveTheTroll.Features.Trolls.Recovery.Domain
             if (!expectMovement || dt <= 0f) { return; }
 
             // Only a gain of more than 0.25 m counts; smaller wobbles add to the stuck time.
-            if (distance < Best - 0.25f) { Best = distance; StuckSeconds = 0f; }
+            if (distance < Best - StuckRules.MinGain) { Best = distance; StuckSeconds = 0f; }
             else { StuckSeconds += dt; }
 
-            if (distance < SeriesBest - 0.25f) { SeriesBest = distance; _sinceSeries = 0f; }
+            if (distance < SeriesBest - StuckRules.MinGain) { SeriesBest = distance; _sinceSeries = 0f; }
             else { _sinceSeries += dt; }
 
             // Sustained time grows while the series best improved within the last 1.5 s; a gap
