@@ -279,7 +279,7 @@ namespace SteveTheTroll.Features.Trolls.Recovery.Infrastructure
 
                 // The sphere cast and the height-map reads run only after 3 s of being stuck, not
                 // every frame.
-                if (M.Stage == RecoveryStage.Normal && _meter.StuckSeconds >= 3f)
+                if (M.Stage == RecoveryStage.Normal && _meter.StuckSeconds >= StuckRules.StuckTrigger)
                 {
                     Probe(out rageable, out headOn);
                     LedgeFacts(out cliff, out ledgeOk);
