@@ -577,7 +577,7 @@ namespace SteveTheTroll.Features.Trolls.Recovery.Infrastructure
             _ledgeFar = LedgeRules.IsFar(flat.magnitude);
             // A far goal is replaced by a point 25 m from the start along the flat direction. It
             // is fixed when the walk starts and is not re-aimed while the troll moves.
-            _ledgeGoal = _ledgeFar ? _ledgeStart + flat.normalized * 25f : _goal;
+            _ledgeGoal = _ledgeFar ? _ledgeStart + flat.normalized * LedgeRules.FarWalkMetres : _goal;
             LedgeStarted++;
             ModLog.Decision("TrollRecovery.ledge", "start",
                 $"{TrollTaming.Tag(this)} at {_ledgeStart:F0}, goal {_goal:F0}, {_d:F1} m to go, stuck " +
