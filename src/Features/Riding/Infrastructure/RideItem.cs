@@ -60,7 +60,7 @@ namespace SteveTheTroll.Features.Riding.Infrastructure
                     ModLog.Verbose($"RideItem: {baseName} is not an item prefab - next");
                     continue;
                 }
-                made = new CustomItem("STT_TrollHalter", baseName, cfg);
+                made = new CustomItem(RideRecipe.PrefabName, baseName, cfg);
                 if (made.ItemPrefab != null && made.ItemDrop != null)
                 {
                     ModLog.Verbose($"RideItem: cloned {baseName}");
