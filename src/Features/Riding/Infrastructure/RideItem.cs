@@ -44,7 +44,7 @@ namespace SteveTheTroll.Features.Riding.Infrastructure
             cfg.Name = "Troll Halter and Seat";
             cfg.Description = "A leather halter with a bit and a high seat for a tamed troll. Craft it at a workbench of level 3, keep it in your inventory, then use the alternative interact key on your troll to climb up.";
             cfg.CraftingStation = CraftingStations.Workbench;
-            cfg.MinStationLevel = 3;
+            cfg.MinStationLevel = RideRecipe.StationLevel;
             foreach (RecipeLine line in RideRecipe.Lines)
                 cfg.AddRequirement(new RequirementConfig(line.Prefab, line.Amount, 0, true));
             Sprite icon = BundleAssets.Load<Sprite>("HalterIcon");
