@@ -79,7 +79,7 @@ namespace SteveTheTroll.Features.Riding.Infrastructure
             shared.m_itemType = ItemDrop.ItemData.ItemType.Misc;
             shared.m_equipStatusEffect = null;
             shared.m_setStatusEffect = null;
-            shared.m_maxQuality = 1;
+            shared.m_maxQuality = RideRecipe.MaxQuality;
             shared.m_maxStackSize = 1;
             shared.m_weight = 6f;
             shared.m_teleportable = true;
