@@ -120,7 +120,7 @@ namespace SteveTheTroll.Features.Riding.Infrastructure
             {
                 Done = true;
                 // The first back-rest check comes 0.25 s after the centring ends.
-                _nextWatch = since + 0.25f;
+                _nextWatch = since + ChairFitRules.WatchEverySeconds;
                 string how = Recentres == 0
                     ? "centred on the chair"
                     : $"centred again (re-run {Recentres})";
@@ -137,7 +137,7 @@ namespace SteveTheTroll.Features.Riding.Infrastructure
             {
                 return;
             }
-            _nextWatch = since + 0.25f;
+            _nextWatch = since + ChairFitRules.WatchEverySeconds;
             Measure(out float ex, out float ez, out float into);
             // Any check that is not too far inside resets the count.
             _insideInARow = ChairFitRules.TooFarInside(into) ? _insideInARow + 1 : 0;
