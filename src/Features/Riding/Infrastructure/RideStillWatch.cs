@@ -51,7 +51,7 @@ namespace SteveTheTroll.Features.Riding.Infrastructure
             float horizontal = 0.0f;
             // The settled place is taken two seconds after movement was last expected. Example:
             // expected at 10.0, measured from the tick at 12.0 on.
-            if (!movementExpected && now - _expectedAt >= 2.0f)
+            if (!movementExpected && now - _expectedAt >= RideStill.SettleSeconds)
             {
                 if (!_hasSettled) { _settledAt = pos; _hasSettled = true; }
                 // Horizontal distance in metres from the settled place. The 0.5 m in the messages
