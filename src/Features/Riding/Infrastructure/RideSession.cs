@@ -70,7 +70,7 @@ namespace SteveTheTroll.Features.Riding.Infrastructure
         {
             // One file in the BepInEx config folder for all players; the content says whose ride
             // it was.
-            return Path.Combine(Paths.ConfigPath, "SteveTheTroll.mount.txt");
+            return Path.Combine(Paths.ConfigPath, MountFile.FileName);
         }
 
         /// <summary>True when the ride started.</summary>
