@@ -31,7 +31,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
             bool canLevel = DepotGround.CanLevel;
             // Ground that can be evened out may be rougher: 2.5 m of height spread across the
             // footprint instead of 1 m.
-            float maxSlope = canLevel ? 2.5f : 1f;
+            float maxSlope = canLevel ? TrollDepot.MaxSlopeLevelled : TrollDepot.MaxSlopeAsIs;
             BaseAI ai = troll.GetComponent<BaseAI>();
             // Without a BaseAI the path query falls back to the troll-sized agent.
             Pathfinding.AgentType agent = ai != null ? ai.m_pathAgentType : Pathfinding.AgentType.TrollSize;
@@ -48,7 +48,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
                 bool relaxed = pass == 1;
                 // Only the relaxed pass with levelling raises the limit, to 5 m. Without
                 // levelling, both passes use the same slope limit.
-                float allowed = relaxed && canLevel ? 5f : maxSlope;
+                float allowed = relaxed && canLevel ? TrollDepot.MaxSlopeRelaxed : maxSlope;
                 // Rings step out 2 m at a time from MinFromBed, so nearer spots are always tried
                 // first.
                 for (float dist = TrollDepot.MinFromBed; dist <= TrollDepot.MaxFromBed; dist += 2f)
