@@ -51,7 +51,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
                 float allowed = relaxed && canLevel ? TrollDepot.MaxSlopeRelaxed : maxSlope;
                 // Rings step out 2 m at a time from MinFromBed, so nearer spots are always tried
                 // first.
-                for (float dist = TrollDepot.MinFromBed; dist <= TrollDepot.MaxFromBed; dist += 2f)
+                for (float dist = TrollDepot.MinFromBed; dist <= TrollDepot.MaxFromBed; dist += TrollDepot.RingStep)
                 {
                     for (int k = 0; k < 16; k++)
                     {
