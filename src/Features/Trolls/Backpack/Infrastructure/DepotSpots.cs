@@ -53,7 +53,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
                 // first.
                 for (float dist = TrollDepot.MinFromBed; dist <= TrollDepot.MaxFromBed; dist += TrollDepot.RingStep)
                 {
-                    for (int k = 0; k < 16; k++)
+                    for (int k = 0; k < TrollDepot.Angles; k++)
                     {
                         // Each ring is turned by dist/4 of a 1/16 step, so neighbouring rings are
                         // staggered. For example, at 4 m the offset is 1 step (22.5°) and at 6 m
