@@ -147,7 +147,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
         {
             foreach (ZNetView near in TrollDepot.Near(ground, "STT_TrollDepot"))
             {
-                if (!Domain.DepotRules.FarEnough(TrollDepot.Flat(near.transform.position - ground), 12f)) return false;
+                if (!Domain.DepotRules.FarEnough(TrollDepot.Flat(near.transform.position - ground), Domain.DepotRules.StackSpacing)) return false;
             }
             return true;
         }
