@@ -145,7 +145,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
         // No other depot within 12 m.
         private static bool AwayFromStacks(Vector3 ground)
         {
-            foreach (ZNetView near in TrollDepot.Near(ground, "STT_TrollDepot"))
+            foreach (ZNetView near in TrollDepot.Near(ground, DepotPrefab.Name))
             {
                 if (!Domain.DepotRules.FarEnough(TrollDepot.Flat(near.transform.position - ground), Domain.DepotRules.StackSpacing)) return false;
             }
