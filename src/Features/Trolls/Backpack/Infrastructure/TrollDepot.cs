@@ -117,7 +117,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
         {
             List<Container> result = new List<Container>();
             float max = MaxFrom(bed);
-            foreach (ZNetView v in Near(bed, "piece_chest"))
+            foreach (ZNetView v in Near(bed, DepotData.ChestPrefab))
             {
                 ZDO z = v.GetZDO();
                 if (!z.GetBool(FlagKey)) continue;
@@ -360,7 +360,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
             // GetAllZDOsWithPrefabIterative returns false until it has gone through every saved
             // piece_chest, adding them to the list as it goes; the 10000-pass cap ends the loop
             // even if it never reports done.
-            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("piece_chest", empty, ref prefabIndex) && prefabLoops++ < 10000) { }
+            while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(DepotData.ChestPrefab, empty, ref prefabIndex) && prefabLoops++ < 10000) { }
             foreach (ZDO z in empty)
             {
                 if (!z.GetBool(FlagKey) || z.GetLong(OwnerKey, 0L) != owner) continue;
@@ -386,7 +386,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
         internal static GameObject Place(Vector3 at, Quaternion rot, long owner)
         {
             GameObject frameGo = ZNetScene.instance.GetPrefab("STT_TrollDepot");
-            GameObject chestGo = ZNetScene.instance.GetPrefab("piece_chest");
+            GameObject chestGo = ZNetScene.instance.GetPrefab(DepotData.ChestPrefab);
             if (frameGo == null || chestGo == null)
             {
                 ModLog.Warn($"TrollDepot: prefab missing (frame {frameGo != null}, chest {chestGo != null})");
@@ -414,7 +414,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
             foreach (DepotData.Part p in DepotData.Chests)
             {
                 Vector3 expected = frame.transform.position + frame.transform.rotation * new Vector3(p.X, p.Y, p.Z);
-                foreach (ZNetView v in Near(frame.transform.position, "piece_chest"))
+                foreach (ZNetView v in Near(frame.transform.position, DepotData.ChestPrefab))
                 {
                     // 0.36 is 0.6 m squared: a chest within 0.6 m of a slot fills it.
                     if ((v.transform.position - expected).sqrMagnitude > 0.36f) continue;
@@ -519,7 +519,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
             // decides for each structure.
             if (!mine.IsOwner()) return;
             long owner = mine.GetZDO().GetLong(OwnerKey);
-            List<ZNetView> nearbyChests = new List<ZNetView>(Near(saved.transform.position, "piece_chest"));
+            List<ZNetView> nearbyChests = new List<ZNetView>(Near(saved.transform.position, DepotData.ChestPrefab));
             List<ZNetView> nearbyFrames = new List<ZNetView>(Near(saved.transform.position, "STT_TrollDepot"));
             foreach (ZNetView frame in nearbyFrames)
             {
