@@ -385,7 +385,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
         /// </summary>
         internal static GameObject Place(Vector3 at, Quaternion rot, long owner)
         {
-            GameObject frameGo = ZNetScene.instance.GetPrefab("STT_TrollDepot");
+            GameObject frameGo = ZNetScene.instance.GetPrefab(DepotPrefab.Name);
             GameObject chestGo = ZNetScene.instance.GetPrefab(DepotData.ChestPrefab);
             if (frameGo == null || chestGo == null)
             {
@@ -458,7 +458,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
         {
             at = bed; rot = Quaternion.identity;
             List<ZNetView> anchors = new List<ZNetView>();
-            foreach (ZNetView v in Near(bed, "STT_TrollDepot"))
+            foreach (ZNetView v in Near(bed, DepotPrefab.Name))
             {
                 if (v.GetZDO().GetLong(OwnerKey, 0L) != owner) continue;
                 anchors.Add(v);
@@ -520,7 +520,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
             if (!mine.IsOwner()) return;
             long owner = mine.GetZDO().GetLong(OwnerKey);
             List<ZNetView> nearbyChests = new List<ZNetView>(Near(saved.transform.position, DepotData.ChestPrefab));
-            List<ZNetView> nearbyFrames = new List<ZNetView>(Near(saved.transform.position, "STT_TrollDepot"));
+            List<ZNetView> nearbyFrames = new List<ZNetView>(Near(saved.transform.position, DepotPrefab.Name));
             foreach (ZNetView frame in nearbyFrames)
             {
                 if (frame.GetZDO().GetLong(OwnerKey, 0L) != owner)
