@@ -482,7 +482,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
                         if (highest == null || cand.transform.position.y > highest.position.y)
                             highest = cand.transform;
                     }
-                int maxOnFrame = 5;
+                int maxOnFrame = DepotData.MaxStack;
                 // A column with levels 1 to 5 is full. With 4 frames, onThis is 4 and the new one
                 // becomes level 5.
                 if (onThis >= maxOnFrame) continue;
