@@ -42,7 +42,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
         /// </summary>
         private static float FloorLift()
         {
-            GameObject chest = PrefabManager.Instance.GetPrefab("piece_chest");
+            GameObject chest = PrefabManager.Instance.GetPrefab(DepotData.ChestPrefab);
             GameObject floor = PrefabManager.Instance.GetPrefab(FloorPrefab);
             if (chest == null || floor == null) { ModLog.Warn("DepotPrefab: chest / floor prefab missing - floors not lifted"); return 0f; }
             float lidBottom, lidTop; MeshSpan(chest, out lidBottom, out lidTop);
