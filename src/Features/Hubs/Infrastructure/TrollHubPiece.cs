@@ -30,7 +30,7 @@ namespace SteveTheTroll.Features.Hubs.Infrastructure
             var z = _nview.GetZDO();
             // A hub number above zero marks the setup as done, so a hub that is reloaded or
             // changes owner is not renumbered.
-            if (z.GetInt("stt_hub_no", 0) > 0) { enabled = false; return; }
+            if (z.GetInt(HubRegistry.NumberKey, 0) > 0) { enabled = false; return; }
             long owner = _piece != null ? _piece.GetCreator() : 0L;
             if (owner == 0)
             {
@@ -45,12 +45,12 @@ namespace SteveTheTroll.Features.Hubs.Infrastructure
             foreach (var h in HubRegistry.Own(owner)) nums.Add(h.Number);
             int no = Domain.HubRules.NextNumber(nums);
             var asker = Player.m_localPlayer;
-            z.Set("stt_hub_owner", owner);
+            z.Set(HubRegistry.OwnerKey, owner);
             // The creator's display name can only be known when the local player is the creator;
             // otherwise it is stored as empty.
-            z.Set("stt_hub_ownername", asker != null && asker.GetPlayerID() == owner ? asker.GetPlayerName() : "");
-            z.Set("stt_hub_no", no);
-            z.Set("stt_hub_name", Domain.HubRules.DefaultName(no));
+            z.Set(HubRegistry.OwnerNameKey, asker != null && asker.GetPlayerID() == owner ? asker.GetPlayerName() : "");
+            z.Set(HubRegistry.NumberKey, no);
+            z.Set(HubRegistry.NameKey, Domain.HubRules.DefaultName(no));
             bool flat = DepotGround.FlattenHub(transform.position);
             ModLog.Info("TrollHubPiece: " + Domain.HubRules.DefaultName(no) + " set up at " + transform.position.ToString("F1")
                 + " for player " + owner + (flat ? ", ground levelled" : ", ground NOT levelled (no level op)"));
