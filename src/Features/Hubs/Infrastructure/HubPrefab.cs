@@ -31,7 +31,7 @@ namespace SteveTheTroll.Features.Hubs.Infrastructure
 
         static void Make()
         {
-            GameObject go = PrefabManager.Instance.CreateEmptyPrefab("STT_TrollHub", false);
+            GameObject go = PrefabManager.Instance.CreateEmptyPrefab(HubData.PrefabName, false);
             foreach (Collider c in go.GetComponents<Collider>()) UnityEngine.Object.DestroyImmediate(c);
             foreach (MeshRenderer mr in go.GetComponents<MeshRenderer>()) UnityEngine.Object.DestroyImmediate(mr);
             foreach (MeshFilter mf in go.GetComponents<MeshFilter>()) UnityEngine.Object.DestroyImmediate(mf);
@@ -79,7 +79,7 @@ namespace SteveTheTroll.Features.Hubs.Infrastructure
             pc.Name = Loc.Token("stevethetroll_hub_piece");
             pc.Description = Loc.Token("stevethetroll_hub_piece_desc");
             pc.PieceTable = PieceTables.Hammer;
-            pc.Category = KyCategory.For("STT_TrollHub");
+            pc.Category = KyCategory.For(HubData.PrefabName);
             pc.Icon = piece.m_icon;
             RequirementConfig[] req = new RequirementConfig[HubData.Recipe.Length];
             for (int i = 0; i < req.Length; i++) req[i] = new RequirementConfig(HubData.Recipe[i].Item, HubData.Recipe[i].Amount, 0, true);
