@@ -55,11 +55,11 @@ namespace SteveTheTroll.Features.Costume.Infrastructure
     {
         private static MethodInfo _updateRecipes;
         internal static bool WornOnce(Player p)
-            => p != null && p.m_customData != null && p.m_customData.ContainsKey("stt_slippers_worn");
+            => p != null && p.m_customData != null && p.m_customData.ContainsKey(CostumeUnlockRules.WornKey);
         internal static bool Mark(Player p, string why)
         {
             if (p == null || p.m_customData == null) return false;
-            p.m_customData["stt_slippers_worn"] = "1";
+            p.m_customData[CostumeUnlockRules.WornKey] = "1";
             bool refreshed = RefreshRecipes(p);
             ModLog.Info("CostumeUnlock: " + p.GetPlayerName() + " " + why
                 + " - costume recipes unlocked (known recipes refreshed " + refreshed + ")");
@@ -71,7 +71,7 @@ namespace SteveTheTroll.Features.Costume.Infrastructure
         internal static bool Forget(Player p)
         {
             if (p == null || p.m_customData == null) return false;
-            p.m_customData.Remove("stt_slippers_worn");
+            p.m_customData.Remove(CostumeUnlockRules.WornKey);
             ModLog.Verbose("CostumeUnlock: mark removed for " + p.GetPlayerName());
             return !WornOnce(p);
         }
