@@ -401,7 +401,7 @@ namespace SteveTheTroll.Features.Trolls.Farming.Infrastructure
                     "TrollFarmer: " + TrollTaming.Tag(_f) + " emptied its backpack - the remembered spot " + spot.ToString("F0")
                     + " is only " + d.magnitude.ToString("F0") + " m away (under " + 40f.ToString("F0")
                     + " m) - farms from here");
-                return d.magnitude >= 40f;
+                return d.magnitude >= TripRules.SpotMinMetres;
             }
             // A hub troll's spot has to lie within the hub's farm leash.
             HubInfo hub = HubRegistry.For(_f.GetComponent<Character>());
