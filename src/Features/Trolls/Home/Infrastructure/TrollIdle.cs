@@ -175,7 +175,7 @@ namespace SteveTheTroll.Features.Trolls.Home.Infrastructure
             float jobless = Time.time - since.Key;
             // The sample is kept until 10 s have passed, so the distance is measured over at least
             // 10 s.
-            if (jobless < 10f) return;
+            if (jobless < IdleRules.WanderSeconds) return;
 
             Vector3 keptDelta = c.transform.position - since.Value;
             // Only horizontal movement counts, so height changes from terrain do not add to the
