@@ -30,7 +30,7 @@ namespace SteveTheTroll.Features.Costume.Infrastructure
             var se = __instance.GetSEMan();
             if (se == null || !se.HaveStatusEffect(setHash)) return;
             float before = __result;
-            __result = WithSet(before, 0.25f);
+            __result = WithSet(before, CostumeItems.SetCarryPercent);
             // Logs only when the base limit changes, so the per-frame calls do not flood the log;
             // the start value of -1 makes the first call log.
             if (!Mathf.Approximately(before, _lastLogged))
