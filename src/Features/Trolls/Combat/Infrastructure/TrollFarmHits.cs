@@ -40,7 +40,7 @@ namespace SteveTheTroll.Features.Trolls.Combat.Infrastructure
             if (attacker == null || !TrollTaming.IsTroll(attacker) || attacker.IsTamed() == false) return;
             var was = hit.m_toolTier;
             // Tamed trolls hit at a tool tier every resource accepts
-            hit.m_toolTier = 100;
+            hit.m_toolTier = TamingRules.TamedToolTier;
             // Chop and pickaxe damage come from TamingRules.FarmDamage
             var c = TamingRules.FarmDamage(hit.m_damage.m_chop, hit.m_damage.m_pickaxe);
             hit.m_damage.m_chop = c;
