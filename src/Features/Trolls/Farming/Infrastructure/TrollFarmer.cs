@@ -691,7 +691,7 @@ namespace SteveTheTroll.Features.Trolls.Farming.Infrastructure
             }
             float nx, nz, heading;
             if (!ExploreRules.Next(p.x, p.z, hub.Pos.x, hub.Pos.z, _exploreHeading,
-                HubRules.RadiusFromMiddle(950f),
+                HubRules.RadiusFromMiddle(HubRules.FarmZone),
                 (x, z) => Spots.IsBad(new Vector3(x, p.y, z)), out nx, out nz, out heading))
             {
                 if (Time.time >= _nextNothingLog)
