@@ -66,8 +66,8 @@ internal static class CliffTestHooks
 		// The bottom sits 2 m before the foot at z = -118 and the top 2 m past the end of the run,
 		// so both ground samples stay clear of the slope. For 'medium' the top is z = -118 - (6 +
 		// 2) = -126 at y = 60.
-		_bottom = new Vector3(x, 53f, -116f);
-		_top = new Vector3(x, 53f + rise, -118f - (run + 2f));
+		_bottom = new Vector3(x, BakedGround, -116f);
+		_top = new Vector3(x, BakedGround + rise, BakedFootZ - (run + 2f));
 		_bakedRise = rise;
 		return Format(_bottom) + " | " + Format(_top) + " | " + rise.ToString("F1", CultureInfo.InvariantCulture) + " m";
 	}
@@ -112,7 +112,7 @@ internal static class CliffTestHooks
 	{
 		// _goal and _dir are only set by SpawnAtCliff and are zero vectors before that. The hub is
 		// passed to AddHub as an x,z offset from the local player.
-		Vector3 offset = _goal + _dir * 70f - Player.m_localPlayer.transform.position;
+		Vector3 offset = _goal + _dir * HubBeyond - Player.m_localPlayer.transform.position;
 		ModLog.Info("CliffTestHooks: hub 70 m beyond the cliff's far side (cliff goal " + _goal.ToString("F0") + ")");
 		return TestHooks.AddHub(1, offset.x, offset.z, "");
 	}

@@ -44,7 +44,7 @@ namespace SteveTheTroll.Features.Riding.Infrastructure
             cfg.Name = "Troll Halter and Seat";
             cfg.Description = "A leather halter with a bit and a high seat for a tamed troll. Craft it at a workbench of level 3, keep it in your inventory, then use the alternative interact key on your troll to climb up.";
             cfg.CraftingStation = CraftingStations.Workbench;
-            cfg.MinStationLevel = 3;
+            cfg.MinStationLevel = RideRecipe.StationLevel;
             foreach (RecipeLine line in RideRecipe.Lines)
                 cfg.AddRequirement(new RequirementConfig(line.Prefab, line.Amount, 0, true));
             Sprite icon = BundleAssets.Load<Sprite>("HalterIcon");
@@ -60,7 +60,7 @@ namespace SteveTheTroll.Features.Riding.Infrastructure
                     ModLog.Verbose($"RideItem: {baseName} is not an item prefab - next");
                     continue;
                 }
-                made = new CustomItem("STT_TrollHalter", baseName, cfg);
+                made = new CustomItem(RideRecipe.PrefabName, baseName, cfg);
                 if (made.ItemPrefab != null && made.ItemDrop != null)
                 {
                     ModLog.Verbose($"RideItem: cloned {baseName}");
@@ -79,7 +79,7 @@ namespace SteveTheTroll.Features.Riding.Infrastructure
             shared.m_itemType = ItemDrop.ItemData.ItemType.Misc;
             shared.m_equipStatusEffect = null;
             shared.m_setStatusEffect = null;
-            shared.m_maxQuality = 1;
+            shared.m_maxQuality = RideRecipe.MaxQuality;
             shared.m_maxStackSize = 1;
             shared.m_weight = 6f;
             shared.m_teleportable = true;

@@ -31,7 +31,7 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
             bool canLevel = DepotGround.CanLevel;
             // Ground that can be evened out may be rougher: 2.5 m of height spread across the
             // footprint instead of 1 m.
-            float maxSlope = canLevel ? 2.5f : 1f;
+            float maxSlope = canLevel ? TrollDepot.MaxSlopeLevelled : TrollDepot.MaxSlopeAsIs;
             BaseAI ai = troll.GetComponent<BaseAI>();
             // Without a BaseAI the path query falls back to the troll-sized agent.
             Pathfinding.AgentType agent = ai != null ? ai.m_pathAgentType : Pathfinding.AgentType.TrollSize;
@@ -48,12 +48,12 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
                 bool relaxed = pass == 1;
                 // Only the relaxed pass with levelling raises the limit, to 5 m. Without
                 // levelling, both passes use the same slope limit.
-                float allowed = relaxed && canLevel ? 5f : maxSlope;
+                float allowed = relaxed && canLevel ? TrollDepot.MaxSlopeRelaxed : maxSlope;
                 // Rings step out 2 m at a time from MinFromBed, so nearer spots are always tried
                 // first.
-                for (float dist = TrollDepot.MinFromBed; dist <= TrollDepot.MaxFromBed; dist += 2f)
+                for (float dist = TrollDepot.MinFromBed; dist <= TrollDepot.MaxFromBed; dist += TrollDepot.RingStep)
                 {
-                    for (int k = 0; k < 16; k++)
+                    for (int k = 0; k < TrollDepot.Angles; k++)
                     {
                         // Each ring is turned by dist/4 of a 1/16 step, so neighbouring rings are
                         // staggered. For example, at 4 m the offset is 1 step (22.5°) and at 6 m
@@ -145,9 +145,9 @@ namespace SteveTheTroll.Features.Trolls.Backpack.Infrastructure
         // No other depot within 12 m.
         private static bool AwayFromStacks(Vector3 ground)
         {
-            foreach (ZNetView near in TrollDepot.Near(ground, "STT_TrollDepot"))
+            foreach (ZNetView near in TrollDepot.Near(ground, DepotPrefab.Name))
             {
-                if (!Domain.DepotRules.FarEnough(TrollDepot.Flat(near.transform.position - ground), 12f)) return false;
+                if (!Domain.DepotRules.FarEnough(TrollDepot.Flat(near.transform.position - ground), Domain.DepotRules.StackSpacing)) return false;
             }
             return true;
         }

@@ -45,7 +45,7 @@ internal static class TrollPath
         Prune();
         // Expired spots are pruned first, so the 64-entry cap evicts the oldest live spot only
         // when all 64 are still live.
-        if (BadSpots.Count >= 64) BadSpots.RemoveAt(0);
+        if (BadSpots.Count >= PathRules.MaxBadSpots) BadSpots.RemoveAt(0);
         BadSpots.Add(new KeyValuePair<Vector3, float>(at, Time.time));
         // The 120 here is text only; how long a spot is kept is decided by PathRules.StillBad.
         ModLog.Info("TrollPath: bad spot at " + at.ToString("F0") + " (" + who + ") - " + BadSpots.Count
@@ -61,8 +61,8 @@ internal static class TrollPath
         {
             var at = bad.Key;
             // A spot at the start itself is not passed on the way out.
-            if (Flat(at - from) < 4f) continue;
-            if (DistanceToSegment(at, from, to) < 4f) return true;
+            if (Flat(at - from) < PathRules.BadSpotRadius) continue;
+            if (DistanceToSegment(at, from, to) < PathRules.BadSpotRadius) return true;
         }
         return false;
     }
@@ -147,9 +147,9 @@ internal static class TrollPath
         foreach (var angle in PathRules.FeelerAngles)
         {
             var dir = Quaternion.Euler(0f, angle, 0f) * toGoal;
-            var hit = Cast(troll, ignore, chest, dir, 10f, out var wall);
+            var hit = Cast(troll, ignore, chest, dir, PathRules.FeelerLength, out var wall);
             // A ray that hits nothing counts as the full 10 m free.
-            var free = hit ? wall.distance : 10f;
+            var free = hit ? wall.distance : PathRules.FeelerLength;
             // The bad-spot test covers the step actually taken, not the whole free length.
             var step = at + dir * Mathf.Min(free, stepMetres);
             var bad = PassesBadSpot(at, step);

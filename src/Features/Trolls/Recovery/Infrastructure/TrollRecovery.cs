@@ -279,7 +279,7 @@ namespace SteveTheTroll.Features.Trolls.Recovery.Infrastructure
 
                 // The sphere cast and the height-map reads run only after 3 s of being stuck, not
                 // every frame.
-                if (M.Stage == RecoveryStage.Normal && _meter.StuckSeconds >= 3f)
+                if (M.Stage == RecoveryStage.Normal && _meter.StuckSeconds >= StuckRules.StuckTrigger)
                 {
                     Probe(out rageable, out headOn);
                     LedgeFacts(out cliff, out ledgeOk);
@@ -379,7 +379,7 @@ namespace SteveTheTroll.Features.Trolls.Recovery.Infrastructure
             // The spot is recorded as bad so later paths route around it.
             TrollPath.RecordBadSpot(transform.position, $"{TrollTaming.Tag(this)} recovery rage");
             // The rage lasts 5 s from its start.
-            _rageEnd = Time.time + 5f;
+            _rageEnd = Time.time + StuckRules.RageSeconds;
             ModLog.Info($"TrollRecovery: {TrollTaming.Tag(this)} is blocked {_meter.StuckSeconds:F1} s " +
                         $"by {_obstacleName} ({_kind}) {_d:F1} m from its goal - rage for 5 s");
         }
@@ -577,7 +577,7 @@ namespace SteveTheTroll.Features.Trolls.Recovery.Infrastructure
             _ledgeFar = LedgeRules.IsFar(flat.magnitude);
             // A far goal is replaced by a point 25 m from the start along the flat direction. It
             // is fixed when the walk starts and is not re-aimed while the troll moves.
-            _ledgeGoal = _ledgeFar ? _ledgeStart + flat.normalized * 25f : _goal;
+            _ledgeGoal = _ledgeFar ? _ledgeStart + flat.normalized * LedgeRules.FarWalkMetres : _goal;
             LedgeStarted++;
             ModLog.Decision("TrollRecovery.ledge", "start",
                 $"{TrollTaming.Tag(this)} at {_ledgeStart:F0}, goal {_goal:F0}, {_d:F1} m to go, stuck " +
